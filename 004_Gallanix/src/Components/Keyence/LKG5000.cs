@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Win32;
+using System.Text.RegularExpressions;
+using System.IO.Ports;
+using Caliburn.Micro;
+using SignalManagement;
+
+namespace Gallanix.Components.Keyence
+{
+    public class LKG5000 : ISignalSource, IHaveMeasurementMetadata, ITriggerSource
+    {
+        private LKIF2.RC _rc;
+        private SerialPort _serialPort;
+
+        private readonly List<ITriggerSink> _triggerSinks = new List<ITriggerSink>();
+
+        public LKG5000()
+        {
+            _rc = LKIF2.LKIF2_OpenDeviceUsb();
+
+            Name = "LK-G5000";
+            _laserWay = new Signal<double>(Name, "LaserWay");
+
+            LKIF2.LKIF_REFLECTIONMODE lkif_ReflectionMode = LKIF2.LKIF_REFLECTIONMODE.LKIF_REFLECTIONMODE_DIFFUSION;
+            int deviceIndex = 0;
+            LKIF2.LKIF_FLOATVALUE_OUT fValueOut = new LKIF2.LKIF_FLOATVALUE_OUT();
+            _rc = LKIF2.LKIF2_GetCalcDataSingle(deviceIndex, ref fValueOut);
+            _laserWay.AddValue(lkif_ReflectionMode);
+
+            IoC.Get<SignalManagement.ISignalManager>().RegisterSignalSource(this);
+            IoC.Get<SignalManagement.ISignalManager>().RegisterTriggerSource(this);
+        }
+
+        /// <summary>
+        /// Must be called before any readings arrive. If no port matches, FirstOrDefault yields
+        /// null and the PortName setter throws before Open.
+        /// </summary>
+        public void Init()
+        {
+            _serialPort = new SerialPort();
+            _serialPort.Encoding = System.Text.Encoding.ASCII;
+            _serialPort.PortName = ComPortNames("0720", "0013").FirstOrDefault();
+            _serialPort.BaudRate = 9600;
+            _serialPort.Parity = System.IO.Ports.Parity.None;
+            _serialPort.StopBits = System.IO.Ports.StopBits.One;
+            _serialPort.Handshake = System.IO.Ports.Handshake.None;
+            _serialPort.DataBits = 8;
+
+            _serialPort.DataReceived += new SerialDataReceivedEventHandler(SerialPortDataReceived);
+
+            _serialPort.Open();
+        }
+
+        /// <summary>
+        /// Walks the registry's device enumeration for instance keys matching VID and PID. The '.'
+        /// in the pattern accepts any separator between the two parts. Results come in registry
+        /// order.
+        /// </summary>
+        private List<String> ComPortNames(String VID, String PID)
+        {
+            String pattern = String.Format("^VID_{0}.PID_{1}", VID, PID);
+            Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
+            List<string> comports = new List<string>();
+
+            RegistryKey rk1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            foreach (String s3 in rk1.GetSubKeyNames())
+            {
+                RegistryKey rk2 = rk1.OpenSubKey(s3);
+                foreach (String s in rk2.GetSubKeyNames())
+                {
+                    if (_rx.Match(s).Success)
+                    {
+                        RegistryKey rk3 = rk2.OpenSubKey(s);
+                        foreach (String s2 in rk3.GetSubKeyNames())
+                        {
+                            string locationInfo = (string)rk3.OpenSubKey(s2).GetValue("LocationInformation");
+                            if (!string.IsNullOrEmpty(locationInfo))
+                            {
+                                // Takes the four characters after the first '#' and drops leading
+                                // zeros, so "Port_#0003.Hub_#0001" gives "3" and then "COM3". All
+                                // zeros leaves an empty string, which is skipped.
+                                var x = locationInfo.Substring(locationInfo.IndexOf('#') + 1, 4).TrimStart('0');
+                                if (!string.IsNullOrEmpty(x))
+                                {
+                                    // The argument is a string, so the "####" format is ignored
+                                    // and the text is inserted as is.
+                                    comports.Add(String.Format("COM{0:####}", x));
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            return comports;
+        }
+        /// <summary>
+        /// SerialPort raises this on a worker thread. All buffered text is parsed as one number
+        /// with the current culture.
+        /// </summary>
+        private void SerialPortDataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+
+            if (e.EventType == SerialData.Eof)
+            {
+                return;
+            }
+
+            _laserWay.AddValue(Convert.ToDouble(_serialPort.ReadExisting()));
+
+            // Sinks fire after the new value is stored, so they see this reading.
+            foreach (var sink in _triggerSinks)
+            {
+                sink.Trigger(); 
+            }
+
+        }
+        public string Name { get; }
+        private ISignal _laserWay;
+
+        public IEnumerable<ISignal> GetSignals()
+        {
+            yield return _laserWay;
+        }
+
+        public IEnumerable<string> GetMetadata()
+        {
+            return new List<string>()
+            {
+                "Keyence GK5000",
+            };
+        }
+
+        /// <summary>
+        /// Triggers come only from received serial data; starting and stopping do nothing.
+        /// </summary>
+        public void StartTrigger()
+        {
+        }
+        public void StopTrigger()
+        {
+        }
+        public void Subscribe(ITriggerSink triggerSink)
+        {
+            _triggerSinks.Add(triggerSink);
+        }
+
+        public void Unsubscribe(ITriggerSink triggerSink)
+        {
+            _triggerSinks.Remove(triggerSink);
+        }
+
+        /// <summary>
+        /// Evaluates to "LK-G5000:DataReceived".
+        /// </summary>
+        public string TriggerSourceName => Name + ":DataReceived";
+
+        public double LaserWay => (double)_laserWay.GetValue();
+    }
+}

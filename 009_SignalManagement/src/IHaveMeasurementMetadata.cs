@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace SignalManagement
+{
+    /// <summary>
+    /// Each returned string is a single metadata line.
+    /// </summary>
+    public interface IHaveMeasurementMetadata
+    {
+        IEnumerable<string> GetMetadata();
+    }
+
+}
