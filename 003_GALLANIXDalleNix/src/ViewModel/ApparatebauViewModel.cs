@@ -1,5 +1,5 @@
 using Caliburn.Micro;
-using Logging;
+using Gallanix.Logging;
 using System;
 using System.Windows;
 using System.Windows.Threading;

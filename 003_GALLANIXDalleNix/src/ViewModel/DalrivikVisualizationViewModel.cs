@@ -5,7 +5,7 @@ using System.Windows;
 using System.Xml.Serialization;
 using Caliburn.Micro;
 using GALLANIX.DalleNix.Model;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using Gallanix.Framework.Xcp.Protocol;
 using Gallanix.Framework.Xcp.Transport;
 using System.Linq;

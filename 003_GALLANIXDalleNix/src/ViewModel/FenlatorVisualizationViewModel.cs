@@ -3,7 +3,7 @@ using GALLANIX.DalleNix.Model;
 using Gallanix.Framework.Xcp.Protocol;
 using Gallanix.Framework.Xcp.Transport;
 using GALLANIX.DalleNix.Properties;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using SignalManagement;
 using System;
 using System.Collections.Generic;

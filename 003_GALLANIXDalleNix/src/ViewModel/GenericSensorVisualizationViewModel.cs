@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using GALLANIX.DalleNix.Model;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using SignalManagement;
 using System.Linq;
 

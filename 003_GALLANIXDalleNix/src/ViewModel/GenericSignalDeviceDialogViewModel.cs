@@ -29,7 +29,7 @@ namespace GALLANIX.DalleNix.ViewModel
             if (!string.IsNullOrEmpty(DeviceName))
             {
                 Result = true;
-                TryClose();
+                TryCloseAsync();
             }
             else
             {
@@ -47,7 +47,7 @@ namespace GALLANIX.DalleNix.ViewModel
         public void Cancel()
         {
             Result = false;
-            TryClose();
+            TryCloseAsync();
         }
     }
 }

@@ -25,7 +25,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         private void _refreshTimer_Tick(object sender, EventArgs e)
         {
-            Execute.OnUIThreadAsync(() =>
+            Execute.OnUIThreadAsync(async () =>
             {
                 this.NotifyOfPropertyChange(() => LaserValue);
             });

@@ -18,7 +18,7 @@ namespace GALLANIX.DalleNix.ViewModel
     public void Ok()
     {
       Result = true;
-      TryClose();
+      TryCloseAsync();
     }
     #endregion
 
@@ -26,7 +26,7 @@ namespace GALLANIX.DalleNix.ViewModel
     public void Cancel()
     {
       Result = false;
-      TryClose();
+      TryCloseAsync();
     }
     #endregion
 

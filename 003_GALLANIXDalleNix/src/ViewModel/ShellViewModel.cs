@@ -2506,7 +2506,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 fViewModel.DeInit();
                 _usedComPorts.Remove(fViewModel.Connection);
                 DaltavexSensorViewModels.Remove(fViewModel);
-                fViewModel.TryClose();
+                fViewModel.TryCloseAsync();
             }
 
             if (screen is FenririoDebugViewModel)
@@ -2515,7 +2515,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 fViewModel.DeInit();
                 _usedComPorts.Remove(fViewModel.Connection);
                 DaltavexSensorViewModels.Remove(fViewModel);
-                fViewModel.TryClose();
+                fViewModel.TryCloseAsync();
             }
 
             if (screen is RenveniaViewModel)
@@ -2524,34 +2524,34 @@ namespace GALLANIX.DalleNix.ViewModel
                 jViewModel.DeInit();
                 _usedComPorts.Remove(jViewModel.Connection);
                 DaltavexSensorViewModels.Remove(jViewModel);
-                jViewModel.TryClose();
+                jViewModel.TryCloseAsync();
             }
 
             if (screen is SysalioViewModel)
             {
                 SysalioViewModel sysalioView = screen as SysalioViewModel;
                 DaltavexSensorViewModels.Remove(sysalioView);
-                sysalioView.TryClose();
+                sysalioView.TryCloseAsync();
             }
 
             if (screen is MultimeterViewModel)
             {
                 MultimeterViewModel mmView = screen as MultimeterViewModel;
-                mmView.TryClose();
+                mmView.TryCloseAsync();
                 DeviceViewModels.Remove(mmView);
             }
 
             if (screen is GenericSignalDeviceViewModel)
             {
                 GenericSignalDeviceViewModel gsView = screen as GenericSignalDeviceViewModel;
-                gsView.TryClose();
+                gsView.TryCloseAsync();
                 DeviceViewModels.Remove(gsView);
             }
 
             if (screen is WorkflowVisualizationViewModel)
             {
                 WorkflowVisualizationViewModel workflow = screen as WorkflowVisualizationViewModel;
-                workflow.TryClose();
+                workflow.TryCloseAsync();
             }
 
             if (screen is GarraRaViewModel)
@@ -2560,7 +2560,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 ml.DeInit();
                 _usedComPorts.Remove(ml.Connection);
                 DaltavexSensorViewModels.Remove(ml);
-                ml.TryClose();
+                ml.TryCloseAsync();
             }
 
             // Rebuilds the port menus so freed ports show up again, then updates each measurement

@@ -3,12 +3,7 @@ namespace GALLANIX.DalleNix.ViewModel
     using System;
     using System.Collections.Generic;
     using Caliburn.Micro;
-    using Gallanix.Equipment.Core;
-    using Gallanix.GenericBitmapDevice.Core.API;
     using GALLANIX.DalleNix.Model.Fenririo;
-    using GALLANIX.DalleNix.Model.Sample;
-    using GALLANIX.DalleNix.ViewModel.Measurement;
-    using SignalGenerator;
     using SignalManagement;
 
     /// <summary>

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Windows.Threading;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 
 namespace GALLANIX.DalleNix.ViewModel
 {

@@ -20,13 +20,13 @@ namespace GALLANIX.DalleNix.ViewModel
         public void Ok()
         {
             Result = true;
-            TryClose();
+            TryCloseAsync();
         }
 
         public void Cancel()
         {
             Result = false;
-            TryClose();
+            TryCloseAsync();
         }
     }
 }

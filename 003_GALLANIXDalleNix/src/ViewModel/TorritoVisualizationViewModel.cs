@@ -8,7 +8,7 @@ using System.Xml;
 using Caliburn.Micro;
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Properties;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using SignalManagement;
 
 namespace GALLANIX.DalleNix.ViewModel

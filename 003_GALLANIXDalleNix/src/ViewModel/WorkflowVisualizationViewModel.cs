@@ -205,7 +205,7 @@ namespace GALLANIX.DalleNix.ViewModel
             // here, while Getters and Checks may be.
             foreach (Setter setter in CurrentStep.WorkflowStep.Setters)
             {
-                IoC.Get<IEventAggregator>().PublishOnUIThread(new SetSignalMessage() { Name = setter.SignalName, Value = setter.Value });
+                IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(new SetSignalMessage() { Name = setter.SignalName, Value = setter.Value });
             }
 
             if (CurrentStep.WorkflowStep.Getters != null)
@@ -228,7 +228,7 @@ namespace GALLANIX.DalleNix.ViewModel
                         if (vm.Result && int.TryParse(vm.Answer, out newValue))
                         {
                             getter.DefaultValue = newValue;
-                            IoC.Get<IEventAggregator>().PublishOnUIThread(new SetSignalMessage() { Name = getter.SignalName, Value = getter.DefaultValue });
+                            IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(new SetSignalMessage() { Name = getter.SignalName, Value = getter.DefaultValue });
                         }
                     });
                 }
@@ -336,14 +336,14 @@ namespace GALLANIX.DalleNix.ViewModel
                         // integer and throws if the value is outside the int range.
                         int value = Convert.ToInt32(signal.GetValue());
 
-                        if (check.Condition == Condition.Greater)
+                        if (check.Condition == global::Workflow.Condition.Greater)
                         {
                             if (value > check.Value)
                             {
                                 checkFailed = true;
                             }
                         }
-                        else if (check.Condition == Condition.Smaller)
+                        else if (check.Condition == global::Workflow.Condition.Smaller)
                         {
                             if (value < check.Value)
                             {

@@ -7,7 +7,7 @@ using GALLANIX.DalleNix.Model.Applications.Synolia;
 using System.Windows.Threading;
 using Gallanix.Logging;
 using System.IO.Ports;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using System.Windows;
 using System.Windows.Media.Imaging;
 

@@ -1,6 +1,5 @@
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Model.Applications.SynoliaDebug;
-using GALLANIX.DalleNix.Model.Sensors;
 using Caliburn.Micro;
 using System.Collections.Generic;
 using System.Linq;

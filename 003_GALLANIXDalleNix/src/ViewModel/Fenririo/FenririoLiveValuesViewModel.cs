@@ -2,7 +2,7 @@ using Gallanix.Equipment;
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Model.Velrora;
 using GALLANIX.DalleNix.Model.Fenririo;
-using Logging;
+using Gallanix.Logging;
 using SignalManagement;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +26,7 @@ namespace GALLANIX.DalleNix.ViewModel.Fenririo
 
         public void CreateSignals()
         {
-            Execute.OnUIThreadAsync(() => _values0.Clear());
+            Execute.OnUIThreadAsync(async () => _values0.Clear());
             List<ISignal> signals = _sensor.GetSignals(0).ToList();
             for (int i = 0; i < 16; ++i)
             {
@@ -41,11 +41,11 @@ namespace GALLANIX.DalleNix.ViewModel.Fenririo
                     values.Add(signals.FirstOrDefault(n => n.Name == $"A_res0"));
                 }
                 int index = i;
-                Execute.OnUIThreadAsync(() => _values0.Add(new ScanListEntryValuesViewModel(index, name, info, values)));
+                Execute.OnUIThreadAsync(async () => _values0.Add(new ScanListEntryValuesViewModel(index, name, info, values)));
             }
 
 
-            Execute.OnUIThreadAsync(() => _values1.Clear());
+            Execute.OnUIThreadAsync(async () => _values1.Clear());
             signals = _sensor.GetSignals(1).ToList();
             for (int i = 0; i < 16; ++i)
             {
@@ -60,7 +60,7 @@ namespace GALLANIX.DalleNix.ViewModel.Fenririo
                     values.Add(signals.FirstOrDefault(n => n.Name == $"A_res1"));
                 }
                 int index = i;
-                Execute.OnUIThreadAsync(() => _values1.Add(new ScanListEntryValuesViewModel(index, name, info, values)));
+                Execute.OnUIThreadAsync(async () => _values1.Add(new ScanListEntryValuesViewModel(index, name, info, values)));
             }
         }
 

@@ -1,5 +1,4 @@
 using Caliburn.Micro;
-using MaterialDesignThemes.Wpf;
 
 namespace GALLANIX.DalleNix.ViewModel.Testbenches
 {

@@ -3,7 +3,6 @@ using SignalManagement;
 using System.Collections.ObjectModel;
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Model.Trinity;
-using MaterialDesignThemes.Wpf;
 using System.Windows;
 
 namespace GALLANIX.DalleNix.ViewModel.Trinity

@@ -7,7 +7,6 @@ using Caliburn.Micro;
 using GALLANIX.DalleNix.Model;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace GALLANIX.DalleNix.ViewModel.Velrora
 {

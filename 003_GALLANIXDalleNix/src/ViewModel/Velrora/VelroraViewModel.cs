@@ -1,7 +1,7 @@
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Model.Velrora;
 using GALLANIX.DalleNix.ViewModel.Velrora;
-using Logging;
+using Gallanix.Logging;
 using SignalManagement;
 using System;
 using System.Collections.Generic;
@@ -150,7 +150,7 @@ namespace GALLANIX.DalleNix.ViewModel.Velrora
 
         private void _refreshTimer_Tick(object sender, EventArgs e)
         {
-            Execute.OnUIThreadAsync(() => (VelroraLiveViewModel as ILiveValuesViewModel)?.Update());
+            Execute.OnUIThreadAsync(async () => (VelroraLiveViewModel as ILiveValuesViewModel)?.Update());
         }
 
         public bool CanStart 

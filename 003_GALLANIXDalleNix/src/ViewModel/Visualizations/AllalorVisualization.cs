@@ -1,5 +1,5 @@
 using GALLANIX.DalleNix.Model;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using SignalManagement;
 using System;
 using System.Collections.ObjectModel;

@@ -1,5 +1,5 @@
 using Caliburn.Micro;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -118,7 +118,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             }
             else
             {
-                _shellViewModel.TryClose();
+                _shellViewModel.TryCloseAsync();
             }
         }
         #region model helpers

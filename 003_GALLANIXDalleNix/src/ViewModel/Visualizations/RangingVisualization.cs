@@ -3,40 +3,11 @@ using System;
 using System.Timers;
 using System.Windows.Threading;
 
-using Gallanix.Framework.Logging;
+using Gallanix.Logging;
 using System.Collections.ObjectModel;
 
 namespace GALLANIX.DalleNix.ViewModel.Visualizations
 {
-    /// <summary>
-    /// One cell of the 8×8 grid. Index is row × 8 + column.
-    /// </summary>
-    public class TilesViewModel
-    {
-        private int _intensity;
-        public int Index { get; set; }
-
-        public int Intensity
-        {
-            get
-            {
-                return _intensity;
-            }
-            set
-            {
-                // Only the upper bound is clamped. Values below 0 are stored as given.
-                if (value > 10)
-                {
-                    _intensity = 10;
-                }
-                else
-                {
-                    _intensity = value;
-                }
-            }
-        }
-    }
-
     /// <summary>
     /// Animates the last detected gesture on 64 tiles, one frame per 50 ms tick, then blanks the
     /// grid.

@@ -1,6 +1,6 @@
 using Gallanix.Equipment.KernUndSohn;
 using GALLANIX.DalleNix.Model;
-using FillLevelController;
+using Gallanix.Equipment.LevelController;
 using SignalManagement;
 using System;
 using System.Collections.Generic;

@@ -41,7 +41,15 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                     return;
                 }
 
-                _intensity = value;
+                // Only the upper bound is clamped. Values below 0 are stored as given.
+                if (value > 10)
+                {
+                    _intensity = 10;
+                }
+                else
+                {
+                    _intensity = value;
+                }
                 NotifyOfPropertyChange(nameof(Intensity));
                 NotifyOfPropertyChange(nameof(Opacity));
             }
@@ -49,8 +57,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
         public double Opacity
         {
-            // Intensity is divided by 10, so 7 gives 0.7 and 10 gives full opacity. The range is
-            // not clamped here.
+            // Intensity is divided by 10, so 7 gives 0.7 and 10 gives full opacity.
             get { return _intensity / 10.0; }
         }
     }

@@ -10,10 +10,8 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
     using System.Windows;
     using System.Windows.Threading;
     using Caliburn.Micro;
-    using Gallanix.GenericBitmapDevice.Core.API;
     using GALLANIX.DalleNix.Model;
     using GALLANIX.DalleNix.Model.Velrora;
-    using GALLANIX.DalleNix.ViewModel.Measurement;
     using PelveVo;
     using SignalManagement;
 
@@ -121,7 +119,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             catch
             {
                 MessageBox.Show("Sensor is not connected. Please connect the sensor or check the connection.");
-                _shellViewModel.TryClose();
+                _shellViewModel.TryCloseAsync();
                 return;
             }
         }
@@ -136,7 +134,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             }
             else
             {
-                _shellViewModel.TryClose();
+                _shellViewModel.TryCloseAsync();
             }
         }
 

@@ -1,0 +1,9 @@
+namespace GALLANIX.DalleNix.ViewModel
+{
+    /// <summary>
+    /// The program's main window.
+    /// </summary>
+    public interface IShellViewModel
+    {
+    }
+}
