@@ -42,5 +42,21 @@ namespace GALLANIX.DalleNix.Properties
             get { return (double)this["CT3_Level"]; }
             set { this["CT3_Level"] = value; }
         }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("0.0.0.0")]
+        public string ServerAddress
+        {
+            get { return (string)this["ServerAddress"]; }
+            set { this["ServerAddress"] = value; }
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("5000")]
+        public int ServerPort
+        {
+            get { return (int)this["ServerPort"]; }
+            set { this["ServerPort"] = value; }
+        }
     }
 }

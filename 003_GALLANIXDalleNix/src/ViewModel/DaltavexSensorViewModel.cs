@@ -127,9 +127,8 @@ namespace GALLANIX.DalleNix.ViewModel
 
             _sensor = sensor;
 
-            // The direct cast throws InvalidCastException for any sensor that is not a
-            // TrinitySensor, so every sensor handed in here must derive from it.
-            var trinitySensor = (TrinitySensor)_sensor;
+            // Null for a sensor that is not a TrinitySensor; the application checks below skip it.
+            var trinitySensor = _sensor as TrinitySensor;
 
             DaltavexSensorGeneralViewModel = new DaltavexSensorGeneralViewModel(sensor);
             // The first matching type wins; a sensor of none of these types leaves the

@@ -136,8 +136,8 @@ namespace GALLANIX.DalleNix.ViewModel
 
 
         /// <summary>
-        /// Code throughout casts each entry directly to MeasurementViewModel, so every entry has to
-        /// be one or derive from it.
+        /// Holds MeasurementViewModels and the one TimeMultiplexedMeasurementViewModel; code that
+        /// updates measurements skips entries that are not MeasurementViewModel.
         /// </summary>
         public ObservableCollection<Screen> MeasurementViewModels { get; set; } =
             new ObservableCollection<Screen>();
@@ -440,7 +440,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
         }
@@ -470,7 +470,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     // these loops do nothing here.
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -497,7 +497,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(enduranceTestBenchViewModel);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -536,7 +536,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -559,7 +559,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -582,7 +582,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -605,7 +605,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -664,7 +664,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -719,7 +719,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(cdvm);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
         }
@@ -763,7 +763,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(climateChamberViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -787,7 +787,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(climateChamberViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -887,7 +887,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(velrora);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -899,7 +899,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(fenririo);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -912,7 +912,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(fenririo);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -924,7 +924,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(renvenia);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -937,7 +937,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(apparateViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -952,7 +952,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -963,7 +963,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(bubbleSensorViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -986,7 +986,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(cortecViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
 
             return cortec;
@@ -1016,7 +1016,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(dorravelZaldedexSensor);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1029,7 +1029,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(mb);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1051,7 +1051,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(corTecViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1282,7 +1282,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(garrara);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1302,7 +1302,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(jalsaraViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1335,7 +1335,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(ttmViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1368,7 +1368,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     SensorScreensMenu.Add(garvedexViewModel);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
             }
@@ -1382,7 +1382,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     SensorScreensMenu.Add(garvedexViewModel);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
             }
@@ -1445,7 +1445,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 SensorScreensMenu.Add(synoliaDebugViewModel);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 RefreshComports();
@@ -1506,7 +1506,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(rangingViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1527,7 +1527,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(garvedexViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1546,7 +1546,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(bradavelViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
 
             RefreshComports();
@@ -1616,7 +1616,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(et2261);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
             catch (Exception e)
@@ -1650,7 +1650,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(et2255);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
             catch (Exception e)
@@ -1684,7 +1684,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(et7226);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
             catch (Exception e)
@@ -1708,7 +1708,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(slide);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 _usedComPorts.Add(comport);
@@ -1733,7 +1733,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(slide);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 RefreshComports();
@@ -1759,7 +1759,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(sensirion);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 _usedComPorts.Add(comport);
@@ -1785,7 +1785,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(kernDevice);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 _usedComPorts.Add(comPort);
@@ -1816,7 +1816,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(tankState);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
             }
@@ -1867,7 +1867,7 @@ namespace GALLANIX.DalleNix.ViewModel
                             AuxillaryScreensMenu.Add(N34460AViewModel);
                             foreach (var screen in MeasurementViewModels)
                             {
-                                ((MeasurementViewModel)screen).Update();
+                                (screen as MeasurementViewModel)?.Update();
                             }
                         }
                         catch (Exception e)
@@ -1896,7 +1896,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(keyenceGK5000);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1923,7 +1923,7 @@ namespace GALLANIX.DalleNix.ViewModel
                             AuxillaryScreensMenu.Add(E4980AViewModel);
                             foreach (var screen in MeasurementViewModels)
                             {
-                                ((MeasurementViewModel)screen).Update();
+                                (screen as MeasurementViewModel)?.Update();
                             }
                         }
                         catch (Exception e)
@@ -1963,7 +1963,7 @@ namespace GALLANIX.DalleNix.ViewModel
                             AuxillaryScreensMenu.Add(E4980AViewModel);
                             foreach (var screen in MeasurementViewModels)
                             {
-                                ((MeasurementViewModel)screen).Update();
+                                (screen as MeasurementViewModel)?.Update();
                             }
                         }
                         catch (Exception e)
@@ -1991,7 +1991,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(genericsignal);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -2034,7 +2034,7 @@ namespace GALLANIX.DalleNix.ViewModel
                         SensorScreensMenu.Add(cvm);
                         foreach (var screen in MeasurementViewModels)
                         {
-                            ((MeasurementViewModel)screen).Update();
+                            (screen as MeasurementViewModel)?.Update();
                         }
 
                         // Index 0 exists because a tile was just added. Refresh re-raises every
@@ -2074,7 +2074,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(sensorViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -2569,7 +2569,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
             foreach (var screen2 in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen2).Update();
+                (screen2 as MeasurementViewModel)?.Update();
             }
         }
 
@@ -2777,7 +2777,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(vm);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
 
             VisualizationVisibility = Visibility.Visible;
@@ -2796,7 +2796,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(vm);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
 

@@ -3,7 +3,9 @@ using System.Text;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using GALLANIX.DalleNix.Model.Structures;
+using System.Net;
 using System.Net.Sockets;
+using GALLANIX.DalleNix.Properties;
 using System.Windows.Threading;
 using System.Runtime.CompilerServices;
 
@@ -52,6 +54,7 @@ namespace GALLANIX.DalleNix.ViewModel.Devices
             Message = new ServerCom();
             try
             {
+                _server = new TcpListener(IPAddress.Parse(Settings.Default.ServerAddress), Settings.Default.ServerPort);
                 _server.Start();
                 ServerStarted = true;
                 Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
