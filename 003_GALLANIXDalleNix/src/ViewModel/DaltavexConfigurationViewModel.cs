@@ -1,5 +1,6 @@
 using Caliburn.Micro;
 using GALLANIX.DalleNix.Model;
+using Gallanix.Measurement.Model;
 
 namespace GALLANIX.DalleNix.ViewModel
 {

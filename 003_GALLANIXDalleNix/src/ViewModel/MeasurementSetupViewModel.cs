@@ -83,7 +83,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 triggerSource.StartTrigger();
             }
 
-            IoC.Get<ISignalManager>().StartLogging();
+            IoC.Get<ISignalManager>().StartLogging(null);
         }
 
         public void StopMeasurement()

@@ -40,6 +40,7 @@ using Gallanix.Framework.Xcp.Protocol;
 using Gallanix.Framework.Xcp.Transport;
 using Gallanix.Logging;
 using DorbeVia;
+using LinearSlideController.MDrive;
 using MDriveLib.Drive;
 using NModbus;
 using RemoteMonitoring;

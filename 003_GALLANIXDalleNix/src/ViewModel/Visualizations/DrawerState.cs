@@ -1,0 +1,13 @@
+namespace GALLANIX.DalleNix.ViewModel.Visualizations
+{
+    /// <summary>
+    /// Fill state of a TwinDos drawer.
+    /// </summary>
+    public enum DrawerState
+    {
+        NA,
+        Empty,
+        HalfFull,
+        Full
+    }
+}
