@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Caliburn.Micro;
-using Ciloci.Flee;
+using Flee.PublicTypes;
 using Gallanix.Logging;
 using SignalManagement;
 

@@ -4,16 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Caliburn.Micro;
-using Gallanix.Framework.Container;
 using Gallanix.Framework.Xcp;
 using Gallanix.Framework.Xcp.Protocol;
 using Gallanix.Logging;
 using SignalManagement;
 using static GALLANIX.DalleNix.Model.UserApplication;
 using DaqListMode = Gallanix.Framework.Xcp.Protocol.DaqListMode;
-using GALLANIX.DalleNix.Resources;
 using GALLANIX.DalleNix.ViewModel;
-using Gallanix.Eventing;
 using System.Diagnostics;
 
 namespace GALLANIX.DalleNix.Model

@@ -1,6 +1,5 @@
 using Caliburn.Micro;
 
-using Xceed.Wpf.Toolkit;
 
 namespace GALLANIX.DalleNix.Model
 {

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using SignalManagement;
 
@@ -31,7 +33,7 @@ namespace GALLANIX.DalleNix.Model
             return _signals;
         }
 
-        public void Handle(SetSignalMessage message)
+        public Task HandleAsync(SetSignalMessage message, CancellationToken cancellationToken)
         {
             foreach (var signal in _signals)
             {
@@ -42,6 +44,7 @@ namespace GALLANIX.DalleNix.Model
                     signal.AddValue(message.Value);
                 }
             }
+            return Task.CompletedTask;
         }
     }
 }

@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Linq;
 using Caliburn.Micro;
 using Gallanix.Framework.Xcp.Transport;
-using GALLANIX.DalleNix.Visualization;
 using SignalManagement;
 
 namespace GALLANIX.DalleNix.Model

@@ -2,6 +2,9 @@ namespace GALLANIX.DalleNix.Model
 {
     public enum EvaluationState
     {
+        // Init and Undefined: the state an evaluation starts in, before its first reading.
+        Undefined,
+        Init = Undefined,
         NoTank,
         EmptyTank,
         FullTank,

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using SignalManagement;
 
@@ -55,13 +57,14 @@ namespace GALLANIX.DalleNix.Model
      /// followed by the signal's name. It sets the field directly instead of through State, so the
      /// value is added to the signal once, not twice.
      /// </summary>
-     public void Handle(SetSignalMessage message)
+     public Task HandleAsync(SetSignalMessage message, CancellationToken cancellationToken)
         {
             if (Name + ":" + _tankStateSignal.Name == message.Name)
             {
                 _tankStateSignal.AddValue(message.Value);
                 _state = (TankState) message.Value;
             }
+            return Task.CompletedTask;
         }
     }
 }

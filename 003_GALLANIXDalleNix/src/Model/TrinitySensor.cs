@@ -8,7 +8,6 @@ using System.Windows;
 
 using Caliburn.Micro;
 
-using Gallanix.DaltavexCommon;
 using Gallanix.Framework.Xcp.Common;
 using Gallanix.Framework.Xcp.Protocol;
 using Gallanix.Logging;

@@ -1,4 +1,3 @@
-using GALLANIX.DalleNix.Visualization;
 
 namespace GALLANIX.DalleNix.Model
 {

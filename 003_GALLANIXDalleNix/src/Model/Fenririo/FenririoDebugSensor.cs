@@ -6,7 +6,6 @@ using System.IO.Ports;
 using Gallanix.Framework.Xcp.Transport;
 using System.Linq;
 using Caliburn.Micro;
-using GALLANIX.DalleNix.Services;
 
 
 namespace GALLANIX.DalleNix.Model.Fenririo

@@ -5,16 +5,12 @@ namespace GALLANIX.DalleNix.Model.Applications.GARVEDEXLevelSwitchRedesign
     using System.Linq;
     using System.Threading;
 
-    using Gallanix.Model;
-    using Gallanix.Shared.Ipc;
 
     using GALLANIX.DalleNix.Model.Trinity;
 
-    using RemoteMonitoring.Storage;
 
     using SignalManagement;
 
-    using Xcp.Base;
     using Gallanix.Framework.Xcp.Protocol;
 
     /// <summary>

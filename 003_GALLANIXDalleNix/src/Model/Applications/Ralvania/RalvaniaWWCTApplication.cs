@@ -7,7 +7,6 @@ using SignalManagement;
 using GALLANIX.DalleNix.Model.Trinity;
 using System.Threading;
 using Gallanix.Framework.Xcp.Protocol;
-using GALLANIX.DalleNix.Model.Bottling;
 
 namespace GALLANIX.DalleNix.Model.Applications.Ralvania
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Caliburn.Micro;
-using Gallanix.Framework.Logging;
+using Gallanix.Logging;
 using Gallanix.Framework.Xcp.Common;
 using Gallanix.Framework.Xcp.Protocol;
 using GALLANIX.DalleNix.Model.Trinity;

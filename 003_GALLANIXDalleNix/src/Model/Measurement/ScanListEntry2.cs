@@ -1,0 +1,57 @@
+using System.Collections.Generic;
+
+namespace Gallanix.Measurement.Model
+{
+    /// <summary>
+    /// One 12-byte entry of a Duotec/Trinity scan list (ScanListParser, ScanListEntryBuilder): type and filter,
+    /// options byte, eight 2-bit static channels, eight 4-bit dynamic channels, four parameter bytes.
+    /// </summary>
+    public class ScanListEntry2
+    {
+        public const int ChannelCount = 8;
+
+        public ScanListEntry2()
+        {
+            for (int i = 0; i < ChannelCount; i++)
+            {
+                DynamicChannels.Add(new DynamicChannel());
+                StaticChannels.Add(new StaticChannel());
+            }
+        }
+
+        public MeasurementType MeasurementType { get; set; }
+        public FilterLength FilterLength { get; set; }
+        public IScanListOptions Options { get; set; } = new DaltavexOptions();
+        public IScanListParameters Parameters { get; set; } = new DaltavexParameters();
+        public List<DynamicChannel> DynamicChannels { get; set; } = new List<DynamicChannel>();
+        public List<StaticChannel> StaticChannels { get; set; } = new List<StaticChannel>();
+
+        public override string ToString()
+        {
+            return string.Format("{0}\t{1}\t{2}\t{3}", MeasurementType, FilterLength,
+                string.Join(",", DynamicChannels.ConvertAll(c => c.Function.ToString())),
+                string.Join(",", StaticChannels.ConvertAll(c => c.Function.ToString())));
+        }
+    }
+
+    public class DynamicChannel
+    {
+        public DynamicFunction Function { get; set; }
+    }
+
+    public class StaticChannel
+    {
+        public StaticFunction Function { get; set; }
+    }
+
+    /// <summary>Scan list of a Duotec/Trinity sensor (ScanListParser, ScanListBuilder).</summary>
+    public class ScanList2
+    {
+        public uint Length { get; set; }
+        public uint MaximumLength { get; set; }
+        public uint CycleTime { get; set; }
+        public byte StartIndex { get; set; }
+        public byte EndIndex { get; set; }
+        public List<ScanListEntry2> Entries { get; set; } = new List<ScanListEntry2>();
+    }
+}

@@ -1,0 +1,57 @@
+namespace GALLANIX.DalleNix.Model
+{
+    /// <summary>State of the tank reported by a TankStateDevice (its signal carries the number).</summary>
+    public enum TankState
+    {
+        Undefined,
+        NoTank,
+        EmptyTank,
+        FullTank,
+        Biofilm
+    }
+
+    /// <summary>State byte of a sensor's user application (DaltavexSensor.LoadUserApplication reads it).</summary>
+    public enum UserApplicationState : byte
+    {
+        Inactive,
+        Init,
+        WaitForTrigger,
+        Running,
+        Finished
+    }
+
+    /// <summary>Callavik measurement mode byte (CallavikRawDataLogger downloads it).</summary>
+    public enum CallavikMeasurementMode : byte
+    {
+        Sequential,
+        Parallel
+    }
+
+    /// <summary>
+    /// Byte 0 of a scan-list DAQ packet (DuotecSensor): the entry's measurement type, numbered as
+    /// Gallanix.Measurement.Model.MeasurementType.
+    /// </summary>
+    public enum ListType : byte
+    {
+        None = 0,
+        Duotec = 1,
+        Callavik = 2,
+        Cortec = 3
+    }
+
+    public enum BradavelReceiveState
+    {
+        WaitForHeader1,
+        WaitForHeader2,
+        WaitForLength,
+        WaitForData,
+        Reset
+    }
+
+    public enum DorravelZaldedexCommunicationState
+    {
+        Init,
+        Polling,
+        Timeout
+    }
+}
