@@ -1,0 +1,8 @@
+namespace Gallanix.Framework.Xcp.Common
+{
+    public enum ByteOrder
+    {
+        Little,
+        Big
+    }
+}
