@@ -1,3 +1,4 @@
+using Gallanix.Framework.Xcp.Common;
 using Gallanix.Framework.Xcp.Protocol;
 using GALLANIX.DalleNix.Model.Trinity;
 using SignalManagement;
