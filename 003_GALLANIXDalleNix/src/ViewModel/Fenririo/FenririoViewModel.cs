@@ -1,17 +1,26 @@
+using System.Collections.Generic;
+using System.Linq;
 using Caliburn.Micro;
 using GALLANIX.DalleNix.Model.Fenririo;
+using GALLANIX.DalleNix.ViewModel.Devices;
 
 namespace GALLANIX.DalleNix.ViewModel.Fenririo
 {
     /// <summary>
     /// A Fenririo sensor's tile: starts and stops its DAQ and shows its live values, refreshed on
-    /// each packet the sensor receives.
+    /// each packet the sensor receives. The command server finds it by its display name, the
+    /// sensor's name.
     /// </summary>
-    public class FenririoViewModel : Screen
+    public class FenririoViewModel : Screen, IServerViewModel
     {
         private readonly FenririoSensor _sensor;
         private readonly SensorTriggerAdapter _adapter;
         private bool _running;
+
+        public FenririoViewModel(string comPort)
+            : this(new FenririoSensor(comPort))
+        {
+        }
 
         public FenririoViewModel(FenririoSensor sensor)
         {
@@ -28,11 +37,11 @@ namespace GALLANIX.DalleNix.ViewModel.Fenririo
 
         public FenririoLiveValuesViewModel LiveValuesViewModel { get; private set; }
 
-        public bool CanStart => !_running;
+        public bool CanStartMeasurement => !_running;
 
-        public bool CanStop => _running;
+        public bool CanStopMeasurement => _running;
 
-        public void Start()
+        public void StartMeasurement()
         {
             _running = true;
             _sensor.Start();
@@ -42,16 +51,26 @@ namespace GALLANIX.DalleNix.ViewModel.Fenririo
                 LiveValuesViewModel.CreateSignals();
                 NotifyOfPropertyChange(() => LiveValuesViewModel);
             }
-            NotifyOfPropertyChange(() => CanStart);
-            NotifyOfPropertyChange(() => CanStop);
+            NotifyOfPropertyChange(() => CanStartMeasurement);
+            NotifyOfPropertyChange(() => CanStopMeasurement);
         }
 
-        public void Stop()
+        public void StopMeasurement()
         {
             _running = false;
             _sensor.Stop();
-            NotifyOfPropertyChange(() => CanStart);
-            NotifyOfPropertyChange(() => CanStop);
+            NotifyOfPropertyChange(() => CanStartMeasurement);
+            NotifyOfPropertyChange(() => CanStopMeasurement);
+        }
+
+        /// <summary>
+        /// Reads the configuration from the sensor and gives each of its values by name.
+        /// </summary>
+        public Dictionary<string, string> ReadConfiguration()
+        {
+            _sensor.ReadConfiguration();
+            return _sensor.Configuration.GetType().GetProperties()
+                .ToDictionary(p => p.Name, p => p.GetValue(_sensor.Configuration)?.ToString());
         }
 
         public void DeInit()
