@@ -27,7 +27,7 @@ namespace Gallanix.Components.Keyence
             int deviceIndex = 0;
             LKIF2.LKIF_FLOATVALUE_OUT fValueOut = new LKIF2.LKIF_FLOATVALUE_OUT();
             _rc = LKIF2.LKIF2_GetCalcDataSingle(deviceIndex, ref fValueOut);
-            _laserWay.AddValue(lkif_ReflectionMode);
+            _laserWay.AddValue(fValueOut.Value);
 
             IoC.Get<SignalManagement.ISignalManager>().RegisterSignalSource(this);
             IoC.Get<SignalManagement.ISignalManager>().RegisterTriggerSource(this);

@@ -1,0 +1,7 @@
+namespace Gallanix.Equipment.Korad
+{
+    public class KA3005PConfiguration
+    {
+        public string ComPort { get; set; }
+    }
+}
