@@ -46,9 +46,13 @@ namespace NationalInstruments.VisaNS
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
         private readonly Queue<string> _replies = new Queue<string>();
+        private readonly List<string> _received = new List<string>();
 
-        /// <summary>Every command received, in order.</summary>
-        public List<string> Received { get; } = new List<string>();
+        /// <summary>Every command received so far, in order.</summary>
+        public List<string> Received
+        {
+            get { lock (_values) return new List<string>(_received); }
+        }
 
         /// <summary>The value held under a command's header (and its non-numeric arguments), null if none.</summary>
         public string this[string command]
@@ -61,7 +65,7 @@ namespace NationalInstruments.VisaNS
         {
             lock (_values)
             {
-                Received.Add(command);
+                _received.Add(command);
                 var key = Key(command, command.Contains("?"), out var value);
                 if (command.Contains("?"))
                 {
@@ -84,7 +88,7 @@ namespace NationalInstruments.VisaNS
         /// <summary>
         /// Header nodes in SCPI short form ("OUTPut:STATe" and "OUTP:STAT" are one key), then the
         /// non-numeric arguments that name what is set ("CH1"); a set command's last argument is its
-        /// value. After INST:NSEL n every other key belongs to channel n.
+        /// value.
         /// </summary>
         private string Key(string command, bool query, out string value)
         {
@@ -102,8 +106,6 @@ namespace NationalInstruments.VisaNS
             var key = string.Join(":", nodes);
             foreach (var arg in args.Where(a => a.Length > 0 && !double.TryParse(a, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
                 key += " " + arg.ToUpperInvariant();
-            if (key != "INST:NSEL" && _values.TryGetValue("INST:NSEL", out var channel))
-                key += "@" + channel;
             return key;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for RohdeSchwarz.RsHmc804x.RsHmc804x, the R&S HMC804x driver: opens the instrument's VISA
-// resource and drives its outputs with SCPI (INST:NSEL, VOLT, CURR, OUTP:CHAN, OUTP:MAST, MEAS).
+// resource and drives its outputs with SCPI, channel n as the node suffix (SOUR2:VOLT 5, OUTP2:CHAN ON,
+// MEAS2:VOLT?); OUTP:MAST is the master switch of all channels.
 using System.Globalization;
 using NationalInstruments.VisaNS;
 
@@ -24,6 +25,7 @@ namespace RohdeSchwarz.RsHmc804x
     public class Outputs
     {
         private readonly MessageBasedSession _session;
+        private int _channel = 1;
 
         internal Outputs(MessageBasedSession session)
         {
@@ -32,23 +34,23 @@ namespace RohdeSchwarz.RsHmc804x
 
         public int SelectedChannel
         {
-            set => _session.Write("INST:NSEL " + value);
+            set => _channel = value;
         }
 
         public double VoltageLevel
         {
-            set => _session.Write("VOLT " + value.ToString(CultureInfo.InvariantCulture));
+            set => _session.Write($"SOUR{_channel}:VOLT " + value.ToString(CultureInfo.InvariantCulture));
         }
 
         public double CurrentLimit
         {
-            set => _session.Write("CURR " + value.ToString(CultureInfo.InvariantCulture));
+            set => _session.Write($"SOUR{_channel}:CURR " + value.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool ChannelOnlyEnabled
         {
-            get => QueryState("OUTP:CHAN?");
-            set => _session.Write("OUTP:CHAN " + (value ? "ON" : "OFF"));
+            get => QueryState($"OUTP{_channel}:CHAN?");
+            set => _session.Write($"OUTP{_channel}:CHAN " + (value ? "ON" : "OFF"));
         }
 
         public bool MasterEnabled
@@ -59,7 +61,7 @@ namespace RohdeSchwarz.RsHmc804x
 
         public double Measure(MeasurementType type)
         {
-            return Query(type == MeasurementType.Voltage ? "MEAS:VOLT?" : "MEAS:CURR?");
+            return Query(type == MeasurementType.Voltage ? $"MEAS{_channel}:VOLT?" : $"MEAS{_channel}:CURR?");
         }
 
         private double Query(string query)
