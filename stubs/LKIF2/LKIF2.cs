@@ -1,6 +1,6 @@
 // Stand-in for Keyence's LKIF2 class (LK-G5000 controller over USB): a simulated controller whose
-// calculated output is the distance its head sees (SimulatedDistance, put by a test); without an
-// open USB connection calls answer RC.ERR_NOT_OPEN and leave the output untouched.
+// calculated output is the distance its head sees (SimulatedDistance, put by a test); before the USB
+// connection is opened calls answer RC.ERR_NOT_OPEN and leave the output untouched.
 public static class LKIF2
 {
     public enum RC
@@ -24,13 +24,10 @@ public static class LKIF2
     /// <summary>The distance the simulated head measures.</summary>
     public static double SimulatedDistance { get; set; }
 
-    /// <summary>Whether a controller is on the USB.</summary>
-    public static bool SimulatedDeviceConnected { get; set; } = true;
-
     public static RC LKIF2_OpenDeviceUsb()
     {
-        _open = SimulatedDeviceConnected;
-        return _open ? RC.OK : RC.ERR_NOT_OPEN;
+        _open = true;
+        return RC.OK;
     }
 
     public static RC LKIF2_GetCalcDataSingle(int outNo, ref LKIF_FLOATVALUE_OUT value)
