@@ -1,3 +1,4 @@
+using Caliburn.Micro;
 using Gallanix.Logging;
 using NModbus;
 using SignalManagement;
@@ -43,6 +44,9 @@ namespace DorbeVia
 
             // Polling runs on its own long-running thread started here, and its loop has no exit.
             Task.Factory.StartNew(IoTask, TaskCreationOptions.LongRunning);
+
+            var sm = IoC.Get<ISignalManager>();
+            sm.RegisterSignalSource(this);
         }
 
         private static ILogger Logger = Logger<ET2255>.Create();
