@@ -9,11 +9,6 @@ namespace NModbus
         public SlaveException(byte functionCode, byte slaveExceptionCode)
             : base($"Modbus exception reply: function code {functionCode}, exception code {slaveExceptionCode}")
         {
-            FunctionCode = functionCode;
-            SlaveExceptionCode = slaveExceptionCode;
         }
-
-        public byte FunctionCode { get; }
-        public byte SlaveExceptionCode { get; }
     }
 }
