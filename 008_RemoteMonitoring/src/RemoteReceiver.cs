@@ -48,7 +48,7 @@ namespace RemoteMonitoring
             consumer.Received += (model, ea) =>
             {
                 var body = ea.Body;
-                var message = Encoding.UTF8.GetString(body);
+                var message = Encoding.UTF8.GetString(body.ToArray());
                 var image = _serializer.Deserialize(message);
                 // Callbacks run on the client's consumer thread, not the UI thread.
                 DataArrived?.Invoke(image);
@@ -70,7 +70,7 @@ namespace RemoteMonitoring
             consumer.Received += (model, ea) =>
             {
                 var body = ea.Body;
-                var message = Encoding.UTF8.GetString(body);
+                var message = Encoding.UTF8.GetString(body.ToArray());
                 var image = _alarmImageSerializer.Deserialize(message);
                 AlarmsArrived?.Invoke(image);
 
