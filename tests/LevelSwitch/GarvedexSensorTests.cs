@@ -25,6 +25,7 @@ namespace Tests.LevelSwitch
         public GarvedexSensorTests()
         {
             var slave = _rig.Slave;
+            slave.BlockAddresses = true;
             slave.Identifications[128] = new byte[] { 7, 0, 2, 1 };
             slave.Identifications[129] = Encoding.ASCII.GetBytes("2020-01-01 12:00\0");
             slave.Identifications[0] = Encoding.ASCII.GetBytes("GARVEDEX");

@@ -66,6 +66,9 @@ namespace Tests.Xcp
         /// <summary>GET_ID data by identification type; the slave points the MTA at it.</summary>
         public Dictionary<byte, byte[]> Identifications { get; } = new Dictionary<byte, byte[]>();
 
+        /// <summary>Set for firmware whose SET_MTA address names a block (0xA0, 0xA1, ...): then every address is a block of its own, never a place inside another.</summary>
+        public bool BlockAddresses { get; set; }
+
         public Dictionary<ushort, XcpDaqList> DaqLists { get; } = new Dictionary<ushort, XcpDaqList>();
 
         /// <summary>Reported in the CONNECT reply (bit 0 of byte 2); also the order of the slave's multi-byte fields.</summary>
@@ -333,10 +336,10 @@ namespace Tests.Xcp
             _mtaOffset += data.Length;
         }
 
-        /// <summary>A block starting at the address, else the block the address lies in, else a new block there.</summary>
+        /// <summary>A block starting at the address, else (unless BlockAddresses) the block the address lies in, else a new block there.</summary>
         private void Locate(uint address, out uint start, out int offset)
         {
-            if (!Memory.ContainsKey(address))
+            if (!BlockAddresses && !Memory.ContainsKey(address))
             {
                 foreach (var block in Memory.OrderByDescending(b => b.Key))
                 {
