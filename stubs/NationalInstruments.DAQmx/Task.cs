@@ -10,9 +10,9 @@ namespace NationalInstruments.DAQmx
     public enum AIVoltageUnits { Volts }
     public enum AOVoltageUnits { Volts }
     public enum ChannelLineGrouping { OneChannelForEachLine }
-    public enum SampleClockActiveEdge { Rising, Falling }
+    public enum SampleClockActiveEdge { Rising }
     public enum SampleQuantityMode { FiniteSamples, ContinuousSamples }
-    public enum TaskAction { Start, Stop, Verify }
+    public enum TaskAction { Verify }
 
     public class DaqException : Exception
     {
