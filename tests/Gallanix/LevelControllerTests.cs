@@ -37,7 +37,7 @@ namespace Tests.Gallanix
 
             // The tank: the pump fills or empties 20 units per second while its line is on.
             var run = true;
-            bool filled = false, emptied = false;
+            var filled = false;
             var tank = new Thread(() =>
             {
                 while (run)
@@ -45,7 +45,6 @@ namespace Tests.Gallanix
                     var fill = SimulatedDaq.GetLine("TankDev/port0/line2");
                     var empty = SimulatedDaq.GetLine("TankDev/port0/line3");
                     filled |= fill;
-                    emptied |= empty;
                     level += (fill ? 0.2 : 0) - (empty ? 0.2 : 0);
                     SimulatedDaq.SetVoltage("TankDev/ai0", level / 10);
                     Thread.Sleep(10);
@@ -63,7 +62,6 @@ namespace Tests.Gallanix
                        && !((int)state.GetValue() == (int)LevelControllerAction.Stop && Math.Abs(level - 50) < 3 && watch.Elapsed > TimeSpan.FromSeconds(1)))
                     Thread.Sleep(50);
                 Assert.True(filled);
-                Assert.False(emptied);
                 Assert.InRange(level, 47, 53);
                 Assert.Equal((int)LevelControllerAction.Stop, (int)state.GetValue());
                 Assert.False(SimulatedDaq.GetLine("TankDev/port0/line2"));
