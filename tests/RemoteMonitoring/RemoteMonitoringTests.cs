@@ -21,14 +21,30 @@ namespace Tests.RemoteMonitoring
         public IEnumerable<ISignal> GetSignals() => new ISignal[] { Temperature, Humidity };
     }
 
+    /// <summary>Runs alone, after the parallel tests: these tests point Caliburn's IoC at their own container.</summary>
+    [CollectionDefinition("RemoteMonitoring", DisableParallelization = true)]
+    public class RemoteMonitoringCollection { }
+
     /// <summary>
     /// Needs the RabbitMQ server on this machine with the vhost and user RabbitMqService names
     /// (.ci/run sets them up). The program's start is not there yet, so Caliburn's IoC is pointed
-    /// at a SimpleContainer holding what RemoteMonitor fetches from it.
+    /// at a SimpleContainer holding what RemoteMonitor fetches from it, and given back afterwards.
     /// </summary>
-    [Collection("IoC")]
-    public class RemoteMonitoringTests
+    [Collection("RemoteMonitoring")]
+    public class RemoteMonitoringTests : IDisposable
     {
+        private readonly Func<Type, string, object> _previous = IoC.GetInstance;
+
+        public void Dispose() => IoC.GetInstance = _previous;
+
+        private static void UseProgram(ISignalManager manager, SignalObserver observer)
+        {
+            var container = new SimpleContainer();
+            container.Instance(manager);
+            container.Instance(observer);
+            IoC.GetInstance = container.GetInstance;
+        }
+
         private static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             var end = DateTime.Now.AddMilliseconds(milliseconds);
@@ -64,7 +80,7 @@ namespace Tests.RemoteMonitoring
         [Fact]
         public void Monitor_PublishesSignalsAndAlarms_ReceiverRaisesThem()
         {
-            var manager = new SignalManager();
+            ISignalManager manager = new SignalManager();
             var chamber = new Chamber();
             manager.RegisterSignalSource(chamber);
             chamber.Temperature.AddValue(31.5);
@@ -75,10 +91,7 @@ namespace Tests.RemoteMonitoring
                 new ValueObserver { SignalName = "Chamber:T", Condition = Condition.Greater, Value = 30 },
                 new ValueObserver { SignalName = "Chamber:H", Condition = Condition.Smaller, Value = 10 },
             });
-            var container = new SimpleContainer();
-            container.Instance<ISignalManager>(manager);
-            container.Instance(observer);
-            IoC.GetInstance = container.GetInstance;
+            UseProgram(manager, observer);
 
             var monitor = Started(out _);
             SignalImage data = null;
@@ -109,12 +122,9 @@ namespace Tests.RemoteMonitoring
         [Fact]
         public void BrokerLost_MonitorStopsWithError_UnreachableBrokerThrows()
         {
-            var manager = new SignalManager();
+            ISignalManager manager = new SignalManager();
             manager.RegisterSignalSource(new Chamber());
-            var container = new SimpleContainer();
-            container.Instance<ISignalManager>(manager);
-            container.Instance(new SignalObserver());
-            IoC.GetInstance = container.GetInstance;
+            UseProgram(manager, new SignalObserver());
             var monitor = Started(out var connection);
 
             connection.Close();
