@@ -186,6 +186,8 @@ namespace Tests.ClimateContoller
             Thread.Sleep(300);
             _port.Close();
             _socat.Kill();
+            File.Delete(DevicePort);
+            File.Delete(_peerPort);
         }
     }
 
