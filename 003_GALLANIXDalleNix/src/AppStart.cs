@@ -4,6 +4,7 @@ namespace GALLANIX.DalleNix
     using Caliburn.Micro;
     using GALLANIX.DalleNix.Model;
     using GALLANIX.DalleNix.Properties;
+    using RemoteMonitoring;
     using SignalManagement;
 
     /// <summary>
@@ -20,6 +21,7 @@ namespace GALLANIX.DalleNix
             Container.Instance(new ConfigurationManager(new DirectoryInfo(Settings.Default.ConfigurationDirectory)));
             Container.Singleton<IEventAggregator, EventAggregator>();
             Container.Singleton<IWindowManager, WindowManager>();
+            Container.Singleton<IRemoteMonitor, RemoteMonitor>();
             Container.Singleton<SignalObserver>();
 
             IoC.GetInstance = Container.GetInstance;
