@@ -167,7 +167,8 @@ namespace DBus
             var retryCalibrate = false;
             _initSequence.Param = 0;
 
-            // States 0..12 run the handshake in order, 13 is the error state and 14 ends the loop.
+            // States 0..12 run the handshake in order, 13 is the error state, 14 ends the loop
+            // calibrated and 15 ends it failed.
             // Each pass sleeps 10 ms and increments errorCount, so the wait budgets count 10 ms
             // ticks from the last reset. Ticks spent in the send states before a wait also count
             // against it.
@@ -349,7 +350,7 @@ namespace DBus
                         {
                             _initSequence.Param = 0;
                             Logger.Error("Error calibrated");
-                            loop = 14;
+                            loop = 15;
                         }
 
                         break;

@@ -120,11 +120,12 @@ namespace Dorravel.Pellelix.DBusWrapper
 
             checkResult(DBusDrv.dbusOpenPort(portId, portCommPartner, flags, ref portHandle));
 
-            // Callbacks can only be registered once dbusOpenPort has filled portHandle.
+            // Callbacks can only be registered once dbusOpenPort has filled portHandle, and only
+            // after the queues they fill exist.
             if (activateCallbacks)
             {
-                checkResult(DBusDrv.dbusSetCallback(portHandle, sendCall, receiveCall, 0));
                 startCallbackThreads();
+                checkResult(DBusDrv.dbusSetCallback(portHandle, sendCall, receiveCall, 0));
             }
 
             // Replaces the entry with a copy marked locked; this copy is what goes into the shared
