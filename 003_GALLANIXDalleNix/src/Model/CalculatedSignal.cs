@@ -70,7 +70,8 @@ namespace GALLANIX.DalleNix.Model
                 {
                     //reset flag
                     _variablesFoundInLastRun = true;
-                    _value = (float)_expression.Evaluate();
+                    // Converted, not unboxed: Math functions and real literals give a double.
+                    _value = Convert.ToSingle(_expression.Evaluate());
                     // if we could do it every, then do it every ;-)
                     if (_variablesFoundInLastRun)
                     {
@@ -102,6 +103,8 @@ namespace GALLANIX.DalleNix.Model
             else
             {
                 _variablesFoundInLastRun = false;
+                // Valid reads _veriablesFound: a variable without a signal makes the value invalid.
+                _veriablesFound = false;
                 //prescaler stepping
                 if (_updatePrescaler < 100) _updatePrescaler *= 10;
             }
