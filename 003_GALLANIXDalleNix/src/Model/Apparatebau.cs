@@ -60,13 +60,7 @@ namespace GALLANIX.DalleNix.Model
             _xcp = new XcpProtocol(transport);
             _xcp.Start();
 
-            // create signals
-            _temperatureSignal = new Signal<int>(Name, "Temperature"); ;
-            _encoderSignal = new Signal<int>(Name, "Encoder");
-            _currentSignal = new Signal<UInt16>(Name, "Current");
-
-            // Registered only after all three signals exist, so GetSignals never yields null to
-            // the signal manager.
+            // The signals are created by Init, which the shell calls right after construction.
             IoC.Get<ISignalManager>().RegisterSignalSource(this);
             IoC.Get<ISignalManager>().RegisterTriggerSource(this);
         }
@@ -97,6 +91,11 @@ namespace GALLANIX.DalleNix.Model
             {
                 Name = "Connect Failed";
             }
+
+            // create signals, once Name is known, so they carry the device name
+            _temperatureSignal = new Signal<int>(Name, "Temperature"); ;
+            _encoderSignal = new Signal<int>(Name, "Encoder");
+            _currentSignal = new Signal<UInt16>(Name, "Current");
         }
 
         private void LoadSoftwareInformation()

@@ -18,18 +18,18 @@ namespace GALLANIX.DalleNix.Model
     {
         private XcpProtocol _xcp;
 
-        private readonly ISignal _temperatureSignal;
-        private readonly ISignal _callavikSignal0;
-        private readonly ISignal _callavikSignal1;
-        private readonly ISignal _differenceSignal;
-        private readonly ISignal _algorithmStateSignal;
-        private readonly ISignal _algorithmOpenSignal;
-        private readonly ISignal _algorithmDifferenceD1Signal;
-        private readonly ISignal _algorithmDifferenceD2Signal;
-        private readonly ISignal _pullAlgorithmStateSignal;
-        private readonly ISignal _pullAlgorithmOpenSignal;
-        private readonly ISignal _pullAlgorithmDifferenceD1Signal;
-        private readonly ISignal _pullAlgorithmSumD1Signal;
+        private ISignal _temperatureSignal;
+        private ISignal _callavikSignal0;
+        private ISignal _callavikSignal1;
+        private ISignal _differenceSignal;
+        private ISignal _algorithmStateSignal;
+        private ISignal _algorithmOpenSignal;
+        private ISignal _algorithmDifferenceD1Signal;
+        private ISignal _algorithmDifferenceD2Signal;
+        private ISignal _pullAlgorithmStateSignal;
+        private ISignal _pullAlgorithmOpenSignal;
+        private ISignal _pullAlgorithmDifferenceD1Signal;
+        private ISignal _pullAlgorithmSumD1Signal;
 
         /// <summary>
         /// The order here is the order consumers receive. It does not depend on which packet
@@ -80,18 +80,6 @@ namespace GALLANIX.DalleNix.Model
             xcp.Start();
             this._xcp = xcp;
 
-            this._temperatureSignal = new Signal<int>(this.Name, "Temperature");
-            this._callavikSignal0 = new Signal<int>(this.Name, "Callavik0");
-            this._callavikSignal1 = new Signal<int>(this.Name, "Callavik1");
-            this._differenceSignal = new Signal<int>(this.Name, "Difference");
-            this._algorithmStateSignal = new Signal<int>(this.Name, "AlgorithmState");
-            this._algorithmOpenSignal = new Signal<int>(this.Name, "AlgorithmOpen");
-            this._algorithmDifferenceD1Signal = new Signal<int>(this.Name, "AlgorithmDifferenceD1");
-            this._algorithmDifferenceD2Signal = new Signal<int>(this.Name, "AlgorithmDifferenceD2");
-            this._pullAlgorithmStateSignal = new Signal<int>(this.Name, "PullAlgorithmState");
-            this._pullAlgorithmOpenSignal = new Signal<int>(this.Name, "PullAlgorithmOpen");
-            this._pullAlgorithmDifferenceD1Signal = new Signal<int>(this.Name, "PullAlgorithmDifferenceD1");
-            this._pullAlgorithmSumD1Signal = new Signal<int>(this.Name, "PullAlgorithmSumD1");
             Caliburn.Micro.IoC.Get<ISignalManager>().RegisterSignalSource(this);
             Caliburn.Micro.IoC.Get<ISignalManager>().RegisterTriggerSource(this);
 
@@ -121,6 +109,20 @@ namespace GALLANIX.DalleNix.Model
                     this.Name = "Connect Failed";
                 }
             }
+
+            // The signals are created once Name is known, so they carry the device name.
+            this._temperatureSignal = new Signal<int>(this.Name, "Temperature");
+            this._callavikSignal0 = new Signal<int>(this.Name, "Callavik0");
+            this._callavikSignal1 = new Signal<int>(this.Name, "Callavik1");
+            this._differenceSignal = new Signal<int>(this.Name, "Difference");
+            this._algorithmStateSignal = new Signal<int>(this.Name, "AlgorithmState");
+            this._algorithmOpenSignal = new Signal<int>(this.Name, "AlgorithmOpen");
+            this._algorithmDifferenceD1Signal = new Signal<int>(this.Name, "AlgorithmDifferenceD1");
+            this._algorithmDifferenceD2Signal = new Signal<int>(this.Name, "AlgorithmDifferenceD2");
+            this._pullAlgorithmStateSignal = new Signal<int>(this.Name, "PullAlgorithmState");
+            this._pullAlgorithmOpenSignal = new Signal<int>(this.Name, "PullAlgorithmOpen");
+            this._pullAlgorithmDifferenceD1Signal = new Signal<int>(this.Name, "PullAlgorithmDifferenceD1");
+            this._pullAlgorithmSumD1Signal = new Signal<int>(this.Name, "PullAlgorithmSumD1");
         }
 
         /// <summary>

@@ -1,0 +1,180 @@
+using System;
+using System.IO.Ports;
+using System.Linq;
+using GALLANIX.DalleNix.Model;
+using GALLANIX.DalleNix.Model.GarraRa;
+using Gallanix.Framework.Xcp.Protocol;
+using Gallanix.Framework.Xcp.Transport;
+using Tests.Xcp;
+using Xunit;
+using static Tests.DalleNixModel.SensorRig;
+
+namespace Tests.DalleNixModel
+{
+    /// <summary>The XCP sensors of the model over XcpProtocol and the RS232 transports, against the XcpSlave on a pty.</summary>
+    public class XcpSensorTests
+    {
+        [Fact]
+        public void JalsaRaUnlocksReadsItsIdentityAndMeasures()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Identity("Touch JalsaRa");
+                rig.Slave.KeyFromSeed = seed => seed + 5;
+                rig.Slave.Memory[0x10] = Bytes(BitConverter.GetBytes(42u), new byte[116]);
+                rig.Slave.Memory[160] = Bytes(BitConverter.GetBytes((ushort)250), BitConverter.GetBytes((ushort)1000), BitConverter.GetBytes((ushort)1200), BitConverter.GetBytes((short)-200));
+                var sensor = new JalsaRaSensor(rig.Port);
+                try
+                {
+                    sensor.Init();
+                    Assert.Equal("JalsaRa 0042", sensor.Name);
+                    Assert.Equal("Touch JalsaRa", sensor.SoftwareName);
+                    Assert.Equal(42u, sensor.Configuration.SerialNumber);
+
+                    sensor.Start();
+                    var signals = sensor.GetSignals().ToList();
+                    Assert.True(WaitFor(signals[2], 250)); // temperature
+                    Assert.Equal(1000, sensor.Callavik0);
+                    Assert.Equal(1200, sensor.Callavik1);
+                    Assert.Equal(-200, sensor.Difference);
+                    Assert.Equal("JalsaRa 0042:Temperature", signals[2].FullName);
+                    sensor.Stop();
+                }
+                finally
+                {
+                    sensor.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
+        public void JalsaRaWithAWrongKeyStaysUnread()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Identity("Touch JalsaRa");
+                rig.Slave.Memory[0x10] = Bytes(BitConverter.GetBytes(42u), new byte[116]);
+                var sensor = new JalsaRaSensor(rig.Port); // the slave wants ~seed, the sensor sends seed + 5
+                try
+                {
+                    sensor.Init();
+                    Assert.Equal("Connect Failed", sensor.Name);
+                    Assert.Null(sensor.SoftwareName);
+                }
+                finally
+                {
+                    sensor.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
+        public void CortecStm32ReadsItsScanListAndMeasures()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Identity("CORTEC STM32");
+                rig.Slave.Memory[0xB0] = BitConverter.GetBytes(7u);
+                rig.Slave.Memory[0x10] = new byte[] { 0, 0, 16, 0, 3, 0, 1, 0, 3, 20 };
+                rig.Slave.Memory[0x11] = new byte[16];
+                rig.Slave.Memory[0x20] = BitConverter.GetBytes(2u);
+                rig.Slave.Memory[0x21] = Enumerable.Range(0, 60).Select(i => (byte)(i % 4 == 0 ? 1 : 0)).ToArray();
+                rig.Slave.Memory[0xA0] = Bytes(new byte[] { 2, 0 }, BitConverter.GetBytes((short)-12), BitConverter.GetBytes((ushort)300), BitConverter.GetBytes((ushort)280));
+                rig.Slave.Memory[0xA1] = Bytes(new byte[] { 2, 0 }, BitConverter.GetBytes((short)15), BitConverter.GetBytes((ushort)310), BitConverter.GetBytes((ushort)295));
+                rig.Slave.Memory[0xAF] = Bytes(new byte[] { 0, 0 }, BitConverter.GetBytes((short)23), BitConverter.GetBytes((ushort)1200));
+                var port = new SerialPort(rig.Port, 115200);
+                var xcp = new XcpProtocol(new Rs232XTransport(port));
+                xcp.Start();
+                var sensor = new CortecSensorSTM32(xcp);
+                try
+                {
+                    sensor.Init();
+                    Assert.Equal("Cortec0007", sensor.Name);
+                    Assert.Equal(2u, sensor.ScanList.Length);
+                    Assert.Equal(15, sensor.ScanList.Entries.Count);
+                    Assert.Equal(16, sensor.PrbsConfiguration.Length);
+
+                    sensor.StartMeasurement();
+                    var signals = sensor.GetSignals().ToList(); // 3 per active entry, then temperature, boost voltage, result
+                    Assert.Equal(9, signals.Count);
+                    Assert.True(WaitFor(signals[3], 15));
+                    Assert.True(WaitFor(signals[6], 23));
+                    Assert.Equal(-12, signals[0].GetValue());
+                    Assert.Equal(1200, signals[7].GetValue());
+                    Assert.Equal("Cortec0007:Transmission_1", signals[3].FullName);
+                    sensor.StopMeasurement();
+
+                    sensor.ScanList.Entries[0].PrbsOutputMask = 3;
+                    sensor.DownloadScanList();
+                    Assert.Equal(new byte[] { 3, 0 }, rig.Slave.Read(0x21, 2));
+                }
+                finally
+                {
+                    sensor.DeInit();
+                }
+            }
+        }
+
+        [Fact]
+        public void MagnetBoxCountsCycles()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Identity("MAGNETBOX");
+                rig.Slave.Memory[0x10] = Bytes(BitConverter.GetBytes(9u), BitConverter.GetBytes(20240101u), new byte[16]);
+                rig.Slave.Memory[0xA0] = BitConverter.GetBytes(1234u);
+                var sensor = new MagnetBox(rig.Port);
+                try
+                {
+                    sensor.Init();
+                    Assert.Equal("MagnetBox0009", sensor.Name);
+                    sensor.Start();
+                    var cycles = sensor.GetSignals().Single();
+                    Assert.True(WaitFor(cycles, 1234));
+                    Assert.Equal("MagnetBox0009:CycleCount", cycles.FullName);
+                    Assert.Contains(rig.Slave.Received, c => c[0] == 0xF1 && c[1] == 0xB1);
+                    sensor.Stop();
+                }
+                finally
+                {
+                    sensor.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
+        public void GarraRaReadsItsIdentityAndMeasures()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Identity("GARRARA");
+                rig.Slave.Memory[0x10] = Bytes(BitConverter.GetBytes(5u), BitConverter.GetBytes(20230405u));
+                rig.Slave.Memory[0xA0] = Bytes(BitConverter.GetBytes((ushort)500), BitConverter.GetBytes((ushort)2800), BitConverter.GetBytes((ushort)2900),
+                    BitConverter.GetBytes((short)-3), BitConverter.GetBytes((ushort)2850), BitConverter.GetBytes((ushort)2860),
+                    BitConverter.GetBytes((short)4), BitConverter.GetBytes((short)-4), new byte[] { 2, 1 });
+                var sensor = new GarraRaSensor(rig.Port);
+                try
+                {
+                    Assert.Equal("GarraRa 0005", sensor.Name);
+                    Assert.Equal("20230405", sensor.Configuration.ProductionDate);
+                    sensor.ActiveMeasurement = 3;
+                    sensor.Start();
+                    Assert.True(sensor.DaqRunning);
+                    Assert.True(WaitFor(sensor.GetSignals().First(), 500));
+                    Assert.Equal(2900, sensor.P2Value);
+                    Assert.Equal(-3, sensor.TemperatureValue);
+                    Assert.Equal(-4, sensor.P2SValue);
+                    Assert.Equal(1, sensor.PushValue);
+                    Assert.Equal(new byte[] { 3 }, rig.Slave.Read(0x20, 1));
+                    sensor.Stop();
+                    Assert.False(sensor.DaqRunning);
+                }
+                finally
+                {
+                    sensor.Disconnect();
+                }
+            }
+        }
+    }
+}
