@@ -11,7 +11,7 @@ namespace GALLANIX.DalleNix
     /// The program's start without WPF: the container with the one instance of each service the
     /// code fetches through IoC.Get, and the shell.
     /// </summary>
-    public class AppStart
+    public partial class AppStart
     {
         public SimpleContainer Container { get; } = new SimpleContainer();
 
