@@ -5,10 +5,14 @@ namespace Tests.Start
 {
     /// <summary>
     /// The program's start (its container, which IoC points at) made once for the whole test run:
-    /// IoC is global, so every test that needs it uses this one.
+    /// IoC is global, so every test that needs it uses this one. The program uses its services from
+    /// one thread, so test classes that use them share the xunit collection named Collection and run
+    /// one after another.
     /// </summary>
     public static class SharedStart
     {
+        public const string Collection = "The program's start";
+
         private static readonly Lazy<AppStart> _start = new Lazy<AppStart>(() => new AppStart());
 
         public static AppStart Start => _start.Value;

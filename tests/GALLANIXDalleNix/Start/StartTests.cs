@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Tests.Start
 {
+    [Collection(SharedStart.Collection)]
     public class StartTests
     {
         [Fact]

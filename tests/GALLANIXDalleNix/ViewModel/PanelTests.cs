@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Caliburn.Micro;
+using ClimateContoller;
+using GALLANIX.DalleNix.Model;
+using GALLANIX.DalleNix.ViewModel;
+using Gallanix.Components.Keysight;
+using Gallanix.Equipment.Rigol;
+using NationalInstruments.VisaNS;
+using SignalManagement;
+using Tests.Start;
+using Xunit;
+
+namespace Tests.ViewModel
+{
+    /// <summary>The device panels as the shell builds them, polling their devices.</summary>
+    [Collection(SharedStart.Collection)]
+    public class PanelTests
+    {
+        internal static bool Until(Func<bool> condition, int milliseconds = 5000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds) return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        [Fact]
+        public void ClimateChamberPanel_ShowsThePolledEspecReadings()
+        {
+            var start = SharedStart.Start;
+            // An Espec chamber on 127.0.0.2 at the code's port: one reply line per command line.
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 57732);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream);
+                        var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                            writer.WriteLine(line == "TEMP?" ? "23.46,25.0" : line == "HUMI?" ? "45.5,50.0" : "");
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            Espec espec = null;
+            try
+            {
+                // As the shell's CreateEspecClimateChamber builds it.
+                IEspecTransport transport = new EspecTcpTransport("127.0.0.2");
+                transport.Connect();
+                espec = new Espec(new EspecProtocol(transport));
+                var panel = new ClimateChamberViewModel(espec);
+
+                Assert.True(Until(() => panel.ActualHumidity == $"{45.5:F1} %"));
+                Assert.Equal($"{23.5:F1} °C", panel.ActualTemperature);
+                Assert.Equal($"{25.0:F1} °C", panel.DesiredTemperature);
+                Assert.Equal($"{50.0:F1} %", panel.DesiredHumidity);
+            }
+            finally
+            {
+                espec?.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void MultimeterPanel_StartShowsReadings_StopEndsThePolling()
+        {
+            var start = SharedStart.Start;
+            var dmm = SimulatedInstruments.Connect("USB0::0x2A8D::0x1301::MY34460042::INSTR");
+            dmm["MEAS:VOLT?"] = "1.25";
+            var meter = new KeySight34460A(new KeySight34460AConfiguration { VisaAddress = "MY34460042", VoltageMeasurementRange = 10 })
+            {
+                VoltageEnabled = true, MilliSecondsBetweenMeasurements = 1, MilliSecondsBetweenScans = 1
+            };
+            var panel = new MultimeterViewModel(meter);
+
+            panel.StartMeasurement();
+            Assert.True(Until(() => panel.Voltage == $"{1.25:F3} V"));
+            panel.StopMeasurement();
+
+            Assert.False(panel.IsMeasurementActive);
+            Thread.Sleep(100);
+            var count = dmm.Received.Count;
+            Thread.Sleep(200);
+            Assert.Equal(count, dmm.Received.Count);
+        }
+
+        [Fact]
+        public void SupplyPanel_ProfileSetsTheChannels()
+        {
+            var start = SharedStart.Start;
+            var dp = SimulatedInstruments.Connect("USB0::0x1AB1::0x0E11::DP8C0042::INSTR");
+            var panel = new DP832ViewModel(new DP832(new DP832Configuration { VisaAddress = "DP8C0042" }));
+            panel.TestSteps.Clear();
+            panel.TestSteps.Add(new VoltageTestStep { Channel = 2, Voltage = 4.5, WaitTime = 0, Output = true });
+            panel.TestSteps.Add(new VoltageTestStep { Channel = 4, Voltage = 9, WaitTime = 0, Output = true });
+            panel.CycleCount = 1;
+
+            panel.StartAutomatic();
+
+            Assert.True(Until(() => panel.CanStartAutomatic && dp["SOUR2:VOLT"] == "4.5"));
+            Assert.Equal("ON", dp["OUTP:STAT? CH2"]);
+            Assert.DoesNotContain(dp.Received, c => c.StartsWith("SOUR4"));
+        }
+
+        [Fact]
+        public void MeasurementPanel_ListsTheDevices_CheckingASourceChecksItsSignals()
+        {
+            var start = SharedStart.Start;
+            var device = new GenericSignalDevice("PanelTestPump", new List<string> { "Level", "Flow" });
+            try
+            {
+                var panel = new MeasurementViewModel();
+                panel.Update();
+
+                var source = panel.SignalManagerTreeViewModel.SignalSources.Single(s => s.Name == "PanelTestPump");
+                Assert.Equal(new[] { "Level", "Flow" }, source.Children.Cast<SignalViewModel>().Select(s => s.Name));
+
+                source.IsChecked = true;
+                Assert.All(source.Children, c => Assert.True(c.IsChecked));
+                source.IsChecked = false;
+                Assert.All(source.Children, c => Assert.False(c.IsChecked));
+            }
+            finally
+            {
+                IoC.Get<ISignalManager>().UnregisterSignalSource(device);
+            }
+        }
+    }
+}
