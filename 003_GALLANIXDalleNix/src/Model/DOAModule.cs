@@ -126,6 +126,9 @@ namespace GALLANIX.DalleNix.Model
             _serialPort.Open();
             // Drops anything already queued, so reading starts with data received after opening.
             _serialPort.DiscardInBuffer();
+            // The D-Bus handler was never made, so every door command threw; its parameter tables
+            // are in the configuration directory.
+            _dBusHandler = new DBusHandler(IoC.Get<ConfigurationManager>().ConfigurationDirectory.FullName);
 
             _callavikSignal0 = new Signal<uint>(Name, "Callavik0");
             _callavikSignal1 = new Signal<uint>(Name, "Callavik1");
@@ -189,6 +192,13 @@ namespace GALLANIX.DalleNix.Model
 
         public void Init()
         {
+            // The XCP link was never made, so every XCP call threw; it runs on the module's port.
+            _xcp = new XcpProtocol(new Gallanix.Framework.Xcp.Transport.Rs232XTransport(_serialPort));
+            _xcp.Start();
+            if (_xcp.Connect())
+            {
+                LoadSoftwareInformation();
+            }
         }
 
         private void LoadSoftwareInformation()

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using GALLANIX.DalleNix.Model;
 using System.Linq;
 using Caliburn.Micro;
 using SignalManagement;
@@ -34,6 +36,7 @@ namespace Tests.DalleNixModel
                 var container = new SimpleContainer();
                 container.Singleton<ISignalManager, SignalManager>();
                 container.Singleton<IEventAggregator, EventAggregator>();
+                container.Instance(new ConfigurationManager(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dallenix-model-tests"))));
                 IoC.GetInstance = container.GetInstance;
                 IoC.GetAllInstances = type => container.GetAllInstances(type);
                 IoC.BuildUp = instance => container.BuildUp(instance);

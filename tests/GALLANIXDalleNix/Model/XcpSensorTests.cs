@@ -176,5 +176,40 @@ namespace Tests.DalleNixModel
                 }
             }
         }
+
+        [Fact]
+        public void DoaModuleReadsItsIdentityKeepsItsConfigurationAndMeasures()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Identity("DOA_2021", 2, 0, 5);
+                rig.Slave.Memory[0x10] = Bytes(BitConverter.GetBytes(31u), BitConverter.GetBytes(20210101u), new byte[24]);
+                rig.Slave.Memory[0xA0] = Bytes(BitConverter.GetBytes((ushort)700), BitConverter.GetBytes((ushort)720), BitConverter.GetBytes(40u), BitConverter.GetBytes(710u), BitConverter.GetBytes((short)24), new byte[2]);
+                var module = new DOAModule(rig.Port);
+                try
+                {
+                    module.Init();
+                    Assert.Equal("DOA_2021", module.SoftwareName);
+                    Assert.Equal(5u, module.SoftwareVersion.Revision);
+                    module.UploadConfiguration();
+                    Assert.Equal(31u, module.Configuration.SerialNumber);
+                    module.Configuration.SerialNumber = 32;
+                    Assert.True(module.DownloadConfiguration());
+                    Assert.Equal(BitConverter.GetBytes(32u), rig.Slave.Read(0x10, 4));
+
+                    module.Start();
+                    Assert.True(WaitFor(module.GetSignals().First(), 700u));
+                    Assert.Equal(720u, module.Callavik1);
+                    Assert.Equal(710, module.CallavikAvg);
+                    Assert.Equal(24, module.Temperature);
+                    Assert.Equal(40, module.InduteDiffSum);
+                }
+                finally
+                {
+                    module.Disconnect();
+                }
+            }
+        }
     }
 }
