@@ -8,20 +8,29 @@ using Xunit;
 
 namespace Tests.NationalDaq
 {
-    /// <summary>Points Caliburn's IoC at a container with the services the equipment fetches (the program's start does this).</summary>
+    /// <summary>
+    /// Points Caliburn's IoC at a container with the services the equipment fetches (the program's
+    /// start does this), keeping the signal manager that other tests set there.
+    /// </summary>
     public static class DaqTestServices
     {
-        private static readonly SimpleContainer Container = new SimpleContainer();
-
-        static DaqTestServices()
-        {
-            Container.Singleton<ISignalManager, SignalManager>();
-            Container.Singleton<IEventAggregator, EventAggregator>();
-        }
+        private static readonly object Gate = new object();
 
         public static void Use()
         {
-            IoC.GetInstance = Container.GetInstance;
+            lock (Gate)
+            {
+                // The signal manager the other parts' tests set (or find) there, under their lock.
+                var manager = Tests.DorbeVia.TestIoC.SignalManager();
+                if (IoC.Get<IEventAggregator>() != null)
+                    return;
+                var container = new SimpleContainer();
+                container.Instance(manager);
+                container.Singleton<IEventAggregator, EventAggregator>();
+                IoC.GetInstance = container.GetInstance;
+                IoC.GetAllInstances = service => container.GetAllInstances(service, null);
+                IoC.BuildUp = container.BuildUp;
+            }
         }
     }
 
