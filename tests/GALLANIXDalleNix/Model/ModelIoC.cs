@@ -1,57 +1,86 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using GALLANIX.DalleNix.Model;
 using System.Linq;
 using Caliburn.Micro;
+using GALLANIX.DalleNix.Model;
 using SignalManagement;
+using Xunit;
 
 namespace Tests.DalleNixModel
 {
     /// <summary>
-    /// Test helper: the services the model fetches through IoC (the signal manager, the event
-    /// aggregator), one container for the whole run since IoC is global. Kept only when nothing
-    /// else has pointed IoC at a container yet.
+    /// Test helper: the services the model fetches through IoC (signal manager, event aggregator,
+    /// configuration manager). Ensure points IoC at them only when nothing else has; Use points IoC
+    /// at them for a test of the IoCTests collection, which runs alone, and gives IoC back after.
     /// </summary>
-    public static class ModelIoC
+    public sealed class ModelIoC : IDisposable
     {
         private static readonly object Lock = new object();
-        private static bool _done;
+        private static SimpleContainer _container;
+        private readonly Func<Type, string, object> _previous = IoC.GetInstance;
+        private readonly Func<Type, IEnumerable<object>> _previousAll = IoC.GetAllInstances;
+
+        private static SimpleContainer Container
+        {
+            get
+            {
+                lock (Lock)
+                {
+                    if (_container == null)
+                    {
+                        _container = new SimpleContainer();
+                        _container.Singleton<ISignalManager, SignalManager>();
+                        _container.Singleton<IEventAggregator, EventAggregator>();
+                        _container.Instance(new ConfigurationManager(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dallenix-model-tests"))));
+                    }
+
+                    return _container;
+                }
+            }
+        }
 
         public static void Ensure()
         {
             lock (Lock)
             {
-                if (_done) return;
-                _done = true;
                 try
                 {
-                    IoC.Get<ISignalManager>();
-                    IoC.Get<IEventAggregator>();
-                    return;
+                    if (IoC.Get<ISignalManager>() != null) return;
                 }
                 catch (Exception)
                 {
                 }
 
-                var container = new SimpleContainer();
-                container.Singleton<ISignalManager, SignalManager>();
-                container.Singleton<IEventAggregator, EventAggregator>();
-                container.Instance(new ConfigurationManager(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dallenix-model-tests"))));
-                IoC.GetInstance = container.GetInstance;
-                IoC.GetAllInstances = type => container.GetAllInstances(type);
-                IoC.BuildUp = instance => container.BuildUp(instance);
+                Point();
             }
         }
 
-        public static ISignalManager Signals
+        public static ModelIoC Use()
         {
-            get
-            {
-                Ensure();
-                return IoC.Get<ISignalManager>();
-            }
+            var use = new ModelIoC();
+            Point();
+            return use;
         }
 
-        public static ISignal Find(string fullName) => Signals.Signals.FirstOrDefault(s => s.FullName == fullName);
+        private static void Point()
+        {
+            IoC.GetInstance = Container.GetInstance;
+            IoC.GetAllInstances = type => Container.GetAllInstances(type);
+        }
+
+        public static ISignalManager Signals => IoC.Get<ISignalManager>();
+
+        public void Dispose()
+        {
+            IoC.GetInstance = _previous;
+            IoC.GetAllInstances = _previousAll;
+        }
+    }
+
+    /// <summary>Tests that need IoC to stay on ModelIoC's services while they run: alone, after the parallel tests.</summary>
+    [CollectionDefinition("DalleNix model IoC", DisableParallelization = true)]
+    public class IoCTests
+    {
     }
 }

@@ -177,9 +177,16 @@ namespace Tests.DalleNixModel
             }
         }
 
+    }
+
+    /// <summary>The DOA module takes its D-Bus parameter tables from IoC's configuration manager.</summary>
+    [Collection("DalleNix model IoC")]
+    public class DoaModuleTests
+    {
         [Fact]
         public void DoaModuleReadsItsIdentityKeepsItsConfigurationAndMeasures()
         {
+            using (ModelIoC.Use())
             using (var rig = new SensorRig())
             {
                 rig.Slave.BlockAddresses = true;

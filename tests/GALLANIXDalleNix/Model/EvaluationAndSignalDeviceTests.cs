@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Tests.DalleNixModel
 {
-    /// <summary>Tank-state evaluations on made-up readings, calculated signals, and the devices set through the event aggregator.</summary>
-    public class EvaluationAndDeviceTests
+    /// <summary>Tank-state evaluations on made-up readings.</summary>
+    public class EvaluationTests
     {
         [Fact]
         public void TalraroEvaluationFollowsTheDifference()
@@ -58,10 +58,16 @@ namespace Tests.DalleNixModel
             Assert.Equal(EvaluationState.NoTank, evaluation.Update(false, 20, 1));
         }
 
+    }
+
+    /// <summary>Calculated signals and the devices set through the event aggregator: IoC's signal manager and aggregator are the ones the devices use.</summary>
+    [Collection("DalleNix model IoC")]
+    public class SignalDeviceTests
+    {
         [Fact]
         public void CalculatedSignalsEvaluateOverRegisteredSignals()
         {
-            ModelIoC.Ensure();
+            using var ioc = ModelIoC.Use();
             var source = new GenericSignalDevice("CalcSource", new List<string> { "A", "B" });
             source.GetSignals().First().AddValue(6);
             source.GetSignals().Last().AddValue(4);
@@ -84,7 +90,7 @@ namespace Tests.DalleNixModel
         [Fact]
         public async Task SetSignalMessagesReachGenericAndTankDevices()
         {
-            ModelIoC.Ensure();
+            using var ioc = ModelIoC.Use();
             var generic = new GenericSignalDevice("Pump", new List<string> { "Level", "Speed" });
             var tank = new TankStateDevice("State");
             var events = IoC.Get<IEventAggregator>();
