@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Gallanix.Measurement.Model
 {
@@ -25,6 +26,23 @@ namespace Gallanix.Measurement.Model
         public IScanListParameters Parameters { get; set; } = new DaltavexParameters();
         public List<DynamicChannel> DynamicChannels { get; set; } = new List<DynamicChannel>();
         public List<StaticChannel> StaticChannels { get; set; } = new List<StaticChannel>();
+
+        /// <summary>
+        /// Same measurement type, filter length and channel functions; with includeSettings also
+        /// the same options byte and parameter bytes (ScanListEntryRepository.FindName).
+        /// </summary>
+        public bool Equals(ScanListEntry2 other, bool includeSettings)
+        {
+            if (other == null || other.MeasurementType != MeasurementType || other.FilterLength != FilterLength
+                || !other.DynamicChannels.Select(c => c.Function).SequenceEqual(DynamicChannels.Select(c => c.Function))
+                || !other.StaticChannels.Select(c => c.Function).SequenceEqual(StaticChannels.Select(c => c.Function)))
+            {
+                return false;
+            }
+
+            return !includeSettings || (other.Options?.GetByte() == Options?.GetByte()
+                && (other.Parameters?.GetBytes() ?? new byte[0]).SequenceEqual(Parameters?.GetBytes() ?? new byte[0]));
+        }
 
         public override string ToString()
         {

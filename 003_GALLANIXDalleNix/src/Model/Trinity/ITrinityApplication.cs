@@ -1,12 +1,13 @@
+using SignalManagement;
+
 namespace GALLANIX.DalleNix.Model.Trinity
 {
     /// <summary>
     /// A user application running on a Trinity sensor (Trinity.ApplicationFactory creates it by name;
     /// TrinitySensor and TrinitySensorDebug drive it).
     /// </summary>
-    public interface ITrinityApplication
+    public interface ITrinityApplication : ISignalSource
     {
-        string Name { get; }
         ITrinityUserConfiguration UserConfiguration { get; }
         ITrinityUserConfiguration ExtendedParameter { get; }
         void Init();
