@@ -29,14 +29,13 @@ namespace GALLANIX.DalleNix.Model
 
     /// <summary>
     /// Byte 0 of a scan-list DAQ packet (DuotecSensor): the entry's measurement type, numbered as
-    /// Gallanix.Measurement.Model.MeasurementType.
+    /// TrinitySensor reads the same byte (0 capacitive, 1 Callavik, 2 Cortec).
     /// </summary>
     public enum ListType : byte
     {
-        None = 0,
-        Duotec = 1,
-        Callavik = 2,
-        Cortec = 3
+        Duotec = 0,
+        Callavik = 1,
+        Cortec = 2
     }
 
     public enum BradavelReceiveState

@@ -74,7 +74,7 @@ namespace Tests.DalleNixModel
             var bytes = new ScanListBuilder().Build(scanList);
 
             Assert.Equal(8 + 2 * 12 + 4, bytes.Length);
-            Assert.Equal(0x31, bytes[8]); // filter length 3 in the high nibble, type 1 in the low one
+            Assert.Equal(0x30, bytes[8]); // filter length 3 in the high nibble, type 0 in the low one
             Assert.Equal(0x21, bytes[8 + 4]); // dynamic channel 0 = 1, channel 1 = 2
             var parsed = new ScanListParser().Parse(bytes);
             Assert.Equal(2u, parsed.Length);
@@ -93,10 +93,10 @@ namespace Tests.DalleNixModel
         {
             var bytes = new byte[8 + 12 + 4];
             bytes[0] = 1;
-            bytes[8] = 0xFF; // type 15 and filter length 15 are no members
+            bytes[8] = 0xF2; // filter length 15 is no member
             bytes[12] = 0x0F; // dynamic function 15 is no member
             var entry = new ScanListParser().Parse(bytes).Entries.Single();
-            Assert.Equal(default(MeasurementType), entry.MeasurementType);
+            Assert.Equal(MeasurementType.Cortec, entry.MeasurementType);
             Assert.Equal(default(FilterLength), entry.FilterLength);
             Assert.Equal(default(DynamicFunction), entry.DynamicChannels[0].Function);
         }

@@ -1,17 +1,17 @@
 namespace Gallanix.Measurement.Model
 {
     /// <summary>
-    /// Low nibble of a scan list entry's first byte (ScanListParser, ScanListEntryBuilder).
+    /// Low nibble of a scan list entry's first byte (ScanListParser, ScanListEntryBuilder), numbered
+    /// as the type byte of the scan DAQ packets (TrinitySensor: 0 capacitive, 1 Callavik, 2 Cortec).
     /// Daltavex is the capacitive measurement; Capacitive and Duotec are the names other callers use for it.
     /// </summary>
     public enum MeasurementType : byte
     {
-        None = 0,
-        Daltavex = 1,
+        Daltavex = 0,
         Capacitive = Daltavex,
         Duotec = Daltavex,
-        Callavik = 2,
-        Cortec = 3
+        Callavik = 1,
+        Cortec = 2
     }
 
     /// <summary>High nibble of a scan list entry's first byte.</summary>
