@@ -177,6 +177,35 @@ namespace Tests.DalleNixModel
             }
         }
 
+
+        [Fact]
+        public void SynoliaDebugApplicationPollsItsMeasurement()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Slave.Memory[0xF1] = Bytes(BitConverter.GetBytes((short)-120), new byte[10], BitConverter.GetBytes(70000), new byte[12],
+                    BitConverter.GetBytes((short)5), BitConverter.GetBytes((short)48), BitConverter.GetBytes((short)2), BitConverter.GetBytes((short)215));
+                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200)));
+                xcp.Start();
+                try
+                {
+                    Assert.True(xcp.Connect());
+                    var application = new GALLANIX.DalleNix.Model.Applications.SynoliaDebug.SynoliaDebugApplication(xcp);
+                    application.Init();
+                    application.Poll();
+                    var signals = application.GetSignals().ToList();
+                    Assert.Equal(-120, signals[0].GetValue());
+                    Assert.Equal(70000, signals[6].GetValue());
+                    Assert.Equal(48, signals[11].GetValue());
+                    Assert.Equal(215, signals[13].GetValue());
+                }
+                finally
+                {
+                    xcp.Deinit();
+                }
+            }
+        }
     }
 
     /// <summary>The DOA module takes its D-Bus parameter tables from IoC's configuration manager.</summary>

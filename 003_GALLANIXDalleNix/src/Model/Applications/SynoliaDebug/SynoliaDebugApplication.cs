@@ -102,26 +102,27 @@ namespace GALLANIX.DalleNix.Model.Applications.SynoliaDebug
         }
 
         //Callback von XCP
+        // The 16-bit readings are cast to int: the signals are Signal<int>, which takes no boxed short.
         public void ProcessDAQData(byte sys, byte scan, byte[] data)
         {
-            _C_N_Norm_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(0).Take(2).ToArray(), 0));
-            _C_N_LZVa21_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(2).Take(2).ToArray(), 0));
-            _C_F_LZVa21_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(4).Take(2).ToArray(), 0));
+            _C_N_Norm_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(0).Take(2).ToArray(), 0));
+            _C_N_LZVa21_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(2).Take(2).ToArray(), 0));
+            _C_F_LZVa21_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(4).Take(2).ToArray(), 0));
 
-            _C_N_Norm_Filter_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(6).Take(2).ToArray(), 0));
-            _C_N_LZVa21_Filter_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(8).Take(2).ToArray(), 0));
-            _C_F_LZVa21_Filter_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(10).Take(2).ToArray(), 0));
+            _C_N_Norm_Filter_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(6).Take(2).ToArray(), 0));
+            _C_N_LZVa21_Filter_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(8).Take(2).ToArray(), 0));
+            _C_F_LZVa21_Filter_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(10).Take(2).ToArray(), 0));
 
             _Ca_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(12).Take(4).ToArray(), 0));
             _Cb_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(16).Take(4).ToArray(), 0));
             _distanceSquared_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(20).Take(4).ToArray(), 0));
             _delta_Dropvalue_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(24).Take(4).ToArray(), 0));
             
-            _gx_film_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(28).Take(2).ToArray(), 0));
+            _gx_film_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(28).Take(2).ToArray(), 0));
 
-            _level_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(30).Take(2).ToArray(), 0));
-            _tankState_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(32).Take(2).ToArray(), 0));
-            _temperature_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(34).Take(2).ToArray(), 0));
+            _level_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(30).Take(2).ToArray(), 0));
+            _tankState_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(32).Take(2).ToArray(), 0));
+            _temperature_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(34).Take(2).ToArray(), 0));
 
             foreach (var trigger in _triggerSinks)
                 trigger.Trigger();
@@ -131,24 +132,24 @@ namespace GALLANIX.DalleNix.Model.Applications.SynoliaDebug
         public void ProcessMeasurementData(byte[] data)
         {
 
-            _C_N_Norm_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(0).Take(2).ToArray(), 0));
-            _C_N_LZVa21_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(2).Take(2).ToArray(), 0));
-            _C_F_LZVa21_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(4).Take(2).ToArray(), 0));
+            _C_N_Norm_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(0).Take(2).ToArray(), 0));
+            _C_N_LZVa21_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(2).Take(2).ToArray(), 0));
+            _C_F_LZVa21_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(4).Take(2).ToArray(), 0));
 
-            _C_N_Norm_Filter_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(6).Take(2).ToArray(), 0));
-            _C_N_LZVa21_Filter_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(8).Take(2).ToArray(), 0));
-            _C_F_LZVa21_Filter_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(10).Take(2).ToArray(), 0));
+            _C_N_Norm_Filter_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(6).Take(2).ToArray(), 0));
+            _C_N_LZVa21_Filter_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(8).Take(2).ToArray(), 0));
+            _C_F_LZVa21_Filter_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(10).Take(2).ToArray(), 0));
 
             _Ca_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(12).Take(4).ToArray(), 0));
             _Cb_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(16).Take(4).ToArray(), 0));
             _distanceSquared_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(20).Take(4).ToArray(), 0));
             _delta_Dropvalue_Signal.AddValue(_xcp.BitConverter.ToInt32(data.Skip(24).Take(4).ToArray(), 0));
 
-            _gx_film_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(28).Take(2).ToArray(), 0));
+            _gx_film_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(28).Take(2).ToArray(), 0));
 
-            _level_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(30).Take(2).ToArray(), 0));
-            _tankState_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(32).Take(2).ToArray(), 0));
-            _temperature_Signal.AddValue(_xcp.BitConverter.ToInt16(data.Skip(34).Take(2).ToArray(), 0));
+            _level_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(30).Take(2).ToArray(), 0));
+            _tankState_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(32).Take(2).ToArray(), 0));
+            _temperature_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(34).Take(2).ToArray(), 0));
         }
 
         public void Poll()
