@@ -108,6 +108,9 @@ namespace GALLANIX.DalleNix.Model.Fenririo
 
             Connection = port;
 
+            // The port was opened without being made, so the constructor always threw; made as in
+            // FenririoDebugSensor.
+            _serialPort = new SerialPort(port, 115200);
             _serialPort.Open();
             IXcpTranport xcpTransport = new Rs232OneWireTransport(_serialPort) { ConnectWithReset = Properties.Settings.Default.ConnectWithReset };
             _xcp = new XcpProtocol(xcpTransport);
