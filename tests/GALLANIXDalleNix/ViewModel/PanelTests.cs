@@ -12,6 +12,7 @@ using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.ViewModel;
 using Gallanix.Components.Keysight;
 using Gallanix.Equipment.Rigol;
+using LinearSlideController.MDrive;
 using NationalInstruments.VisaNS;
 using SignalManagement;
 using Tests.Start;
@@ -117,6 +118,24 @@ namespace Tests.ViewModel
             Assert.True(Until(() => panel.CanStartAutomatic && dp["SOUR2:VOLT"] == "4.5"));
             Assert.Equal("ON", dp["OUTP:STAT? CH2"]);
             Assert.DoesNotContain(dp.Received, c => c.StartsWith("SOUR4"));
+        }
+
+        [Fact]
+        public void SlidePanel_MovesTheDriveToTheDesiredPosition()
+        {
+            // As the shell's CreateSlide builds it; the drive's position is in steps.
+            var drive = new MDrive("COM9");
+            var panel = new PositioningViewModel();
+            panel.Init(drive);
+
+            panel.DesiredPosition = 12.5;
+            panel.SetPosition();
+
+            Assert.Equal(12.5 / 5 * drive.StepsPerRotation, drive.GetCurrentPostion());
+            Assert.Equal($"{12.5:F1}", panel.ActualPosition);
+            Assert.Equal(drive.StepsPerRotation * 2, drive.GetMaximumVelocity());
+            panel.SetZeroPosition();
+            Assert.Equal(0, drive.GetCurrentPostion());
         }
 
         [Fact]
