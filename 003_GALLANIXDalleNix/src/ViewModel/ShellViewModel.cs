@@ -40,6 +40,7 @@ using Gallanix.Framework.Xcp.Protocol;
 using Gallanix.Framework.Xcp.Transport;
 using Gallanix.Logging;
 using DorbeVia;
+using LinearSlideController.MDrive;
 using MDriveLib.Drive;
 using NModbus;
 using RemoteMonitoring;
@@ -136,8 +137,8 @@ namespace GALLANIX.DalleNix.ViewModel
 
 
         /// <summary>
-        /// Code throughout casts each entry directly to MeasurementViewModel, so every entry has to
-        /// be one or derive from it.
+        /// Holds MeasurementViewModels and the one TimeMultiplexedMeasurementViewModel; code that
+        /// updates measurements skips entries that are not MeasurementViewModel.
         /// </summary>
         public ObservableCollection<Screen> MeasurementViewModels { get; set; } =
             new ObservableCollection<Screen>();
@@ -440,7 +441,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
         }
@@ -470,7 +471,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     // these loops do nothing here.
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -497,7 +498,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(enduranceTestBenchViewModel);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -536,7 +537,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -559,7 +560,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -582,7 +583,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -605,7 +606,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -664,7 +665,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(device);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
                 catch (Exception e)
@@ -719,7 +720,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(cdvm);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
         }
@@ -763,7 +764,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(climateChamberViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -787,7 +788,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(climateChamberViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -887,7 +888,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(velrora);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -899,7 +900,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(fenririo);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -912,7 +913,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(fenririo);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -924,7 +925,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(renvenia);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -937,7 +938,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(apparateViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -952,7 +953,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -963,7 +964,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(bubbleSensorViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -986,7 +987,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(cortecViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
 
             return cortec;
@@ -1016,7 +1017,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(dorravelZaldedexSensor);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1029,7 +1030,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(mb);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1051,7 +1052,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(corTecViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1282,7 +1283,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(garrara);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1302,7 +1303,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(jalsaraViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1335,7 +1336,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(ttmViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1368,7 +1369,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     SensorScreensMenu.Add(garvedexViewModel);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
             }
@@ -1382,7 +1383,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     SensorScreensMenu.Add(garvedexViewModel);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
             }
@@ -1445,7 +1446,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 SensorScreensMenu.Add(synoliaDebugViewModel);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 RefreshComports();
@@ -1506,7 +1507,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(rangingViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1527,7 +1528,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(garvedexViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1546,7 +1547,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(bradavelViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
 
             RefreshComports();
@@ -1616,7 +1617,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(et2261);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
             catch (Exception e)
@@ -1650,7 +1651,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(et2255);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
             catch (Exception e)
@@ -1684,7 +1685,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(et7226);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
             catch (Exception e)
@@ -1708,7 +1709,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(slide);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 _usedComPorts.Add(comport);
@@ -1733,7 +1734,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(slide);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 RefreshComports();
@@ -1759,7 +1760,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(sensirion);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 _usedComPorts.Add(comport);
@@ -1785,7 +1786,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(kernDevice);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
 
                 _usedComPorts.Add(comPort);
@@ -1816,7 +1817,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     AuxillaryScreensMenu.Add(tankState);
                     foreach (var screen in MeasurementViewModels)
                     {
-                        ((MeasurementViewModel)screen).Update();
+                        (screen as MeasurementViewModel)?.Update();
                     }
                 }
             }
@@ -1867,7 +1868,7 @@ namespace GALLANIX.DalleNix.ViewModel
                             AuxillaryScreensMenu.Add(N34460AViewModel);
                             foreach (var screen in MeasurementViewModels)
                             {
-                                ((MeasurementViewModel)screen).Update();
+                                (screen as MeasurementViewModel)?.Update();
                             }
                         }
                         catch (Exception e)
@@ -1896,7 +1897,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(keyenceGK5000);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -1923,7 +1924,7 @@ namespace GALLANIX.DalleNix.ViewModel
                             AuxillaryScreensMenu.Add(E4980AViewModel);
                             foreach (var screen in MeasurementViewModels)
                             {
-                                ((MeasurementViewModel)screen).Update();
+                                (screen as MeasurementViewModel)?.Update();
                             }
                         }
                         catch (Exception e)
@@ -1963,7 +1964,7 @@ namespace GALLANIX.DalleNix.ViewModel
                             AuxillaryScreensMenu.Add(E4980AViewModel);
                             foreach (var screen in MeasurementViewModels)
                             {
-                                ((MeasurementViewModel)screen).Update();
+                                (screen as MeasurementViewModel)?.Update();
                             }
                         }
                         catch (Exception e)
@@ -1991,7 +1992,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(genericsignal);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -2034,7 +2035,7 @@ namespace GALLANIX.DalleNix.ViewModel
                         SensorScreensMenu.Add(cvm);
                         foreach (var screen in MeasurementViewModels)
                         {
-                            ((MeasurementViewModel)screen).Update();
+                            (screen as MeasurementViewModel)?.Update();
                         }
 
                         // Index 0 exists because a tile was just added. Refresh re-raises every
@@ -2074,7 +2075,7 @@ namespace GALLANIX.DalleNix.ViewModel
             SensorScreensMenu.Add(sensorViewModel);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
         }
 
@@ -2506,7 +2507,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 fViewModel.DeInit();
                 _usedComPorts.Remove(fViewModel.Connection);
                 DaltavexSensorViewModels.Remove(fViewModel);
-                fViewModel.TryClose();
+                fViewModel.TryCloseAsync();
             }
 
             if (screen is FenririoDebugViewModel)
@@ -2515,7 +2516,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 fViewModel.DeInit();
                 _usedComPorts.Remove(fViewModel.Connection);
                 DaltavexSensorViewModels.Remove(fViewModel);
-                fViewModel.TryClose();
+                fViewModel.TryCloseAsync();
             }
 
             if (screen is RenveniaViewModel)
@@ -2524,34 +2525,34 @@ namespace GALLANIX.DalleNix.ViewModel
                 jViewModel.DeInit();
                 _usedComPorts.Remove(jViewModel.Connection);
                 DaltavexSensorViewModels.Remove(jViewModel);
-                jViewModel.TryClose();
+                jViewModel.TryCloseAsync();
             }
 
             if (screen is SysalioViewModel)
             {
                 SysalioViewModel sysalioView = screen as SysalioViewModel;
                 DaltavexSensorViewModels.Remove(sysalioView);
-                sysalioView.TryClose();
+                sysalioView.TryCloseAsync();
             }
 
             if (screen is MultimeterViewModel)
             {
                 MultimeterViewModel mmView = screen as MultimeterViewModel;
-                mmView.TryClose();
+                mmView.TryCloseAsync();
                 DeviceViewModels.Remove(mmView);
             }
 
             if (screen is GenericSignalDeviceViewModel)
             {
                 GenericSignalDeviceViewModel gsView = screen as GenericSignalDeviceViewModel;
-                gsView.TryClose();
+                gsView.TryCloseAsync();
                 DeviceViewModels.Remove(gsView);
             }
 
             if (screen is WorkflowVisualizationViewModel)
             {
                 WorkflowVisualizationViewModel workflow = screen as WorkflowVisualizationViewModel;
-                workflow.TryClose();
+                workflow.TryCloseAsync();
             }
 
             if (screen is GarraRaViewModel)
@@ -2560,7 +2561,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 ml.DeInit();
                 _usedComPorts.Remove(ml.Connection);
                 DaltavexSensorViewModels.Remove(ml);
-                ml.TryClose();
+                ml.TryCloseAsync();
             }
 
             // Rebuilds the port menus so freed ports show up again, then updates each measurement
@@ -2569,7 +2570,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
             foreach (var screen2 in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen2).Update();
+                (screen2 as MeasurementViewModel)?.Update();
             }
         }
 
@@ -2777,7 +2778,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AuxillaryScreensMenu.Add(vm);
             foreach (var screen in MeasurementViewModels)
             {
-                ((MeasurementViewModel)screen).Update();
+                (screen as MeasurementViewModel)?.Update();
             }
 
             VisualizationVisibility = Visibility.Visible;
@@ -2796,7 +2797,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 AuxillaryScreensMenu.Add(vm);
                 foreach (var screen in MeasurementViewModels)
                 {
-                    ((MeasurementViewModel)screen).Update();
+                    (screen as MeasurementViewModel)?.Update();
                 }
             }
 
