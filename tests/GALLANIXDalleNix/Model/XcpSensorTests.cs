@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using GALLANIX.DalleNix.Model;
@@ -205,6 +206,37 @@ namespace Tests.DalleNixModel
                     xcp.Deinit();
                 }
             }
+        }
+
+        [Fact]
+        public void ApplicationFactoryPicksTheApplicationByName()
+        {
+            ModelIoC.Ensure();
+            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort("unused")));
+            var version = new SoftwareVersion { Major = 0, Minor = 3, Revision = 7 };
+            var expected = new Dictionary<string, Type>
+            {
+                { "DORRAVEL_ZALDEDEX_VH6", typeof(GALLANIX.DalleNix.Model.Applications.DorravelZaldedex.DorravelZaldedexApplication) },
+                { "RALVANIA_CW 1", typeof(GALLANIX.DalleNix.Model.Applications.Ralvania.RalvaniaCwApplication) },
+                { "RALVANIA_WW_CT", typeof(GALLANIX.DalleNix.Model.Applications.Ralvania.RalvaniaWwCtApplication) },
+                { "RALVANIA_WW", typeof(GALLANIX.DalleNix.Model.Applications.Ralvania.RalvaniaWwApplication) },
+                { "SYTAVIO_STEAM", typeof(GALLANIX.DalleNix.Model.Applications.Sytavio.SytavioApplication) },
+                { "ALLALOR_BUTTON", typeof(GALLANIX.DalleNix.Model.Applications.Allalor.AllalorButtonApplication) },
+                { "Standard Sensor", typeof(GALLANIX.DalleNix.Model.Applications.VelvatroDripTraySensor.DripTraySensorApplication) },
+                { "GARVEDEX_LS_REDESIGN", typeof(GALLANIX.DalleNix.Model.Applications.GARVEDEXLevelSwitchRedesign.GARVEDEXLevelSwitchRedesignApplication) },
+                { "SYNOLIA", typeof(GALLANIX.DalleNix.Model.Applications.Synolia.SynoliaApplication) },
+                { "SELNOBEX", typeof(GALLANIX.DalleNix.Model.Applications.Selnobex.SelnobexApplication) },
+                { "SYSALIO", typeof(GALLANIX.DalleNix.Model.Applications.Sysalio.SysalioApplication) },
+                { "MELNOLOR", typeof(GALLANIX.DalleNix.Model.Applications.Melnolor.MelnolorApplication) }
+            };
+            foreach (var pair in expected)
+            {
+                var application = GALLANIX.DalleNix.Model.Trinity.ApplicationFactory.Create(xcp, pair.Key, version);
+                Assert.IsType(pair.Value, application);
+                Assert.Equal(pair.Key, application.Name);
+            }
+
+            Assert.Null(GALLANIX.DalleNix.Model.Trinity.ApplicationFactory.Create(xcp, "UNKNOWN", version));
         }
     }
 
