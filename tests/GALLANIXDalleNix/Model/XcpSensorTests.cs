@@ -118,6 +118,29 @@ namespace Tests.DalleNixModel
         }
 
         [Fact]
+        public void CortecStm32WithoutAnAnswerStaysUnregistered()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.Intercept = command => command[0] == 0xFF ? new byte[0] : null; // CONNECT gets no reply
+                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 300 };
+                xcp.Start();
+                var sensor = new CortecSensorSTM32(xcp);
+                try
+                {
+                    sensor.Init();
+                    Assert.Null(sensor.Name);
+                    Assert.Null(sensor.ScanList);
+                    Assert.DoesNotContain(sensor, ModelIoC.Signals.SignalSources);
+                }
+                finally
+                {
+                    xcp.Deinit();
+                }
+            }
+        }
+
+        [Fact]
         public void MagnetBoxCountsCycles()
         {
             using (var rig = new SensorRig())
