@@ -43,6 +43,28 @@ namespace Tests.DalleNixModel
             }
         }
 
+        [Fact]
+        public void BubbleSensorSwitchesOnAutomaticMeasurement()
+        {
+            ModelIoC.Ensure();
+            using (var pty = new PtyPair())
+            using (var peer = new SerialPort(pty.DevicePort, 115200))
+            {
+                peer.Open();
+                new BubbleSensor(pty.HostPort);
+                var frame = new byte[5];
+                var read = 0;
+                var until = DateTime.Now.AddSeconds(3);
+                while (read < 5 && DateTime.Now < until)
+                {
+                    if (peer.BytesToRead > 0) read += peer.Read(frame, read, 5 - read);
+                    else Thread.Sleep(10);
+                }
+
+                Assert.Equal(new byte[] { 0xF1, 0x00, 0x05, 0x25, 0x06 }, frame); // 0x06: the frame's 6-bit CRC
+            }
+        }
+
         /// <summary>
         /// Plays a Bradavel sensor on a single wire: every message the host sends comes back as its
         /// echo, followed by the answer; after the start command it streams measurement frames.
