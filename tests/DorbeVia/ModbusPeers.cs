@@ -11,34 +11,12 @@ using System.Threading.Tasks;
 namespace Tests.DorbeVia
 {
     /// <summary>
-    /// Until the program's start exists: Caliburn's IoC points at a SimpleContainer holding the
-    /// SignalManager as ISignalManager, the service the modules register with.
+    /// The SignalManager the modules register with, from the program's start (Caliburn's IoC).
     /// </summary>
     internal static class TestIoC
     {
-        private static readonly object Gate = new object();
 
-        public static ISignalManager SignalManager()
-        {
-            lock (Gate)
-            {
-                try
-                {
-                    var existing = IoC.Get<ISignalManager>();
-                    if (existing != null)
-                        return existing;
-                }
-                catch (InvalidOperationException)
-                {
-                }
-                var container = new SimpleContainer();
-                container.Singleton<ISignalManager, SignalManager>();
-                IoC.GetInstance = container.GetInstance;
-                IoC.GetAllInstances = service => container.GetAllInstances(service, null);
-                IoC.BuildUp = container.BuildUp;
-                return IoC.Get<ISignalManager>();
-            }
-        }
+        public static ISignalManager SignalManager() => Tests.Start.SharedStart.Start.Container.GetInstance<ISignalManager>();
 
         public static void Eventually(Func<bool> condition)
         {

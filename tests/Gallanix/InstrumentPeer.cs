@@ -77,17 +77,7 @@ namespace Tests.Gallanix
     public static class Bench
     {
         /// <summary>Caliburn's IoC with the signal manager, as the program's start gives it.</summary>
-        public static void UseSignalManager()
-        {
-            ISignalManager manager = null;
-            try { manager = IoC.Get<ISignalManager>(); } catch (InvalidOperationException) { }
-            if (manager == null)
-            {
-                var container = new SimpleContainer();
-                container.Singleton<ISignalManager, SignalManager>();
-                IoC.GetInstance = container.GetInstance;
-            }
-        }
+        public static void UseSignalManager() => _ = Tests.Start.SharedStart.Start;
 
         public static bool Until(Func<bool> condition, int milliseconds = 5000)
         {

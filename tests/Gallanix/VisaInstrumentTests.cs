@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
+using Caliburn.Micro;
 using Gallanix.Components.Keyence;
 using Gallanix.Components.Keysight;
 using Gallanix.Components.RS;
 using Gallanix.Equipment.Rigol;
 using NationalInstruments.VisaNS;
+using SignalManagement;
 using Xunit;
 
 namespace Tests.Gallanix
@@ -50,6 +52,8 @@ namespace Tests.Gallanix
             Assert.Throws<ArgumentException>(() => new KeySight34460A(new KeySight34460AConfiguration { VisaAddress = "MY9999" }));
             Assert.Throws<ArgumentException>(() => new KeySightE4980AL(new KeySightE4980ALConfiguration { VisaAddress = "MY9999" }));
             Assert.Throws<VisaException>(() => new RsHmc8043(new RsHmc8043Configuration { PID = "0x0135", SerialNumber = "999999" }));
+            // The shell carries on after such a device: the signal list must still be read.
+            Assert.NotNull(IoC.Get<ISignalManager>().Signals);
         }
 
         [Fact]

@@ -14,24 +14,9 @@ namespace Tests.NationalDaq
     /// </summary>
     public static class DaqTestServices
     {
-        private static readonly object Gate = new object();
 
-        public static void Use()
-        {
-            lock (Gate)
-            {
-                // The signal manager the other parts' tests set (or find) there, under their lock.
-                var manager = Tests.DorbeVia.TestIoC.SignalManager();
-                if (IoC.Get<IEventAggregator>() != null)
-                    return;
-                var container = new SimpleContainer();
-                container.Instance(manager);
-                container.Singleton<IEventAggregator, EventAggregator>();
-                IoC.GetInstance = container.GetInstance;
-                IoC.GetAllInstances = service => container.GetAllInstances(service, null);
-                IoC.BuildUp = container.BuildUp;
-            }
-        }
+        /// <summary>Caliburn's IoC with the program's services: the program's start.</summary>
+        public static void Use() => _ = Tests.Start.SharedStart.Start;
     }
 
     public class NationalDaqTests

@@ -36,7 +36,6 @@ namespace Gallanix.Equipment.Rigol
          Logger.Info("Creating RigolDP832: {0}", dp832Configuration);
          Name = $"DP832_{DeviceIndex}";
          DeviceIndex++;
-         IoC.Get<ISignalManager>().RegisterSignalSource(this);
          var resources = ResourceManager.GetLocalManager();
          var resource = resources.FindResources("USB?*");
          // Uses the first USB resource whose name contains the configured address; if none
@@ -67,6 +66,9 @@ namespace Gallanix.Equipment.Rigol
          _channels[1].Current = _dp832Configuration.Current2;
          _channels[2].Current = _dp832Configuration.Current3;
 
+         // Registered once its channels exist: a DP832 whose address is not found stays out of
+         // the signal manager, whose signal list would otherwise fail on it.
+         IoC.Get<ISignalManager>().RegisterSignalSource(this);
          // Polls all channels every 500 ms; the loop has no exit condition.
          Task.Factory.StartNew(IOTask);
       }
