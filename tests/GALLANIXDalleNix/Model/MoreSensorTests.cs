@@ -191,22 +191,56 @@ namespace Tests.DalleNixModel
             }
         }
 
+        /// <summary>The level switch's identity and configuration blocks (as tests/LevelSwitch gives them).</summary>
+        private static void GarvedexSlave(XcpSlave slave)
+        {
+            slave.BlockAddresses = true;
+            slave.Identifications[128] = new byte[] { 7, 0, 2, 1 };
+            slave.Identifications[129] = Encoding.ASCII.GetBytes("2020-01-01\0");
+            slave.Identifications[0] = Encoding.ASCII.GetBytes("GARVEDEX");
+            slave.Memory[0x00] = Bytes(BitConverter.GetBytes(4321u), BitConverter.GetBytes(20200101u));
+            slave.Memory[0x01] = new byte[6];
+            slave.Memory[0xA0] = new CompensationData().ToByteArray();
+            slave.Memory[0xA1] = new CompensationData().ToByteArray();
+            slave.Memory[0xB0] = new SwitchLevelData().ToByteArray();
+            slave.Memory[0xB1] = new SwitchLevelData().ToByteArray();
+        }
+
+        [Fact]
+        public void GarvedexCallavikAdapterPollsTheMeasurement()
+        {
+            using (var rig = new SensorRig())
+            {
+                var slave = rig.Slave;
+                GarvedexSlave(slave);
+                slave.Memory[0xF0] = Bytes(BitConverter.GetBytes((short)10), BitConverter.GetBytes((short)20), BitConverter.GetBytes((short)30), BitConverter.GetBytes((short)-4));
+                slave.Memory[0xF1] = Bytes(BitConverter.GetBytes((short)11), BitConverter.GetBytes((short)21), BitConverter.GetBytes((short)31));
+                slave.Memory[0xF2] = new byte[8];
+                slave.Memory[0xF3] = Bytes(BitConverter.GetBytes(1000u), BitConverter.GetBytes(2000u));
+                var adapter = GarvedexCallavikAdapter.Create(rig.Port);
+                Assert.NotNull(adapter);
+                try
+                {
+                    Assert.True(WaitFor(adapter.CallavikSignal2, 2000u));
+                    Assert.Equal(1000u, adapter.CallavikSignal1.GetValue());
+                    Assert.Equal(11, adapter.CallavikSignal.GetValue());
+                    Assert.Equal(-10, adapter.DaltavexLzvSignal.GetValue());
+                    Assert.Equal(-4, adapter.TemperatureSignal.GetValue());
+                }
+                finally
+                {
+                    adapter.Stop();
+                }
+            }
+        }
+
         [Fact]
         public void GarvedexAdapterDeliversTheLevelSwitchMeasurement()
         {
             using (var rig = new SensorRig())
             {
                 var slave = rig.Slave;
-                slave.BlockAddresses = true;
-                slave.Identifications[128] = new byte[] { 7, 0, 2, 1 };
-                slave.Identifications[129] = Encoding.ASCII.GetBytes("2020-01-01\0");
-                slave.Identifications[0] = Encoding.ASCII.GetBytes("GARVEDEX");
-                slave.Memory[0x00] = Bytes(BitConverter.GetBytes(4321u), BitConverter.GetBytes(20200101u));
-                slave.Memory[0x01] = new byte[6];
-                slave.Memory[0xA0] = new CompensationData().ToByteArray();
-                slave.Memory[0xA1] = new CompensationData().ToByteArray();
-                slave.Memory[0xB0] = new SwitchLevelData().ToByteArray();
-                slave.Memory[0xB1] = new SwitchLevelData().ToByteArray();
+                GarvedexSlave(slave);
                 slave.DaqPackets = () => new[]
                 {
                     Bytes(new byte[] { 170, 3 }, BitConverter.GetBytes((ushort)100), BitConverter.GetBytes((ushort)260),
