@@ -8,16 +8,19 @@ using static Tests.DalleNixModel.SensorRig;
 namespace Tests.DalleNixModel
 {
     /// <summary>FenririoDebugSensor on the one-wire XCP link: the packets the sensor streams reach the set of the electrode it names.</summary>
+    [Collection("DalleNix model IoC")]
     public class FenririoTests
     {
         [Fact]
         public void FenririoDebugSortsSamplesByElectrode()
         {
+            using (ModelIoC.Use())
             using (var rig = new SensorRig(XcpFraming.OneWire))
             {
                 var sensor = new FenririoDebugSensor(rig.Port);
                 try
                 {
+                    Assert.DoesNotContain(null, ModelIoC.Signals.Signals); // the registry still reads with this source in it
                     var triggers = 0;
                     sensor.Subscribe(new Sink(() => triggers++));
                     var samples = Enumerable.Range(0, 8).SelectMany(i => Bytes(BitConverter.GetBytes((ushort)(100 + i)), BitConverter.GetBytes((ushort)(200 + i)))).ToArray();

@@ -6,6 +6,7 @@ using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Model.GarraRa;
 using Gallanix.Framework.Xcp.Protocol;
 using Gallanix.Framework.Xcp.Transport;
+using SignalManagement;
 using Tests.Xcp;
 using Xunit;
 using static Tests.DalleNixModel.SensorRig;
@@ -231,10 +232,16 @@ namespace Tests.DalleNixModel
             }
         }
 
+    }
+
+    /// <summary>Model classes that take what they need from IoC (configuration manager, signal manager) while it points at ModelIoC's services.</summary>
+    [Collection("DalleNix model IoC")]
+    public class IoCModelTests
+    {
         [Fact]
         public void ApplicationFactoryPicksTheApplicationByName()
         {
-            ModelIoC.Ensure();
+            using var ioc = ModelIoC.Use();
             var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort("unused")));
             var version = new SoftwareVersion { Major = 0, Minor = 3, Revision = 7 };
             var expected = new Dictionary<string, Type>
@@ -257,16 +264,12 @@ namespace Tests.DalleNixModel
                 var application = GALLANIX.DalleNix.Model.Trinity.ApplicationFactory.Create(xcp, pair.Key, version);
                 Assert.IsType(pair.Value, application);
                 Assert.Equal(pair.Key, application.Name);
+                ModelIoC.Signals.UnregisterSignalSource(application); // some register before they have signals
+                if (application is ITriggerSource source) ModelIoC.Signals.UnregisterTriggerSource(source);
             }
 
             Assert.Null(GALLANIX.DalleNix.Model.Trinity.ApplicationFactory.Create(xcp, "UNKNOWN", version));
         }
-    }
-
-    /// <summary>The DOA module takes its D-Bus parameter tables from IoC's configuration manager.</summary>
-    [Collection("DalleNix model IoC")]
-    public class DoaModuleTests
-    {
         [Fact]
         public void DoaModuleReadsItsIdentityKeepsItsConfigurationAndMeasures()
         {

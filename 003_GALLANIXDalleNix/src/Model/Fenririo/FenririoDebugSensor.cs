@@ -144,7 +144,9 @@ namespace GALLANIX.DalleNix.Model.Fenririo
 
         public IEnumerable<ISignal> GetSignals()
         {
-            return null;
+            // No signals here (they come per electrode); an empty list, not null, which broke
+            // SignalManager.Signals for every source while this one was registered.
+            return new List<ISignal>();
         }
 
         public void Disconnect()
