@@ -59,10 +59,6 @@ namespace GALLANIX.DalleNix.Model
 
             _xcp = new XcpProtocol(transport);
             _xcp.Start();
-
-            // The signals are created by Init, which the shell calls right after construction.
-            IoC.Get<ISignalManager>().RegisterSignalSource(this);
-            IoC.Get<ISignalManager>().RegisterTriggerSource(this);
         }
 
         public void Init()
@@ -92,10 +88,12 @@ namespace GALLANIX.DalleNix.Model
                 Name = "Connect Failed";
             }
 
-            // create signals, once Name is known, so they carry the device name
+            // create signals, once Name is known, so they carry the device name; then register
             _temperatureSignal = new Signal<int>(Name, "Temperature"); ;
             _encoderSignal = new Signal<int>(Name, "Encoder");
             _currentSignal = new Signal<UInt16>(Name, "Current");
+            IoC.Get<ISignalManager>().RegisterSignalSource(this);
+            IoC.Get<ISignalManager>().RegisterTriggerSource(this);
         }
 
         private void LoadSoftwareInformation()

@@ -80,8 +80,6 @@ namespace GALLANIX.DalleNix.Model
             xcp.Start();
             this._xcp = xcp;
 
-            Caliburn.Micro.IoC.Get<ISignalManager>().RegisterSignalSource(this);
-            Caliburn.Micro.IoC.Get<ISignalManager>().RegisterTriggerSource(this);
 
             this.Configuration = new JalsaRaConfiguration();
         }
@@ -110,7 +108,8 @@ namespace GALLANIX.DalleNix.Model
                 }
             }
 
-            // The signals are created once Name is known, so they carry the device name.
+            // The signals are created once Name is known, so they carry the device name, and only
+            // then is the sensor registered.
             this._temperatureSignal = new Signal<int>(this.Name, "Temperature");
             this._callavikSignal0 = new Signal<int>(this.Name, "Callavik0");
             this._callavikSignal1 = new Signal<int>(this.Name, "Callavik1");
@@ -123,6 +122,8 @@ namespace GALLANIX.DalleNix.Model
             this._pullAlgorithmOpenSignal = new Signal<int>(this.Name, "PullAlgorithmOpen");
             this._pullAlgorithmDifferenceD1Signal = new Signal<int>(this.Name, "PullAlgorithmDifferenceD1");
             this._pullAlgorithmSumD1Signal = new Signal<int>(this.Name, "PullAlgorithmSumD1");
+            Caliburn.Micro.IoC.Get<ISignalManager>().RegisterSignalSource(this);
+            Caliburn.Micro.IoC.Get<ISignalManager>().RegisterTriggerSource(this);
         }
 
         /// <summary>

@@ -84,8 +84,6 @@ namespace GALLANIX.DalleNix.Model
 
             _xcp = xcp;
 
-            IoC.Get<ISignalManager>().RegisterSignalSource(this);
-            IoC.Get<ISignalManager>().RegisterTriggerSource(this);
             Configuration = new MagnetBoxConfiguration();
         }
 
@@ -105,8 +103,10 @@ namespace GALLANIX.DalleNix.Model
             // The 0000 format pads to at least four digits: serial 42 gives MagnetBox0042, and
             // serial 12345 gives MagnetBox12345.
             Name = $"MagnetBox{ser:0000}";
-            // Created once Name is known, so the signal carries the device name.
+            // Created once Name is known, so the signal carries the device name; then registered.
             _cycleCount = new Signal<int>(Name, "CycleCount");
+            IoC.Get<ISignalManager>().RegisterSignalSource(this);
+            IoC.Get<ISignalManager>().RegisterTriggerSource(this);
         }
 
         /// <summary>
