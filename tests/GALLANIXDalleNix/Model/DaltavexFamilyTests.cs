@@ -188,9 +188,9 @@ namespace Tests.DalleNixModel
                     sensor.SetupUserMeasurement();
                     sensor.StartUserDaq();
                     var signals = application.GetSignals().ToList();
-                    Assert.True(WaitFor(signals[0], 1234));
+                    Assert.True(WaitFor(signals[2], 23)); // the temperature, stored last
+                    Assert.Equal(1234, signals[0].GetValue());
                     Assert.Equal(-56, signals[1].GetValue());
-                    Assert.Equal(23, signals[2].GetValue());
                     sensor.StopDaq();
 
                     sensor.Application.DownloadUserConfiguration();

@@ -32,9 +32,9 @@ namespace Tests.DalleNixModel
                     sensor.Init();
                     Assert.Equal("Apparatebau 0077", sensor.Name);
                     sensor.Start();
-                    Assert.True(WaitFor(sensor.GetSignals().First(), (ushort)500));
+                    Assert.True(WaitFor(sensor.GetSignals().Last(), 31)); // the temperature, read last
+                    Assert.Equal(500, sensor.Current);
                     Assert.Equal(-20, sensor.Encoder);
-                    Assert.Equal(31, sensor.Temperature);
                     Assert.Equal("Apparatebau 0077:Current", sensor.GetSignals().First().FullName);
                     sensor.OpenDoor();
                     Assert.True(rig.Slave.WaitFor(c => c[0] == 0xF1 && c[1] == 0xB0));
@@ -62,13 +62,15 @@ namespace Tests.DalleNixModel
                 rig.Slave.Memory[161] = new byte[] { 2, 0, 0, 0, 0, 0 };
                 var sensor = new RangingSensor(rig.Port);
                 var gesture = 0;
-                sensor.GestureDetected = g => gesture = g;
+                var detected = new System.Threading.ManualResetEventSlim();
+                sensor.GestureDetected = g => { gesture = g; detected.Set(); };
                 try
                 {
                     sensor.Init();
                     Assert.Equal("RANGING", sensor.SoftwareName);
                     sensor.Start();
-                    Assert.True(WaitFor(sensor.GetSignal("S0_Range_1"), 340f));
+                    Assert.True(detected.Wait(5000)); // raised after the packet's values are stored
+                    Assert.Equal(340f, sensor.GetSignal("S0_Range_1").Value);
                     Assert.Equal(2.5f, sensor.GetSignal("S0_Rate_1").Value);
                     Assert.Equal(1f, sensor.GetSignal("S0_State_1").Value);
                     Assert.Equal(3, gesture);
@@ -93,10 +95,9 @@ namespace Tests.DalleNixModel
                     Assert.True(rig.Slave.WaitFor(c => c[0] == 0xF1 && c[1] == 0x01));
                     rig.Slave.Send(Bytes(new byte[] { 0x10, 3 }, BitConverter.GetBytes((ushort)100), BitConverter.GetBytes((ushort)2048),
                         BitConverter.GetBytes((ushort)200), BitConverter.GetBytes((ushort)2048), BitConverter.GetBytes((ushort)400), BitConverter.GetBytes((ushort)1024)));
-                    var cap0 = sensor.GetSignals().First(s => s.Name == "Cap0_3");
-                    Assert.True(WaitFor(cap0, 1100)); // 2048 * 220000 / (4096 * 100)
+                    Assert.True(WaitFor(sensor.GetSignals().First(s => s.Name == "Cap2_3"), 137)); // the last value computed
+                    Assert.Equal(1100, sensor.GetSignals().First(s => s.Name == "Cap0_3").GetValue()); // 2048 * 220000 / (4096 * 100)
                     Assert.Equal(550, sensor.GetSignals().First(s => s.Name == "Cap1_3").GetValue());
-                    Assert.Equal(137, sensor.GetSignals().First(s => s.Name == "Cap2_3").GetValue());
 
                     sensor.Scanlist[2].Channel1.Steps = 300;
                     sensor.Scanlist[2].Channel1.Transfer = TRANSFER_PIN.TRF1;
@@ -130,9 +131,9 @@ namespace Tests.DalleNixModel
                     logger.Configure();
                     Assert.Equal(new byte[] { (byte)CallavikMeasurementMode.Parallel, 20 }, rig.Slave.Read(0, 2));
                     logger.Start();
-                    Assert.True(WaitFor(logger.GetSignals().First(), 4000));
+                    Assert.True(WaitFor(logger.GetSignals().Last(), 27)); // the temperature, stored last
+                    Assert.Equal("4000", logger.Callavik0);
                     Assert.Equal("4100", logger.Callavik1);
-                    Assert.Equal("27", logger.Temperature);
                     logger.Stop();
                 }
                 finally
@@ -150,7 +151,7 @@ namespace Tests.DalleNixModel
                 rig.Slave.BlockAddresses = true;
                 rig.Identity("TTM");
                 rig.Slave.Memory[0xB0] = BitConverter.GetBytes(7u);
-                rig.Slave.Memory[14] = Bytes(Enumerable.Range(0, 16).SelectMany(i => BitConverter.GetBytes((ushort)(1000 + i))).ToArray(), BitConverter.GetBytes((ushort)0x0005));
+                rig.Slave.Memory[14] = Bytes(Enumerable.Range(0, 16).SelectMany(i => BitConverter.GetBytes((ushort)(1000 + i))).ToArray(), BitConverter.GetBytes((ushort)0x8005));
                 var port = new SerialPort(rig.Port, 115200);
                 var xcp = new XcpProtocol(new Rs232XTransport(port));
                 xcp.Start();
@@ -161,7 +162,8 @@ namespace Tests.DalleNixModel
                     Assert.Equal("TTM0007", sensor.Name);
                     sensor.StartMeasurement();
                     var signals = sensor.GetSignals().ToList(); // 16 counts, 16 slopes, 16 pushes
-                    Assert.True(WaitFor(signals[15], 1015));
+                    Assert.True(WaitFor(signals[47], 1)); // push 15, the packet's last value
+                    Assert.Equal(1015, signals[15].GetValue());
                     Assert.Equal(1, signals[32].GetValue());
                     Assert.Equal(0, signals[33].GetValue());
                     Assert.Equal(1, signals[34].GetValue());
@@ -182,10 +184,12 @@ namespace Tests.DalleNixModel
                 var device = new SensirionDevice(rig.Port);
                 byte[] Big(short value) => Enumerable.Reverse(BitConverter.GetBytes(value)).ToArray();
                 rig.Slave.Send(Bytes(new byte[] { 0, 0 }, Big(2150), Big(4520), Big(2200), Big(4000)));
-                Assert.True(WaitFor(device.Humidity1, 40f));
+                Assert.True(WaitFor(device.Temperature1, 22f)); // stored last
                 Assert.Equal(21.5f, device.Temperature0.GetValue());
+                Assert.Equal(40f, device.Humidity1.GetValue());
                 rig.Slave.Send(Bytes(new byte[] { 0, 0 }, Big(2300), Big(5000), Big(short.MaxValue), Big(0), Big(-150), Big(3000), Big(2400), Big(3100)));
-                Assert.True(WaitFor(device.Humidity3, 31f));
+                Assert.True(WaitFor(device.Temperature3, 24f)); // stored last
+                Assert.Equal(31f, device.Humidity3.GetValue());
                 Assert.Equal(-1.5f, device.Temperature2.GetValue());
                 Assert.Equal(40f, device.Humidity1.GetValue()); // a channel reading Int16.MaxValue keeps its value
             }
@@ -221,11 +225,11 @@ namespace Tests.DalleNixModel
                 Assert.NotNull(adapter);
                 try
                 {
-                    Assert.True(WaitFor(adapter.CallavikSignal2, 2000u));
+                    Assert.True(WaitFor(adapter.TemperatureSignal, -4)); // stored last
+                    Assert.Equal(2000u, adapter.CallavikSignal2.GetValue());
                     Assert.Equal(1000u, adapter.CallavikSignal1.GetValue());
                     Assert.Equal(11, adapter.CallavikSignal.GetValue());
                     Assert.Equal(-10, adapter.DaltavexLzvSignal.GetValue());
-                    Assert.Equal(-4, adapter.TemperatureSignal.GetValue());
                 }
                 finally
                 {
@@ -252,9 +256,9 @@ namespace Tests.DalleNixModel
                 {
                     Assert.Equal("LS-Sensor04321", adapter.Name);
                     adapter.Start(true);
-                    Assert.True(WaitFor(adapter.DaltavexShortSignal, 100));
+                    Assert.True(WaitFor(adapter.LzvSignal, 105)); // short minus long, stored after both
+                    Assert.Equal(100, adapter.DaltavexShortSignal.GetValue());
                     Assert.Equal(-5, adapter.DaltavexLongSignal.GetValue());
-                    Assert.Equal(105, adapter.LzvSignal.GetValue());
                     Assert.Equal(77, adapter.CallavikSignal.GetValue());
                     adapter.Stop();
                     Assert.False(adapter.Running);

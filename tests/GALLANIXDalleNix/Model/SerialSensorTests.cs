@@ -170,10 +170,10 @@ namespace Tests.DalleNixModel
                     Assert.Equal("BRADAVEL01764", sensor.Name);
                     lock (peer.Commands) Assert.Equal(new byte[] { 0x0D, 0x0D, 0x0B, 0x0A }, peer.Commands);
                     var signals = sensor.GetSignals().ToList(); // raw, temperature, position, coil 0, coil 1
-                    Assert.True(WaitFor(signals[0], 512.0));
+                    Assert.True(WaitFor(signals[4], 9.0)); // coil 1, stored last
+                    Assert.Equal(512.0, signals[0].GetValue());
                     Assert.Equal(23.0, signals[1].GetValue());
                     Assert.Equal(40.0, signals[2].GetValue());
-                    Assert.Equal(9.0, signals[4].GetValue());
                 }
                 finally
                 {

@@ -35,10 +35,10 @@ namespace Tests.DalleNixModel
 
                     sensor.Start();
                     var signals = sensor.GetSignals().ToList();
-                    Assert.True(WaitFor(signals[2], 250)); // temperature
+                    Assert.True(WaitFor(signals[3], -200)); // the difference, the packet's last value
+                    Assert.Equal(250, sensor.Temperature);
                     Assert.Equal(1000, sensor.Callavik0);
                     Assert.Equal(1200, sensor.Callavik1);
-                    Assert.Equal(-200, sensor.Difference);
                     Assert.Equal("JalsaRa 0042:Temperature", signals[2].FullName);
                     sensor.Stop();
                 }
@@ -100,10 +100,11 @@ namespace Tests.DalleNixModel
                     sensor.StartMeasurement();
                     var signals = sensor.GetSignals().ToList(); // 3 per active entry, then temperature, boost voltage, result
                     Assert.Equal(9, signals.Count);
-                    Assert.True(WaitFor(signals[3], 15));
-                    Assert.True(WaitFor(signals[6], 23));
+                    Assert.True(WaitFor(signals[5], 295)); // list 1's last value
+                    Assert.True(WaitFor(signals[7], 1200)); // list 15's last value
+                    Assert.Equal(15, signals[3].GetValue());
+                    Assert.Equal(23, signals[6].GetValue());
                     Assert.Equal(-12, signals[0].GetValue());
-                    Assert.Equal(1200, signals[7].GetValue());
                     Assert.Equal("Cortec0007:Transmission_1", signals[3].FullName);
                     sensor.StopMeasurement();
 
@@ -186,11 +187,11 @@ namespace Tests.DalleNixModel
                     sensor.ActiveMeasurement = 3;
                     sensor.Start();
                     Assert.True(sensor.DaqRunning);
-                    Assert.True(WaitFor(sensor.GetSignals().First(), 500));
+                    Assert.True(WaitFor(sensor.GetSignals().Last(), 1)); // the push value, the packet's last
+                    Assert.Equal(500, sensor.MA3Value);
                     Assert.Equal(2900, sensor.P2Value);
                     Assert.Equal(-3, sensor.TemperatureValue);
                     Assert.Equal(-4, sensor.P2SValue);
-                    Assert.Equal(1, sensor.PushValue);
                     Assert.Equal(new byte[] { 3 }, rig.Slave.Read(0x20, 1));
                     sensor.Stop();
                     Assert.False(sensor.DaqRunning);
@@ -293,10 +294,10 @@ namespace Tests.DalleNixModel
                     Assert.Equal(BitConverter.GetBytes(32u), rig.Slave.Read(0x10, 4));
 
                     module.Start();
-                    Assert.True(WaitFor(module.GetSignals().First(), 700u));
+                    Assert.True(WaitFor(module.GetSignals().ElementAt(3), 24)); // the temperature, the packet's last value
+                    Assert.Equal(700u, module.Callavik0);
                     Assert.Equal(720u, module.Callavik1);
                     Assert.Equal(710, module.CallavikAvg);
-                    Assert.Equal(24, module.Temperature);
                     Assert.Equal(40, module.InduteDiffSum);
                 }
                 finally
