@@ -265,6 +265,7 @@ namespace Tests.DalleNixModel
                 var application = GALLANIX.DalleNix.Model.Trinity.ApplicationFactory.Create(xcp, pair.Key, version);
                 Assert.IsType(pair.Value, application);
                 Assert.Equal(pair.Key, application.Name);
+                Assert.DoesNotContain(null, ModelIoC.Signals.Signals); // the registry still reads with the application in it
                 ModelIoC.Signals.UnregisterSignalSource(application); // some register before they have signals
                 if (application is ITriggerSource source) ModelIoC.Signals.UnregisterTriggerSource(source);
             }

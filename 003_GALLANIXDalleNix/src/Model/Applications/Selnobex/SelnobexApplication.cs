@@ -47,7 +47,9 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
 
         public AppData AppTemperature { get; set; }
 
-        public List<ISignal> Signals { get; set; }
+        // Empty, not null, until CreateSignals: the application is registered from its
+        // constructor, and a null list broke SignalManager.Signals for every source.
+        public List<ISignal> Signals { get; set; } = new List<ISignal>();
 
         public string Name { get; set; }
 
