@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests.DorbeVia
 {
+    [Collection(Tests.Start.SharedStart.Collection)]
     public class DorbeViaTests
     {
         /// <summary>

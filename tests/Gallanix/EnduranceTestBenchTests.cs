@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests.Gallanix
 {
+    [Collection(Tests.Start.SharedStart.Collection)]
     public class EnduranceTestBenchTests
     {
         private readonly EnduranceTestBench _bench;

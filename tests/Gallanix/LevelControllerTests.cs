@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Tests.Gallanix
 {
+    [Collection(Tests.Start.SharedStart.Collection)]
     public class LevelControllerTests
     {
         private static LevelControllerConfiguration Configuration(string dev) => new LevelControllerConfiguration

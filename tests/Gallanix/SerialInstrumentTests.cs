@@ -9,6 +9,7 @@ using Xunit;
 namespace Tests.Gallanix
 {
     /// <summary>Serial instruments, each against a peer on a socat pty.</summary>
+    [Collection(Tests.Start.SharedStart.Collection)]
     public class SerialInstrumentTests
     {
         public SerialInstrumentTests()

@@ -12,6 +12,7 @@ using Xunit;
 namespace Tests.Gallanix
 {
     /// <summary>Instruments on NI-VISA (simulated SCPI instruments), the R&amp;S driver and LKIF2.</summary>
+    [Collection(Tests.Start.SharedStart.Collection)]
     public class VisaInstrumentTests
     {
         public VisaInstrumentTests()

@@ -9,8 +9,7 @@ using Xunit;
 namespace Tests.NationalDaq
 {
     /// <summary>
-    /// Points Caliburn's IoC at a container with the services the equipment fetches (the program's
-    /// start does this), keeping the signal manager that other tests set there.
+    /// Caliburn's IoC with the services the equipment fetches, from the program's start.
     /// </summary>
     public static class DaqTestServices
     {

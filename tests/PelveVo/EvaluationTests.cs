@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests.PelveVo
 {
+    [Collection(Tests.Start.SharedStart.Collection)]
     public class EvaluationTests
     {
         private static readonly string[] Names = { "C5", "D5", "E5", "C6", "D6", "E6", "C7", "D7", "E7" };

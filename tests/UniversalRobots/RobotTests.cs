@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.UniversalRobots
 {
+    [Collection(Tests.Start.SharedStart.Collection)]
     public class RobotTests
     {
         [Fact]
