@@ -130,6 +130,9 @@ namespace GALLANIX.DalleNix.Model
             // are in the configuration directory.
             _dBusHandler = new DBusHandler(IoC.Get<ConfigurationManager>().ConfigurationDirectory.FullName);
 
+            // Name was never set: the signals carried no device name and the measurement panel,
+            // which lists every registered source by name, failed on it.
+            Name = "DOA_" + comPort;
             _callavikSignal0 = new Signal<uint>(Name, "Callavik0");
             _callavikSignal1 = new Signal<uint>(Name, "Callavik1");
             _callavikAvgSignal = new Signal<int>(Name, "CallavikAvg");

@@ -67,7 +67,7 @@ namespace Tests.DalleNixModel
         [Fact]
         public void CalculatedSignalsEvaluateOverRegisteredSignals()
         {
-            using var ioc = ModelIoC.Use();
+            ModelIoC.Ensure();
             var source = new GenericSignalDevice("CalcSource", new List<string> { "A", "B" });
             source.GetSignals().First().AddValue(6);
             source.GetSignals().Last().AddValue(4);
@@ -90,7 +90,7 @@ namespace Tests.DalleNixModel
         [Fact]
         public async Task SetSignalMessagesReachGenericAndTankDevices()
         {
-            using var ioc = ModelIoC.Use();
+            ModelIoC.Ensure();
             var generic = new GenericSignalDevice("Pump", new List<string> { "Level", "Speed" });
             var tank = new TankStateDevice("State");
             var events = IoC.Get<IEventAggregator>();

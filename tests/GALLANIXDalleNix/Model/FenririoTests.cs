@@ -14,7 +14,7 @@ namespace Tests.DalleNixModel
         [Fact]
         public void FenririoDebugSortsSamplesByElectrode()
         {
-            using (ModelIoC.Use())
+            ModelIoC.Ensure();
             using (var rig = new SensorRig(XcpFraming.OneWire))
             {
                 var sensor = new FenririoDebugSensor(rig.Port);

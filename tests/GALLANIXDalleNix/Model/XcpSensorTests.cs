@@ -235,14 +235,14 @@ namespace Tests.DalleNixModel
 
     }
 
-    /// <summary>Model classes that take what they need from IoC (configuration manager, signal manager) while it points at ModelIoC's services.</summary>
+    /// <summary>Model classes that take what they need from IoC (configuration manager, signal manager) and read the whole registry.</summary>
     [Collection("DalleNix model IoC")]
     public class IoCModelTests
     {
         [Fact]
         public void ApplicationFactoryPicksTheApplicationByName()
         {
-            using var ioc = ModelIoC.Use();
+            ModelIoC.Ensure();
             var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort("unused")));
             var version = new SoftwareVersion { Major = 0, Minor = 3, Revision = 7 };
             var expected = new Dictionary<string, Type>
@@ -275,7 +275,7 @@ namespace Tests.DalleNixModel
         [Fact]
         public void DoaModuleReadsItsIdentityKeepsItsConfigurationAndMeasures()
         {
-            using (ModelIoC.Use())
+            ModelIoC.Ensure();
             using (var rig = new SensorRig())
             {
                 rig.Slave.BlockAddresses = true;
@@ -296,6 +296,7 @@ namespace Tests.DalleNixModel
 
                     module.Start();
                     Assert.True(WaitFor(module.GetSignals().ElementAt(3), 24)); // the temperature, the packet's last value
+                    Assert.Equal(module.Name + ":Temperature", module.GetSignals().ElementAt(3).FullName);
                     Assert.Equal(700u, module.Callavik0);
                     Assert.Equal(720u, module.Callavik1);
                     Assert.Equal(710, module.CallavikAvg);
