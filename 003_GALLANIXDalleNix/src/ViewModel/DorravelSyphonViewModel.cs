@@ -52,7 +52,8 @@ namespace GALLANIX.DalleNix.ViewModel
 
       try
       {
-        _sensor.Init();
+        // The sensor the shell connected on its port and initialised.
+        _sensor = IoC.Get<ISignalManager>().SignalSources.OfType<CorTecSensor>().First();
 
         // FirstOrDefault yields null when no signal name contains "Transmission".
         _transmissionSignal = _sensor.GetSignals().FirstOrDefault(s => s.Name.Contains("Transmission"));

@@ -72,6 +72,8 @@ namespace GALLANIX.DalleNix.ViewModel
                 _refreshTimer = new System.Windows.Threading.DispatcherTimer();
                 _refreshTimer.Interval = TimeSpan.FromMilliseconds(250);
                 _refreshTimer.Tick += _refreshTimer_Tick;
+                // The sensor the shell connected on its port; its measurement runs from its tile.
+                Sensor = IoC.Get<ISignalManager>().SignalSources.OfType<DuotecSensor>().First();
             }
             catch (Exception e)
             {
@@ -80,7 +82,7 @@ namespace GALLANIX.DalleNix.ViewModel
         }
 
         /// <summary>
-        /// Starts the 250 ms refresh. Sensor must be assigned before the first tick.
+        /// Starts the 250 ms refresh.
         /// </summary>
         public void Activate()
         {

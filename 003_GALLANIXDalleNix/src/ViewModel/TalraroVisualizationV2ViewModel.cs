@@ -427,11 +427,11 @@ namespace GALLANIX.DalleNix.ViewModel
          * Switch internal state machine to gallanix sensor
          */
         public void ActivateGallanixSensor() {
-            // The inactive port is closed and released before RTS is raised on the other line.
+            // The inactive port is closed before RTS is raised on the other line; the sensor then
+            // connects on it, and ActivateTalraroSensor opens it again.
             if (_inactiveGallanixSensor != null)
             {
                 _inactiveGallanixSensor.Close();
-                _inactiveGallanixSensor = null;
             }
 
             // toggle output signal to Gallanix option
@@ -441,6 +441,8 @@ namespace GALLANIX.DalleNix.ViewModel
             // is set does not subscribe a second trigger.
             if (_sensor == null)
             {
+                // The shell connects the sensor on the port just closed and shows its tile.
+                _sensor = (DuotecSensor)_shellViewModel.CreateSensor(_inactiveGallanixSensor.PortName);
                 _sensor.ConfigureDaq(1, 1);
                 _sensor.SetupRawDataMeasurement();
                 PrepareSignals();

@@ -262,12 +262,13 @@ namespace GALLANIX.DalleNix.ViewModel
             if (_inactiveGallanixSensor != null)
             {
                 _inactiveGallanixSensor.Close();
-                _inactiveGallanixSensor = null;
             }
             _talraroSensor.RtsEnable = true;
 
             if (_sensor == null)
             {
+                // The shell connects the sensor on the port just closed and shows its tile.
+                _sensor = (DuotecSensor)_shellViewModel.CreateSensor(_inactiveGallanixSensor.PortName);
                 _sensor.ConfigureDaq(1, 1);
                 _sensor.SetupRawDataMeasurement();
                 _sensor.StartDaq();

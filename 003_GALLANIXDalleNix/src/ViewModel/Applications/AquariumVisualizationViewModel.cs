@@ -66,7 +66,8 @@ namespace GALLANIX.DalleNix.ViewModel.Applications
             {
                 // Acquisition is configured and set up for raw data before it is started. Any
                 // exception is shown in a message box instead of failing construction, and the
-                // refresh timer is then not created.
+                // refresh timer is then not created. The sensor is the one the shell connected.
+                _sensor = IoC.Get<SignalManagement.ISignalManager>().SignalSources.OfType<DaltavexSensor>().First();
                 _sensor.ConfigureDaq(1, 1);
                 _sensor.SetupRawDataMeasurement();
                 _sensor.StartDaq();

@@ -19,7 +19,8 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
         public BradavelVisualizationViewModel()
         {
-            _sensor.Init();
+            // The sensor the shell connected on its port, already initialised and measuring.
+            _sensor = IoC.Get<ISignalManager>().SignalSources.OfType<BradavelSensor>().First();
             // Loads frames 1 to 29 from two-digit numbered files under the current working
             // directory, which need not be the executable's folder.
             for (int i = 1; i < 30; i++)

@@ -62,6 +62,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             // its device view models.
             _levelController = _shell.DeviceViewModels.OfType<FillLevelViewModel>().First();
 
+            _sensor = IoC.Get<ISignalManager>().SignalSources.OfType<Model.CortecSensorSTM32>().First();
             _sensorTrigger = new SensorTriggerAdapter();
             
             _sensorTrigger.TriggerAction = Evaluate;

@@ -5,6 +5,7 @@ using System.Windows.Threading;
 
 using Gallanix.Logging;
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace GALLANIX.DalleNix.ViewModel.Visualizations
 {
@@ -28,6 +29,8 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
         public RangingVisualizationViewModel(ShellViewModel shellViewModel)
         {
+            // The sensor the shell connected on its port; it registers itself when created.
+            _sensor = Caliburn.Micro.IoC.Get<SignalManagement.ISignalManager>().SignalSources.OfType<RangingSensor>().First();
             _sensor.Init();
 
             // All 64 tiles must exist before the timer starts, since each tick indexes them
