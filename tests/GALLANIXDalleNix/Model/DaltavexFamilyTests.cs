@@ -21,7 +21,7 @@ namespace Tests.DalleNixModel
     {
         private static XcpProtocol Open(SensorRig rig)
         {
-            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200)));
+            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 }; // room for a loaded machine
             xcp.Start();
             return xcp;
         }

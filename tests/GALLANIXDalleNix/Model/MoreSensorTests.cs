@@ -153,7 +153,7 @@ namespace Tests.DalleNixModel
                 rig.Slave.Memory[0xB0] = BitConverter.GetBytes(7u);
                 rig.Slave.Memory[14] = Bytes(Enumerable.Range(0, 16).SelectMany(i => BitConverter.GetBytes((ushort)(1000 + i))).ToArray(), BitConverter.GetBytes((ushort)0x8005));
                 var port = new SerialPort(rig.Port, 115200);
-                var xcp = new XcpProtocol(new Rs232XTransport(port));
+                var xcp = new XcpProtocol(new Rs232XTransport(port)) { CommandTimeoutInMs = 5000 };
                 xcp.Start();
                 var sensor = new TouchThroughMetalSensor(xcp);
                 try

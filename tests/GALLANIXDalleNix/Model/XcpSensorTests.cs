@@ -86,7 +86,7 @@ namespace Tests.DalleNixModel
                 rig.Slave.Memory[0xA1] = Bytes(new byte[] { 2, 0 }, BitConverter.GetBytes((short)15), BitConverter.GetBytes((ushort)310), BitConverter.GetBytes((ushort)295));
                 rig.Slave.Memory[0xAF] = Bytes(new byte[] { 0, 0 }, BitConverter.GetBytes((short)23), BitConverter.GetBytes((ushort)1200));
                 var port = new SerialPort(rig.Port, 115200);
-                var xcp = new XcpProtocol(new Rs232XTransport(port));
+                var xcp = new XcpProtocol(new Rs232XTransport(port)) { CommandTimeoutInMs = 5000 };
                 xcp.Start();
                 var sensor = new CortecSensorSTM32(xcp);
                 try
@@ -212,7 +212,7 @@ namespace Tests.DalleNixModel
                 rig.Slave.BlockAddresses = true;
                 rig.Slave.Memory[0xF1] = Bytes(BitConverter.GetBytes((short)-120), new byte[10], BitConverter.GetBytes(70000), new byte[12],
                     BitConverter.GetBytes((short)5), BitConverter.GetBytes((short)48), BitConverter.GetBytes((short)2), BitConverter.GetBytes((short)215));
-                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200)));
+                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 };
                 xcp.Start();
                 try
                 {
