@@ -17,6 +17,7 @@ namespace Tests.DalleNixModel
     /// DaltavexSensorFactory and the three sensors it picks by name (Daltavex, Duotec, Trinity with
     /// its application), over XcpProtocol and Rs232XTransport against the XcpSlave on a pty.
     /// </summary>
+    [Collection(Tests.Start.SharedStart.Collection)] // they register with the program's signal manager
     public class DaltavexFamilyTests
     {
         private static XcpProtocol Open(SensorRig rig)

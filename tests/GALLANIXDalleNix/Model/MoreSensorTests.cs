@@ -15,6 +15,7 @@ using static Tests.DalleNixModel.SensorRig;
 namespace Tests.DalleNixModel
 {
     /// <summary>The other sensors over the XCP transports: each one's measurement reaches its signals.</summary>
+    [Collection(Tests.Start.SharedStart.Collection)] // they register with the program's signal manager
     public class MoreSensorTests
     {
         [Fact]

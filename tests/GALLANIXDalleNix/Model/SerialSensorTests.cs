@@ -11,6 +11,7 @@ using static Tests.DalleNixModel.SensorRig;
 namespace Tests.DalleNixModel
 {
     /// <summary>The sensors with serial protocols of their own, against a peer on a pty.</summary>
+    [Collection(Tests.Start.SharedStart.Collection)] // they register with the program's signal manager
     public class SerialSensorTests
     {
         [Fact]

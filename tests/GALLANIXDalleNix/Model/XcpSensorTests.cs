@@ -14,6 +14,7 @@ using static Tests.DalleNixModel.SensorRig;
 namespace Tests.DalleNixModel
 {
     /// <summary>The XCP sensors of the model over XcpProtocol and the RS232 transports, against the XcpSlave on a pty.</summary>
+    [Collection(Tests.Start.SharedStart.Collection)] // they register with the program's signal manager
     public class XcpSensorTests
     {
         [Fact]
