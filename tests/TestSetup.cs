@@ -1,5 +1,9 @@
 using System.Threading;
 
+// One test at a time: Mono crashes now and then when several threads fail to load the WPF
+// assemblies at once, and the program's services are not thread-safe.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
     [AttributeUsage(AttributeTargets.Method, Inherited = false)]
