@@ -17,11 +17,12 @@ namespace Tests.DalleNixModel
     /// DaltavexSensorFactory and the three sensors it picks by name (Daltavex, Duotec, Trinity with
     /// its application), over XcpProtocol and Rs232XTransport against the XcpSlave on a pty.
     /// </summary>
+    [Collection(Tests.Start.SharedStart.Collection)] // they register with the program's signal manager
     public class DaltavexFamilyTests
     {
         private static XcpProtocol Open(SensorRig rig)
         {
-            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200)));
+            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 }; // room for a loaded machine
             xcp.Start();
             return xcp;
         }
