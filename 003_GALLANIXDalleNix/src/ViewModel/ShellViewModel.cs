@@ -407,7 +407,7 @@ namespace GALLANIX.DalleNix.ViewModel
             }
 
 
-            // Also resets SensorMenuItems to the single Auto Detect entry.
+            // Also builds SensorMenuItems: Auto Detect and the sensors connected by port.
             UpdateSensorMenuItems();
 
             // Started last, so every subscriber added during LoadDevices receives the first tick.
@@ -835,10 +835,24 @@ namespace GALLANIX.DalleNix.ViewModel
                 });
             }
 
-            // After this, SensorMenuItems holds only the Auto Detect entry.
+            // Auto Detect, then one entry per sensor that is connected by port (a sub-item per free port).
             SensorMenuItems.Clear();
 
             AddSensorMenuItem("Auto Detect", AutoDetectStart);
+            AddSensorMenuItem("Bradavel", CreateBradavelSensor);
+            AddSensorMenuItem("Bubble", CreateBubbleSensor);
+            AddSensorMenuItem("CorTec", CreateCorTecSensor);
+            AddSensorMenuItem("Cortec STM32", CreateCortecSTM32Sensor);
+            AddSensorMenuItem("DOA", CreateDOA);
+            AddSensorMenuItem("Dorravel Zaldedex", CreateDorravelZaldedexSensor);
+            AddSensorMenuItem("Fenririo Debug", CreateFenririoDebugSensor);
+            AddSensorMenuItem("Garvedex", CreateStandardGarvedexSensor);
+            AddSensorMenuItem("Garvedex Callavik", CreateCallavikGarvedexSensor);
+            AddSensorMenuItem("MagnetBox", CreateMagnetBox);
+            AddSensorMenuItem("Ranging", CreateRangingSensor);
+            AddSensorMenuItem("Talraro", CreateTalraroSensor);
+            AddSensorMenuItem("Touch Through Metal", CreateTTMSensor);
+            AddSensorMenuItem("Velrora", CreateVelroraSensor);
         }
 
         /// <summary>
