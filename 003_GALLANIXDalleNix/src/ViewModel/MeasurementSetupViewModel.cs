@@ -75,8 +75,15 @@ namespace GALLANIX.DalleNix.ViewModel
                 measurement.LoggingDirectory = Settings.Default.LoggingDirectory;
                 // The signals checked in the measurement's own tree are its columns (as MeasurementViewModel.StartMeasurement adds them).
                 foreach (var sourceViewModel in mVM.SignalManagerTreeViewModel.SignalSources)
+                {
                     foreach (var child in sourceViewModel.Children)
-                        if (child is SignalViewModel signalViewModel && child.IsChecked == true) measurement.AddSignal(signalViewModel.Signal);
+                    {
+                        if (child is SignalViewModel signalViewModel && child.IsChecked == true)
+                        {
+                            measurement.AddSignal(signalViewModel.Signal);
+                        }
+                    }
+                }
                 IoC.Get<ISignalManager>().AddMeasurement(measurement);
             }
 
