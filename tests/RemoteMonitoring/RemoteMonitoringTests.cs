@@ -27,8 +27,9 @@ namespace Tests.RemoteMonitoring
 
     /// <summary>
     /// Needs the RabbitMQ server on this machine with the vhost and user RabbitMqService names
-    /// (.ci/run sets them up). The program's start is not there yet, so Caliburn's IoC is pointed
-    /// at a SimpleContainer holding what RemoteMonitor fetches from it, and given back afterwards.
+    /// (.ci/run sets them up). Caliburn's IoC is pointed at a SimpleContainer holding what
+    /// RemoteMonitor fetches from it, and given back afterwards: the program's start holds the other
+    /// tests' devices, and the monitor closes on the first value it cannot publish as a number.
     /// </summary>
     [Collection("RemoteMonitoring")]
     public class RemoteMonitoringTests : IDisposable
