@@ -25,7 +25,7 @@ namespace Tests.ViewModel
     public class MorePanelTests
     {
         /// <summary>Runs this thread's dispatcher (the panels' timers) until the condition holds.</summary>
-        private static bool Pump(Func<bool> condition, int milliseconds = 5000)
+        internal static bool Pump(Func<bool> condition, int milliseconds = 5000)
         {
             var dispatcher = Dispatcher.CurrentDispatcher;
             var frame = new DispatcherFrame();

@@ -14,21 +14,7 @@ namespace Tests.ViewModel
     [Collection(SharedStart.Collection)]
     public class VisualizationTests
     {
-        /// <summary>Runs this thread's dispatcher (the visualization's timer) until the condition holds.</summary>
-        private static bool Pump(Func<bool> condition, int milliseconds = 5000)
-        {
-            var dispatcher = Dispatcher.CurrentDispatcher;
-            var frame = new DispatcherFrame();
-            var watch = Stopwatch.StartNew();
-            using (new Timer(_ => dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                if (condition() || watch.ElapsedMilliseconds > milliseconds) frame.Continue = false;
-            })), null, 0, 20))
-            {
-                Dispatcher.PushFrame(frame);
-            }
-            return condition();
-        }
+        private static bool Pump(Func<bool> condition, int milliseconds = 5000) => MorePanelTests.Pump(condition, milliseconds);
 
         [Fact]
         public void GestureVisualization_AnimatesTheGestureOfTheShellsRangingSensor()
