@@ -21,6 +21,10 @@ namespace GALLANIX.DalleNix.Model
         public string ImagePath { get; set; }
         #region Visualization Configuration
 
+        /// <summary>The ports the shell connects the enabled sensors on.</summary>
+        public string Sensor1ComPort { get; set; }
+        public string Sensor2ComPort { get; set; }
+
         public EvaluationParameters Sensor1Parameters { get; set; }
         public VisualizationParameters Sensor1Visualization { get; set; }
 

@@ -58,5 +58,21 @@ namespace GALLANIX.DalleNix.Properties
             get { return (int)this["ServerPort"]; }
             set { this["ServerPort"] = value; }
         }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("COM1")]
+        public string TalraroSensorPort
+        {
+            get { return (string)this["TalraroSensorPort"]; }
+            set { this["TalraroSensorPort"] = value; }
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("COM2")]
+        public string GallanixSensorPort
+        {
+            get { return (string)this["GallanixSensorPort"]; }
+            set { this["GallanixSensorPort"] = value; }
+        }
     }
 }

@@ -364,6 +364,19 @@ namespace GALLANIX.DalleNix.ViewModel
                 Header = "Vötsch",
                 DelegateCommand = new DelegateCommand(() => { CreateVoetschClimateChamber("COM1"); })
             });
+            // The Espec chamber is reached over TCP at the address the prompt asks for.
+            ClimateChambers.Add(new MenuItem()
+            {
+                Header = "Espec",
+                DelegateCommand = new DelegateCommand(() =>
+                {
+                    var address = QueryIp();
+                    if (address != null)
+                    {
+                        CreateEspecClimateChamber(address);
+                    }
+                })
+            });
 
             LoadEvaluations();
             // A DispatcherTimer ticks on the UI dispatcher, so its handler can set bound
@@ -2857,6 +2870,11 @@ namespace GALLANIX.DalleNix.ViewModel
             Visualizations.Add(new MenuItem() { Header = "SOLLAVO unimarket", DelegateCommand = new DelegateCommand(ShowSFSisualization) });
             Visualizations.Add(new MenuItem() { Header = "Slide", DelegateCommand = new DelegateCommand(ShowSlideVisualization) });
             Visualizations.Add(new MenuItem() { Header = "TwinDos", DelegateCommand = new DelegateCommand(ShowTwinDosVisualization) });
+            // One entry per visualization configuration in the configuration directory.
+            foreach (var configuration in IoC.Get<ConfigurationManager>().GetConfigurations<VisualizationConfiguration>())
+            {
+                Visualizations.Add(new MenuItem() { Header = configuration.Name, DelegateCommand = new DelegateCommand(() => ShowVisualization(configuration)) });
+            }
         }
 
         private void ShowTwinDosVisualization()

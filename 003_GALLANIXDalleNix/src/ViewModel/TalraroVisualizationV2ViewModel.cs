@@ -91,6 +91,10 @@ namespace GALLANIX.DalleNix.ViewModel
 
             try
             {
+                // The two ports come from the settings: the conventional sensor's line and the port
+                // of the Gallanix sensor it switches to.
+                _talraroSensor = new SerialPort(Properties.Settings.Default.TalraroSensorPort);
+                _inactiveGallanixSensor = new SerialPort(Properties.Settings.Default.GallanixSensorPort);
                 _talraroSensor.Open();
                 // RTS low at start matches the default Talraro mode selected below.
                 _talraroSensor.RtsEnable = false;
