@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -12,9 +13,14 @@ using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.ViewModel;
 using Gallanix.Components.Keysight;
 using Gallanix.Equipment.Rigol;
+using Gallanix.Framework.Xcp.Common;
+using Gallanix.Framework.Xcp.Protocol;
+using Gallanix.Framework.Xcp.Transport;
+using Gallanix.Measurement.Model;
 using LinearSlideController.MDrive;
 using NationalInstruments.VisaNS;
 using SignalManagement;
+using Tests.DalleNixModel;
 using Tests.Start;
 using Xunit;
 
@@ -159,6 +165,49 @@ namespace Tests.ViewModel
             finally
             {
                 IoC.Get<ISignalManager>().UnregisterSignalSource(device);
+            }
+        }
+
+        [Fact]
+        public void ScanListEditor_ShowsTheActiveEntries_AndTheirEditReachesTheSensor()
+        {
+            var start = SharedStart.Start;
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Identity("DUOTEC", 1, 0, 900);
+                rig.Slave.Memory[2] = DuotecConfigurationConverter.ToByteArray(new BitConverterLittle(), new DuotecConfiguration());
+                rig.Slave.Memory[176] = SensorRig.Bytes(BitConverter.GetBytes(8u), BitConverter.GetBytes(20220202u), new byte[1]);
+                rig.Slave.Memory[1] = new byte[] { 3, 0, 0x88, 12 };
+                var list = new ScanList2 { Length = 2, CycleTime = 200 };
+                list.Entries.AddRange(new[] { new ScanListEntry2(), new ScanListEntry2(), new ScanListEntry2() });
+                rig.Slave.Memory[4] = new ScanListBuilder().Build(list);
+                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 };
+                xcp.Start();
+                var sensor = (DuotecSensor)DaltavexSensorFactory.Create(xcp);
+                var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+                try
+                {
+                    sensor.Init();
+                    var repository = new ScanListEntryRepository(directory);
+                    var configuration = new DuotecConfigurationViewModel(sensor, repository);
+
+                    // As EditScanList opens it: the sensor's own list, its active entries only.
+                    var editor = new ScanListEditorViewModel(sensor.ScanList, repository);
+                    Assert.Equal(new[] { 0, 1 }, editor.ScanListEntries.Select(e => e.Index));
+                    var entry = editor.ScanListEntries[1].Entry;
+                    entry.MeasurementType = MeasurementType.Cortec;
+                    entry.Options = new CortecOptions();
+                    entry.Parameters = new CortecParameters();
+                    configuration.DownloadDaltavexScanList();
+
+                    Assert.Equal((byte)MeasurementType.Cortec, rig.Slave.Read(4, 21)[20]); // after the 8-byte header and the first entry
+                }
+                finally
+                {
+                    sensor.Deinit();
+                    directory.Delete(true);
+                }
             }
         }
     }
