@@ -12,6 +12,7 @@ namespace GALLANIX.DalleNix.ViewModel
     public class KeyenceG5000ViewModel : Screen
     {
         readonly LKG5000 _laserMeasDevice;
+        readonly DispatcherTimer _refreshTimer;
 
         public string Name { get { return this._laserMeasDevice.Name; } }
 
@@ -21,6 +22,12 @@ namespace GALLANIX.DalleNix.ViewModel
         {
             DisplayName = "Device";
             _laserMeasDevice = laserMeasDevice;
+
+            // Each tick raises the notification that makes the view read LaserValue again.
+            _refreshTimer = new DispatcherTimer();
+            _refreshTimer.Interval = TimeSpan.FromMilliseconds(100);
+            _refreshTimer.Tick += _refreshTimer_Tick;
+            _refreshTimer.Start();
         }
 
         private void _refreshTimer_Tick(object sender, EventArgs e)

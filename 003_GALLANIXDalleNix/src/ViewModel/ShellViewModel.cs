@@ -863,6 +863,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AddSensorMenuItem("Garvedex Callavik", CreateCallavikGarvedexSensor);
             AddSensorMenuItem("MagnetBox", CreateMagnetBox);
             AddSensorMenuItem("Ranging", CreateRangingSensor);
+            AddSensorMenuItem("Synolia Debug", SynoliaSensorDebug);
             AddSensorMenuItem("Talraro", CreateTalraroSensor);
             AddSensorMenuItem("Touch Through Metal", CreateTTMSensor);
             AddSensorMenuItem("Velrora", CreateVelroraSensor);

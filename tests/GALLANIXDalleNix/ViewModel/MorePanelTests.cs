@@ -130,5 +130,25 @@ namespace Tests.ViewModel
                 Directory.Delete(directory, true);
             }
         }
+
+        [Fact]
+        public void KeyencePanel_RefreshesTheLaserValueOnItsTimer()
+        {
+            var start = SharedStart.Start;
+            LKIF2.SimulatedDistance = 7.5;
+            var laser = new global::Gallanix.Components.Keyence.LKG5000(); // as the shell's CreateKeyenceGK5000 makes it
+            try
+            {
+                var panel = new KeyenceG5000ViewModel(laser);
+                var changes = Changes(new[] { panel }, "LaserValue");
+                Assert.True(Pump(() => changes() >= 3));
+                Assert.Equal(7.5, panel.LaserValue);
+            }
+            finally
+            {
+                IoC.Get<ISignalManager>().UnregisterSignalSource(laser);
+                IoC.Get<ISignalManager>().UnregisterTriggerSource(laser);
+            }
+        }
     }
 }
