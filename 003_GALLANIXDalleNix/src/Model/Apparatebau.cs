@@ -148,6 +148,7 @@ namespace GALLANIX.DalleNix.Model
             _xcp.SetDaqPointer(0, 0, 0);
             _xcp.WriteDaq(0x00, 8, 0xFF, 160);
             _xcp.SetDaqPointer(0, 0, 1);
+            _xcp.DaqPacketReceived = DataPacketReceived;
             _xcp.Start();
             _xcp.StartStopSynch(DaqStartStopMode.StartSelected);
         }
@@ -256,7 +257,7 @@ namespace GALLANIX.DalleNix.Model
         {
             if (daq == 0)
             {
-                _currentSignal.AddValue((int)BitConverter.ToUInt16(data, 0));
+                _currentSignal.AddValue(BitConverter.ToUInt16(data, 0));
                 _encoderSignal.AddValue((int)BitConverter.ToUInt16(data, 2));
                 _temperatureSignal.AddValue((int)BitConverter.ToUInt16(data, 4));
 

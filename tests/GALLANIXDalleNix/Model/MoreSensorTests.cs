@@ -19,7 +19,7 @@ namespace Tests.DalleNixModel
     public class MoreSensorTests
     {
         [Fact]
-        public void ApparatebauUnlocksPollsAndDrivesTheDoor()
+        public void ApparatebauUnlocksPollsDrivesTheDoorAndMeasuresAll()
         {
             using (var rig = new SensorRig(XcpFraming.OneWire))
             {
@@ -44,6 +44,12 @@ namespace Tests.DalleNixModel
                     sensor.Stop();
                     Assert.Equal(BitConverter.GetBytes((short)1500), rig.Slave.Read(0x10 + 16, 2));
                     Assert.NotEqual(0u, BitConverter.ToUInt32(rig.Slave.Read(0x10 + 4, 4), 0)); // production date stamped
+
+                    // Measure all: the same values as a DAQ packet.
+                    rig.Slave.Memory[160] = Bytes(BitConverter.GetBytes((ushort)600), BitConverter.GetBytes((short)5), BitConverter.GetBytes((short)32), new byte[2]);
+                    sensor.StartMeasureAll();
+                    Assert.True(WaitFor(sensor.GetSignals().Last(), 32));
+                    Assert.Equal(600, sensor.Current);
                 }
                 finally
                 {
