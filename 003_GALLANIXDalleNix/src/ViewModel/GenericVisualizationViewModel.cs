@@ -52,16 +52,17 @@ namespace GALLANIX.DalleNix.ViewModel
                 _refreshTimer.Tick += _refreshTimer_Tick;
 
                 // The shell connects each enabled sensor on its port (and shows its tile); its panel
-                // evaluates it with the configuration's parameters.
+                // evaluates it with the configuration's parameters. A sensor that does not answer
+                // leaves its panel absent.
                 if (configuration.Sensor1Enabled)
                 {
                     Sensor1 = (DaltavexSensor)_shellViewModel.CreateSensor(configuration.Sensor1ComPort);
-                    Sensor1ViewModel = new GenericSensorVisualizationViewModel(Sensor1, configuration.Sensor1Parameters, configuration.Sensor1Visualization);
+                    if (Sensor1 != null) Sensor1ViewModel = new GenericSensorVisualizationViewModel(Sensor1, configuration.Sensor1Parameters, configuration.Sensor1Visualization);
                 }
                 if (configuration.Sensor2Enabled)
                 {
                     Sensor2 = (DaltavexSensor)_shellViewModel.CreateSensor(configuration.Sensor2ComPort);
-                    Sensor2ViewModel = new GenericSensorVisualizationViewModel(Sensor2, configuration.Sensor2Parameters, configuration.Sensor2Visualization);
+                    if (Sensor2 != null) Sensor2ViewModel = new GenericSensorVisualizationViewModel(Sensor2, configuration.Sensor2Parameters, configuration.Sensor2Visualization);
                 }
 
                 // Measurements are created and started only when CT.dll exists. The relative path
