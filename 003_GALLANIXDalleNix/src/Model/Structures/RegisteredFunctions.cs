@@ -75,7 +75,7 @@ namespace GALLANIX.DalleNix.Model.Structures
             }
             else
             {
-                var measurementViewModel = _shellViewModel.AuxillaryScreens.Where(a => a.DisplayName == "Measurement").Cast<MeasurementViewModel>().ToList().Where(m => m.Name == _message[1]).FirstOrDefault();
+                var measurementViewModel = _shellViewModel.AuxillaryScreens.Where(a => a.DisplayName == "Measurement").OfType<MeasurementViewModel>().ToList().Where(m => m.Name == _message[1]).FirstOrDefault();
 
                 if (measurementViewModel != null)
                 {
@@ -276,7 +276,7 @@ namespace GALLANIX.DalleNix.Model.Structures
                         _shellViewModel.SensorScreensMenu.Add(fenririoViewModel);
                         foreach (var res1 in _shellViewModel.MeasurementViewModels)
                         {
-                            ((MeasurementViewModel)res1).Update();
+                            (res1 as MeasurementViewModel)?.Update();
                         }
                         res.AddToResult(fenririoViewModel.Name + " is connected at " + _message[3]);
                     }
