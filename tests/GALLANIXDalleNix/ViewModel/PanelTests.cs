@@ -168,27 +168,34 @@ namespace Tests.ViewModel
             }
         }
 
+        /// <summary>A Duotec sensor on the rig (scan list of three entries, two active), connected as the shell's CreateSensor(port) does.</summary>
+        private static DuotecSensor Duotec(SensorRig rig, uint serial)
+        {
+            rig.Slave.BlockAddresses = true;
+            rig.Identity("DUOTEC", 1, 0, 900);
+            rig.Slave.Memory[2] = DuotecConfigurationConverter.ToByteArray(new BitConverterLittle(), new DuotecConfiguration());
+            rig.Slave.Memory[176] = SensorRig.Bytes(BitConverter.GetBytes(serial), BitConverter.GetBytes(20220202u), new byte[1]);
+            rig.Slave.Memory[1] = new byte[] { 3, 0, 0x88, 12 };
+            var list = new ScanList2 { Length = 2, CycleTime = 200 };
+            list.Entries.AddRange(new[] { new ScanListEntry2(), new ScanListEntry2(), new ScanListEntry2() });
+            rig.Slave.Memory[4] = new ScanListBuilder().Build(list);
+            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 };
+            xcp.Start();
+            var sensor = (DuotecSensor)DaltavexSensorFactory.Create(xcp);
+            sensor.Init();
+            return sensor;
+        }
+
         [Fact]
         public void ScanListEditor_ShowsTheActiveEntries_AndTheirEditReachesTheSensor()
         {
             var start = SharedStart.Start;
             using (var rig = new SensorRig())
             {
-                rig.Slave.BlockAddresses = true;
-                rig.Identity("DUOTEC", 1, 0, 900);
-                rig.Slave.Memory[2] = DuotecConfigurationConverter.ToByteArray(new BitConverterLittle(), new DuotecConfiguration());
-                rig.Slave.Memory[176] = SensorRig.Bytes(BitConverter.GetBytes(8u), BitConverter.GetBytes(20220202u), new byte[1]);
-                rig.Slave.Memory[1] = new byte[] { 3, 0, 0x88, 12 };
-                var list = new ScanList2 { Length = 2, CycleTime = 200 };
-                list.Entries.AddRange(new[] { new ScanListEntry2(), new ScanListEntry2(), new ScanListEntry2() });
-                rig.Slave.Memory[4] = new ScanListBuilder().Build(list);
-                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 };
-                xcp.Start();
-                var sensor = (DuotecSensor)DaltavexSensorFactory.Create(xcp);
+                var sensor = Duotec(rig, 8);
                 var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
                 try
                 {
-                    sensor.Init();
                     var repository = new ScanListEntryRepository(directory);
                     var configuration = new DuotecConfigurationViewModel(sensor, repository);
 
@@ -207,6 +214,51 @@ namespace Tests.ViewModel
                 {
                     sensor.Deinit();
                     directory.Delete(true);
+                }
+            }
+        }
+
+        [Fact]
+        public void TimeMultiplexedMeasurement_GivesEachSelectedSensorItsSlotInTurn_AndAllOnAfterStop()
+        {
+            var start = SharedStart.Start;
+            using (var rigA = new SensorRig())
+            using (var rigB = new SensorRig())
+            {
+                var a = Duotec(rigA, 21);
+                var b = Duotec(rigB, 22);
+                try
+                {
+                    var panel = new TimeMultiplexedMeasurementViewModel(); // as the shell's CreateTimeMultiplexedMeasurement makes it
+                    var slots = panel.Measurements.Where(m => m.DeviceName == a.Name || m.DeviceName == b.Name).ToList();
+                    Assert.Equal(2, slots.Count);
+                    foreach (var slot in slots)
+                    {
+                        slot.Use = true;
+                        slot.MeasureTime = 1;
+                    }
+
+                    panel.Start();
+                    // Within one cycle each sensor is switched off (user command 0xC1) for the other's
+                    // slot and on (0xC0) for its own.
+                    foreach (var rig in new[] { rigA, rigB })
+                    {
+                        Assert.True(rig.Slave.WaitFor(c => c[0] == 0xF1 && c[1] == 0xC1, 8000));
+                        Assert.True(rig.Slave.WaitFor(c => c[0] == 0xF1 && c[1] == 0xC0, 8000));
+                    }
+
+                    // Stop lets the running slot finish, then switches every selected sensor on.
+                    panel.Stop();
+                    foreach (var rig in new[] { rigA, rigB })
+                    {
+                        Assert.True(Until(() => rig.Slave.Received.Count(c => c[0] == 0xF1 && c[1] == 0xC0) >= 2, 8000));
+                    }
+                    Assert.All(slots, slot => Assert.True(slot.Active));
+                }
+                finally
+                {
+                    a.Deinit();
+                    b.Deinit();
                 }
             }
         }
