@@ -14,6 +14,9 @@ using GALLANIX.DalleNix.Properties;
 using GALLANIX.DalleNix.ViewModel;
 using NModbus;
 using SignalManagement;
+using UniversalRobots;
+using GALLANIX.DalleNix.ViewModel.Devices;
+using GALLANIX.DalleNix.ViewModel.Testbenches;
 using Tests.DorbeVia;
 using Tests.Start;
 using Xunit;
@@ -148,6 +151,47 @@ namespace Tests.ViewModel
             {
                 IoC.Get<ISignalManager>().UnregisterSignalSource(laser);
                 IoC.Get<ISignalManager>().UnregisterTriggerSource(laser);
+            }
+        }
+
+        [Fact]
+        public void PipettingTestbench_MovesTheRobotAndDosesOncePerCycle()
+        {
+            var start = SharedStart.Start;
+            // Loopback addresses of its own: the robot test's robot keeps 127.0.0.3:502.
+            var configuration = new RobotConfiguration { RobotIpAddress = "127.0.0.6", HostIpAddress = "127.0.0.7", MinimumPosition = 1, MaximumPosition = 3 };
+            using (var arm = new ModbusServer(configuration.RobotIpAddress, 502, 255))
+            {
+                // As the shell's LoadDevices and CreatePipettingTestbench join them.
+                var robot = new RobotViewModel(new Robot(configuration)).Robot;
+                try
+                {
+                    var bench = new PipettingTestbenchViewModel(robot) { CycleCount = 2, DoseTime = 100, PostDoseTime = 50 };
+                    bench.Workflow[1].Parameter = 1; // move to 1, dose once, wait 100 ms
+                    var outputs = new List<ushort>();
+                    using (var armMaster = new ModbusFactory().CreateMaster(new TcpClient(configuration.HostIpAddress, 502)))
+                    {
+                        bench.StartAutomatic();
+                        var watch = Stopwatch.StartNew();
+                        // The arm goes where the host sends it; its output register is sampled.
+                        while (!bench.CanStartAutomatic && watch.ElapsedMilliseconds < 10000)
+                        {
+                            armMaster.WriteSingleRegister(255, 4131, armMaster.ReadInputRegisters(255, 4130, 1)[0]);
+                            outputs.Add(arm.Slave.DataStore.HoldingRegisters.ReadPoints(1, 1)[0]);
+                            Thread.Sleep(10);
+                        }
+                    }
+
+                    Assert.True(bench.CanStartAutomatic);
+                    Assert.Equal(1, robot.ActualPosition);
+                    // Output 3 went high once per cycle and ended low.
+                    Assert.Equal(2, outputs.Zip(outputs.Skip(1), (a, b) => (a & 8) == 0 && (b & 8) != 0).Count(rise => rise));
+                    Assert.Equal(0, outputs.Last() & 8);
+                }
+                finally
+                {
+                    IoC.Get<ISignalManager>().UnregisterSignalSource(robot);
+                }
             }
         }
     }
