@@ -14,6 +14,8 @@ using GALLANIX.DalleNix.Properties;
 using GALLANIX.DalleNix.ViewModel;
 using NModbus;
 using SignalManagement;
+using Gallanix.Equipment.LevelControl;
+using NationalInstruments.DAQmx;
 using UniversalRobots;
 using GALLANIX.DalleNix.ViewModel.Devices;
 using GALLANIX.DalleNix.ViewModel.Testbenches;
@@ -192,6 +194,43 @@ namespace Tests.ViewModel
                 {
                     IoC.Get<ISignalManager>().UnregisterSignalSource(robot);
                 }
+            }
+        }
+
+        [Fact]
+        public void FillLevelPanel_RunsItsProfile_HandingEachStepsLevelToTheController()
+        {
+            var start = SharedStart.Start;
+            SimulatedDaq.Attach("ProfileDev");
+            SimulatedDaq.SetVoltage("ProfileDev/ai0", 3.0);
+            // As the shell's LoadDevices makes it from a LevelControllerConfiguration.
+            var controller = new LevelController(new LevelControllerConfiguration
+            {
+                AnalogChannelLevelMeasurement = "ProfileDev/ai0", LevelAt0V = 0, LevelAt10V = 100,
+                DigitalChannelBreakOutBoardEnable = "ProfileDev/port0/line0", DigitalChannelSensorSupply = "ProfileDev/port0/line1",
+                DigitalChannelFill = "ProfileDev/port0/line2", DigitalChannelEmpty = "ProfileDev/port0/line3",
+                PumpingThreshold = 5, Tolerance = 3, MicroStepMilliseconds = 100
+            });
+            var panel = new FillLevelViewModel(controller);
+            try
+            {
+                panel.Init();
+                Assert.Equal(30, panel.DesiredFillLevel, 6);
+                panel.TestSteps.Clear();
+                panel.TestSteps.Add(new TestStep { FillLevel = 40, WaitTime = 1 });
+                panel.TestSteps.Add(new TestStep { FillLevel = 60, WaitTime = 1 });
+                panel.CycleCount = 1;
+
+                panel.StartAutomatic();
+                Assert.True(Pump(() => controller.DesiredFillLevel == 40));
+                Assert.True(Pump(() => controller.DesiredFillLevel == 60));
+                Assert.True(Pump(() => panel.CanStartAutomatic));
+                Assert.Equal(new object[] { 1, 1 }, panel.GetSignals().Select(signal => signal.GetValue())); // the last step's index, the cycle
+            }
+            finally
+            {
+                IoC.Get<ISignalManager>().UnregisterSignalSource(panel);
+                IoC.Get<ISignalManager>().UnregisterSignalSource(controller);
             }
         }
     }
