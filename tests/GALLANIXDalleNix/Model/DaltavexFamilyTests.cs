@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Model.Applications.VelvatroDripTraySensor;
 using Gallanix.Framework.Xcp.Common;
-using Gallanix.Framework.Xcp.Protocol;
-using Gallanix.Framework.Xcp.Transport;
 using Gallanix.Measurement.Model;
 using Xunit;
 using static Tests.DalleNixModel.SensorRig;
@@ -20,13 +17,6 @@ namespace Tests.DalleNixModel
     [Collection(Tests.Start.SharedStart.Collection)] // they register with the program's signal manager
     public class DaltavexFamilyTests
     {
-        private static XcpProtocol Open(SensorRig rig)
-        {
-            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 }; // room for a loaded machine
-            xcp.Start();
-            return xcp;
-        }
-
         /// <summary>A Duotec/Trinity scan list block: the descriptor (3 entries of 12 bytes) and the list itself.</summary>
         private static void ScanList(SensorRig rig, uint descriptorAddress, uint listAddress, params ScanListEntry2[] entries)
         {
@@ -51,7 +41,7 @@ namespace Tests.DalleNixModel
                 rig.Slave.Memory[0xB0] = Bytes(BitConverter.GetBytes(42u), BitConverter.GetBytes(20200101u), new byte[1]);
                 rig.Slave.Memory[0xA0] = Bytes(new byte[] { 0, 9 }, BitConverter.GetBytes((ushort)800), BitConverter.GetBytes((ushort)2000), new byte[4], BitConverter.GetBytes((ushort)310));
                 rig.Slave.Memory[0xA1] = Bytes(new byte[] { 1, 8 }, BitConverter.GetBytes((ushort)810), BitConverter.GetBytes((ushort)2100), new byte[4], BitConverter.GetBytes((ushort)320));
-                var xcp = Open(rig);
+                var xcp = rig.OpenXcp();
                 Assert.True(xcp.Connect());
                 var sensor = Assert.IsType<DaltavexSensor>(DaltavexSensorFactory.Create(xcp));
                 try
@@ -113,7 +103,7 @@ namespace Tests.DalleNixModel
                 rig.Slave.Memory[161] = Bytes(new byte[] { 1, 1, 0, 0 }, BitConverter.GetBytes((ushort)1000), BitConverter.GetBytes(123456u));
                 rig.Slave.Memory[162] = Bytes(new byte[] { 2, 0 }, BitConverter.GetBytes((short)-40), BitConverter.GetBytes((ushort)600), BitConverter.GetBytes((ushort)640), new byte[2]);
                 rig.Slave.Memory[191] = Bytes(BitConverter.GetBytes((short)2500), BitConverter.GetBytes((ushort)11), BitConverter.GetBytes((ushort)13));
-                var xcp = Open(rig);
+                var xcp = rig.OpenXcp();
                 Assert.True(xcp.Connect());
                 var sensor = Assert.IsType<DuotecSensor>(DaltavexSensorFactory.Create(xcp));
                 try
@@ -166,7 +156,7 @@ namespace Tests.DalleNixModel
                 slave.Memory[0xFF] = new DripTraySensorConfiguration { ProductSerie = ProductSerie.G0 }.GetDefaultConfiguration();
                 slave.Memory[0xF1] = Bytes(new byte[10], BitConverter.GetBytes((short)1234), new byte[4], BitConverter.GetBytes((short)-56), new byte[2], BitConverter.GetBytes((short)235), new byte[2]);
                 slave.Memory[0xA0] = Bytes(new byte[] { 0, 0 }, BitConverter.GetBytes((short)12), BitConverter.GetBytes((ushort)700), BitConverter.GetBytes((ushort)1900));
-                var xcp = Open(rig);
+                var xcp = rig.OpenXcp();
                 Assert.True(xcp.Connect());
                 var sensor = Assert.IsType<TrinitySensor>(DaltavexSensorFactory.Create(xcp));
                 try

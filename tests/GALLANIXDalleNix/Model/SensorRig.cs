@@ -1,8 +1,11 @@
 using System;
+using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using SignalManagement;
+using Gallanix.Framework.Xcp.Protocol;
+using Gallanix.Framework.Xcp.Transport;
 using Tests.Xcp;
 
 namespace Tests.DalleNixModel
@@ -27,6 +30,14 @@ namespace Tests.DalleNixModel
         public void Identity(string name, byte major = 1, byte minor = 2, ushort revision = 3)
         {
             Slave.Memory[0] = Bytes(Encoding.ASCII.GetBytes(name.PadRight(16, '\0')), new[] { major, minor }, BitConverter.GetBytes(revision));
+        }
+
+        /// <summary>The XCP link to the slave, started, as the shell's CreateSensor(port) opens it.</summary>
+        public XcpProtocol OpenXcp()
+        {
+            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(Port, 115200))) { CommandTimeoutInMs = 5000 }; // room for a loaded machine
+            xcp.Start();
+            return xcp;
         }
 
         public static byte[] Bytes(params byte[][] parts) => parts.SelectMany(p => p).ToArray();

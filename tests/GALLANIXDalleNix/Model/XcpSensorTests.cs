@@ -213,8 +213,7 @@ namespace Tests.DalleNixModel
                 rig.Slave.BlockAddresses = true;
                 rig.Slave.Memory[0xF1] = Bytes(BitConverter.GetBytes((short)-120), new byte[10], BitConverter.GetBytes(70000), new byte[12],
                     BitConverter.GetBytes((short)5), BitConverter.GetBytes((short)48), BitConverter.GetBytes((short)2), BitConverter.GetBytes((short)215));
-                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 };
-                xcp.Start();
+                var xcp = rig.OpenXcp();
                 try
                 {
                     Assert.True(xcp.Connect());

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -14,8 +13,6 @@ using GALLANIX.DalleNix.ViewModel;
 using Gallanix.Components.Keysight;
 using Gallanix.Equipment.Rigol;
 using Gallanix.Framework.Xcp.Common;
-using Gallanix.Framework.Xcp.Protocol;
-using Gallanix.Framework.Xcp.Transport;
 using Gallanix.Measurement.Model;
 using LinearSlideController.MDrive;
 using NationalInstruments.VisaNS;
@@ -179,9 +176,7 @@ namespace Tests.ViewModel
             var list = new ScanList2 { Length = 2, CycleTime = 200 };
             list.Entries.AddRange(new[] { new ScanListEntry2(), new ScanListEntry2(), new ScanListEntry2() });
             rig.Slave.Memory[4] = new ScanListBuilder().Build(list);
-            var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 };
-            xcp.Start();
-            var sensor = (DuotecSensor)DaltavexSensorFactory.Create(xcp);
+            var sensor = (DuotecSensor)DaltavexSensorFactory.Create(rig.OpenXcp());
             sensor.Init();
             return sensor;
         }

@@ -1,13 +1,10 @@
 using System;
 using System.Diagnostics;
-using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.ViewModel;
-using Gallanix.Framework.Xcp.Protocol;
-using Gallanix.Framework.Xcp.Transport;
 using GALLANIX.DalleNix.ViewModel.Visualizations;
 using Tests.DalleNixModel;
 using Tests.Start;
@@ -72,9 +69,7 @@ namespace Tests.ViewModel
                     rig.Slave.Memory[0xA0u + n] = SensorRig.Bytes(new byte[] { n, 0 }, BitConverter.GetBytes(steps[n]), BitConverter.GetBytes(adc[n]), new byte[4], BitConverter.GetBytes(c[n]));
                 }
                 // As the shell's CreateSensor(port) connects it.
-                var xcp = new XcpProtocol(new Rs232XTransport(new SerialPort(rig.Port, 115200))) { CommandTimeoutInMs = 5000 };
-                xcp.Start();
-                var sensor = (DaltavexSensor)DaltavexSensorFactory.Create(xcp);
+                var sensor = (DaltavexSensor)DaltavexSensorFactory.Create(rig.OpenXcp());
                 try
                 {
                     sensor.Init();
