@@ -429,7 +429,7 @@ namespace GALLANIX.DalleNix.ViewModel
         private BindableCollection<string> biasList = new BindableCollection<string>
         {
             "0 V",
-            "1,5 V",
+            "1.5 V",
             "2 V"
         };
 
@@ -591,7 +591,7 @@ namespace GALLANIX.DalleNix.ViewModel
             {
                 c = 1E-3;
             }
-            dVoltageLevel = Double.Parse(split.First()) * c;
+            dVoltageLevel = Double.Parse(split.First(), System.Globalization.CultureInfo.InvariantCulture) * c;
 
             c = 1;
             split = Frequency.Split(' ');
@@ -605,7 +605,7 @@ namespace GALLANIX.DalleNix.ViewModel
             {
                 c = 1E+6;
             }
-            dFrequency = Double.Parse(split.First()) * c;
+            dFrequency = Double.Parse(split.First(), System.Globalization.CultureInfo.InvariantCulture) * c;
 
             c = 1;
             // -1 is the value handed to the meter for "Auto". "10 kΩ" gives 10 × 1e3 = 10000.
@@ -617,13 +617,13 @@ namespace GALLANIX.DalleNix.ViewModel
                 {
                     c = 1E+3;
                 }
-                dRange = Double.Parse(split.First()) * c;
+                dRange = Double.Parse(split.First(), System.Globalization.CultureInfo.InvariantCulture) * c;
             }
 
             c = 1;
             // All bias entries are in volts, so the multiplier stays 1.
             split = BIAS.Split(' ');
-            dBIAS = Double.Parse(split.First()) * c;
+            dBIAS = Double.Parse(split.First(), System.Globalization.CultureInfo.InvariantCulture) * c;
             IsMeasurementActive = true;
 
 
@@ -689,12 +689,10 @@ namespace GALLANIX.DalleNix.ViewModel
             {
                 switch ((Int32)Math.Floor(exp))
                 {
-                    // Exponents 0 to 2 (values from 1 up to just under 1000) return the bare
-                    // number, with no prefix and no unit appended.
                     case 0:
                     case 1:
                     case 2:
-                        return d.ToString();
+                        return $"{d} {unit}";
 
                     case 3:
                     case 4:

@@ -25,9 +25,7 @@ namespace GALLANIX.DalleNix.ViewModel
         {
             DisplayName = "Sensor";
             _sensor = sensor;
-            // Plain assignment replaces any earlier GestureDetected handler, so only the most
-            // recently built view model receives gesture callbacks.
-            _sensor.GestureDetected = GestureDetected;
+            _sensor.GestureDetected += GestureDetected;
 
             _dispatcherTimer = new DispatcherTimer();
             _dispatcherTimer.Interval = TimeSpan.FromMilliseconds(100);

@@ -105,10 +105,9 @@ namespace GALLANIX.DalleNix.ViewModel
                 ushort steps_0 = (Sensor.GetSignals().First(s => s.Name == "Steps_0") as Signal<ushort>).Value;
                 ushort steps_1 = (Sensor.GetSignals().First(s => s.Name == "Steps_1") as Signal<ushort>).Value;
 
-                // Everything here is integer arithmetic until the assignment to double. Example:
-                // 9000/4=2250 and 4000/2=2000 give 250*220000/4096=13427, then /2=6713. A zero
-                // steps value throws DivideByZeroException, which skips this tick silently.
-                double capa = (adc_1 / steps_1 - adc_0 / steps_0) * 220000 / 4096 / 2;
+                // Computed in double. Example: 3021/30=100.7 and 1920/30=64 give
+                // 36.7*220000/4096/2=985.6.
+                double capa = (adc_1 / (double)steps_1 - adc_0 / (double)steps_0) * 220000 / 4096 / 2;
                 Value1 = string.Format("{0:F1} fF", capa);
 
                 // Between 970 and 980 State keeps its previous value. This hysteresis stops it

@@ -48,13 +48,13 @@ namespace GALLANIX.DalleNix.ViewModel
 
 			_linearSlide = new LinearSlide(_mDrive, configuration.DistancePerRotationInMm);
 
-            EndPosition = configuration.EndPosition * _endpositionPolarity;
             // Left-positive slides use polarity -1, which flips the sign of every position shown
             // and commanded.
             if (configuration.IsDirectionLeftPositive)
             {
                 _endpositionPolarity = -1.0;
             }
+            EndPosition = configuration.EndPosition * _endpositionPolarity;
             StartPosition = configuration.StartPosition;
             _dispatcherTimer.Start();
 		}

@@ -106,6 +106,31 @@ namespace Tests.ViewModel
         }
 
         [Fact]
+        public void LcrMeterPanel_SendsTheChosenSettingsOnAnyCulture_AndShowsUnits()
+        {
+            var start = SharedStart.Start;
+            var lcr = SimulatedInstruments.Connect("USB0::0x2A8D::0x2F01::MY4980042::INSTR");
+            lcr["FETC:SMON:VDC?"] = "4.7";
+            var meter = new KeySightE4980AL(new KeySightE4980ALConfiguration { VisaAddress = "MY4980042" }) { MilliSecondsBetweenMeasurements = 1 };
+            var panel = new LCRMeterViewModel(meter) { SelectedFunc1 = "Cp", SelectedFunc2 = "D", Frequency = "1.2 kHz", BIAS = "1.5 V" };
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                panel.StartMeasurement();
+                Assert.True(MorePanelTests.Pump(() => lcr["BIAS:VOLT:LEV"] != null && meter.VDC_V == 4.7));
+            }
+            finally
+            {
+                panel.StopMeasurement();
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal("1200", lcr["FREQ:CW"]);
+            Assert.Equal("1.5", lcr["BIAS:VOLT:LEV"]);
+            Assert.Equal($"{4.7} V", panel.VDC_V);
+        }
+
+        [Fact]
         public void SupplyPanel_ProfileSetsTheChannels()
         {
             var start = SharedStart.Start;
@@ -139,6 +164,13 @@ namespace Tests.ViewModel
             Assert.Equal(drive.StepsPerRotation * 2, drive.GetMaximumVelocity());
             panel.SetZeroPosition();
             Assert.Equal(0, drive.GetCurrentPostion());
+        }
+
+        [Fact]
+        public void SlideOfADualSlide_ShowsItsEndPositionWithTheSlidesPolarity()
+        {
+            var slide = new SingleSlideViewModel(new SlideConfiguration { ComPort = "COM9", EndPosition = 200, IsDirectionLeftPositive = true, DistancePerRotationInMm = 5 });
+            Assert.Equal(-200, slide.EndPosition);
         }
 
         [Fact]

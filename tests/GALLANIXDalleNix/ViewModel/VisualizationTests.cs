@@ -19,7 +19,7 @@ namespace Tests.ViewModel
         private static bool Pump(Func<bool> condition, int milliseconds = 5000) => MorePanelTests.Pump(condition, milliseconds);
 
         [Fact]
-        public void GestureVisualization_AnimatesTheGestureOfTheShellsRangingSensor()
+        public void GestureVisualization_AnimatesTheGestureOfTheShellsRangingSensor_WhileItsTileStillShowsIt()
         {
             var start = SharedStart.Start;
             using (var rig = new SensorRig())
@@ -34,11 +34,13 @@ namespace Tests.ViewModel
                 try
                 {
                     sensor.Init();
+                    var tile = new RangingSensorViewModel(sensor); // the tile the shell shows for it
                     var visualization = new RangingVisualizationViewModel(null);
 
                     // The ring's first frame: the top pair of tiles at 9 and 10.
                     Assert.True(Pump(() => visualization.Tiles[1 * 8 + 4].Intensity == 10));
                     Assert.Equal(9, visualization.Tiles[1 * 8 + 3].Intensity);
+                    Assert.Equal("Rotation Clockwise", tile.Gesture);
                     sensor.Stop();
                 }
                 finally

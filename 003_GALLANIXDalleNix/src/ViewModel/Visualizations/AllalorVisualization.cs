@@ -331,13 +331,11 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             }
             if (_daltavexSwitch != null)
             {
-                // All five series share one counter, so within a tick they sit one x apart and
-                // each series steps by 5. After the prefill, Signal1 gets 100 and Signal5 gets
-                // 104, then Signal1 gets 105.
-                Signal1.Add(new OxyPlot.DataPoint(_time++, r1));
-                Signal2.Add(new OxyPlot.DataPoint(_time++, r3));
-                Signal3.Add(new OxyPlot.DataPoint(_time++, r1_steps));
-                Signal4.Add(new OxyPlot.DataPoint(_time++, r3_steps));
+                // All five series share one x per tick, as in the prefill.
+                Signal1.Add(new OxyPlot.DataPoint(_time, r1));
+                Signal2.Add(new OxyPlot.DataPoint(_time, r3));
+                Signal3.Add(new OxyPlot.DataPoint(_time, r1_steps));
+                Signal4.Add(new OxyPlot.DataPoint(_time, r3_steps));
                 Signal5.Add(new OxyPlot.DataPoint(_time++, state));
             }
 

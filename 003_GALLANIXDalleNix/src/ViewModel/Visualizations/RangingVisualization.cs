@@ -47,7 +47,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
             _sensor.Start();
 
-            _sensor.GestureDetected = GestureDetected; 
+            _sensor.GestureDetected += GestureDetected; 
         }
 
         /// <summary>
