@@ -24,6 +24,8 @@ gCounter            0x4               main.o
 gVeryLongCalibrationTable
                     0x40              calib.o
 __libc_private      0x4               libc.a
+level_raw           0x4               level.o
+raw                 0x2               level.o
 
 Discarded input sections
 
@@ -34,6 +36,8 @@ Linker script and memory map
  .bss           0x20000000       0x48 main.o
                 0x20000000                gCounter
                 0x20000008                gVeryLongCalibrationTable
+                0x20000400                level_raw
+                0x2000041C                raw
 ";
 
         private const string Iar = @"*******************************************************************************
@@ -79,7 +83,7 @@ __vector_table          0x08000000    0x4  Data  Gb  startup.o [1]
 ";
 
         [Theory]
-        [InlineData(typeof(GccMapFileParser), Gcc, "gCounter@20000000/4 gVeryLongCalibrationTable@20000008/64")]
+        [InlineData(typeof(GccMapFileParser), Gcc, "gCounter@20000000/4 gVeryLongCalibrationTable@20000008/64 level_raw@20000400/4 raw@2000041C/2")]
         [InlineData(typeof(IARMapFileParser), Iar, "gSensitivity@20000100/2")]
         [InlineData(typeof(KeilMapFileParser), Keil, "gOffset@20000010/4 gBuffer@20000020/128")]
         [InlineData(typeof(Mcc16MapFileParser), Mcc16, "_gLevel@00000800/0 _gFlags@00000802/0")]

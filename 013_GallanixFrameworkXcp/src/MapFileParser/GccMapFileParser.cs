@@ -85,14 +85,14 @@ namespace Gallanix.Framework.Xcp.MapFileParser
         }
 
         /// <summary>
-        /// Returns the address from the first memory map line that contains the name as text and
+        /// Returns the address from the first memory map line that has the name as a word and
         /// splits into exactly two words. Returns 0 if no line matches.
         /// </summary>
         private uint FindAddress(string variableName)
         {
             for (int index = 0; index < _memoryMapLines.Count(); index++)
             {
-                if (_memoryMapLines[index].Contains(variableName))
+                if (_memoryMapLines[index].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(variableName))
                 {
                     string[] words = _memoryMapLines[index].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (words.Count() == 2)
