@@ -154,6 +154,11 @@ namespace Tests.DBus
                 Assert.Equal("2020-01-31", handler.FwReleaseDateDoa);
                 Assert.Equal("V02.00A", handler.FwReleaseDoa);
                 Assert.Equal("987-65-4321", handler.SerialNumberDoa);
+
+                // A later read stores its reply as the high part again, so the low part keeps the serial.
+                Assert.True(handler.WriteSerialString("111-22-3333"));
+                Assert.ThrowsAny<Exception>(() => handler.CheckSerialString(out error));
+                Assert.Equal("987-65-4321", handler.SerialNumberDoa);
             }
             finally
             {

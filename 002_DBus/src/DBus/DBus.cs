@@ -129,9 +129,9 @@ namespace DBus
             // ASCII decoding turns bytes above 0x7F into '?', which shifts no offsets but can
             // change the compared text.
             var serial = new string(Encoding.ASCII.GetChars(bytes));
-            // Only the first ID string after ReadSerialString has set _readSerialHigh is stored as
-            // the high part. _isSerialHigh is not cleared in this class, so every later string,
-            // including later ReadSerialString replies, is stored as the low part.
+            // Only the first ID string after ReadSerialString has set _readSerialHigh and cleared
+            // _isSerialHigh is stored as the high part. Every later string is stored as the low
+            // part until the next ReadSerialString.
             if (_readSerialHigh && !_isSerialHigh)
             {
                 _readSerialHigh = false;
@@ -729,6 +729,7 @@ namespace DBus
             var retry = 0;
             // Marks the next ID string as the high part for HandleIdString.
             _readSerialHigh = true;
+            _isSerialHigh = false;
             var sendBytes = new byte[] {0xF0, 0x00, 0x83, 0x32, 0xFC, 0x00};
             if (DoaNumber != 1)
                 sendBytes[2] = 0x84;
