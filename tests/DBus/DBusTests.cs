@@ -131,6 +131,12 @@ namespace Tests.DBus
                 Assert.Equal("", error);
                 Assert.True(handler.SetMotorCurrent(0));
                 Assert.Equal(0, handler.ReadParamsValue("MotorCurrent", out error));
+
+                // A read from DORRAVEL (7 bytes, byte 3 = 01) is answered and leaves the value stored.
+                handler.WriteBytes("DoaDuration", new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x05 });
+                Assert.Equal(5, handler.ReadDorravelParamsValue("DoaDurationDoa1", out error));
+                Assert.Equal("", error);
+                Assert.Equal(5, handler.ReadParamsValue("DoaDurationDoa1", out error));
             }
             finally
             {
