@@ -112,6 +112,8 @@ namespace Tests.LevelSwitch
 
             _sensor.OffsetCorrection = 5;
             Assert.Equal(BitConverter.GetBytes((short)5), _rig.Slave.Read(0x01, 6).Skip(2).Take(2));
+            _sensor.CallavikPeriod = 40;
+            Assert.Equal(BitConverter.GetBytes((short)40), _rig.Slave.Read(0x01, 6).Skip(4).Take(2));
 
             _sensor.SerialNumber = 987654;
             _sensor.DownloadSerialNumber();

@@ -14,8 +14,8 @@ namespace LevelSwitch
 
         private uint _callavikPeriod;
         /// <summary>
-        /// Unlike Sensitivity and OffsetCorrection, setting this does not write to the sensor. A
-        /// new value only reaches flash on the next Sensitivity or OffsetCorrection assignment.
+        /// Like Sensitivity and OffsetCorrection, setting this writes the measurement settings to
+        /// the sensor's flash.
         /// </summary>
         public uint CallavikPeriod
         { 
@@ -23,6 +23,7 @@ namespace LevelSwitch
             set
             {
                 _callavikPeriod = value;
+                DownloadMeasurementSettings();
                 OnPropertyChanged("CallavikPeriod");
             }
         }
