@@ -55,7 +55,7 @@ namespace PelveVo
             var wellConfiguration = _configuration.Wells.First(w => w.Name == name);
 
             _longFilter = new MovingAverage(_configuration.FilterLengthO);
-            _welluator = new Welluator(wellConfiguration.Offset, wellConfiguration.Slope, wellConfiguration.Threshold, _configuration.FilterLengthU);
+            _welluator = new Welluator(wellConfiguration.Offset, wellConfiguration.Slope, wellConfiguration.Threshold, _configuration.FilterLengthU, _configuration.PintifThreshold, _configuration.NintifThreshold);
             C_O_Signal = new Signal<double>("", $"{name}_O");
             C_OF_Signal = new Signal<double>("", $"{name}_OF");
             C_U_Signal = new Signal<double>("", $"{name}_U");

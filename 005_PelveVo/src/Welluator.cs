@@ -18,21 +18,23 @@ namespace PelveVo
         private MovingAverage _average;
 
         private Differential _diff = new Differential();
-        private Intif _pintif = new Intif(1, Direction.Greater);
-        private Intif _nintif = new Intif(-1, Direction.Less);
+        private Intif _pintif;
+        private Intif _nintif;
 
-        public Welluator(double offset, double slope, double threshold, int filterLength)
+        public Welluator(double offset, double slope, double threshold, int filterLength, double pintifThreshold, double nintifThreshold)
         {
             _offset = offset;
             _slope = slope;
             _threshold = threshold;
             _average = new MovingAverage(filterLength);
+            _pintif = new Intif(pintifThreshold, Direction.Greater);
+            _nintif = new Intif(nintifThreshold, Direction.Less);
         }
 
         /// <summary>
         /// Level is (moving average of value + offset) * slope. Its per-frame difference feeds the
-        /// two integrators, which count only steps beyond +1 or -1. Example: steps 1.5 then 2
-        /// accumulate to 3.5, which exceeds a threshold of 3 and gives +1.
+        /// two integrators, which count only steps beyond their thresholds. Example: with thresholds
+        /// 1 and -1, steps 1.5 then 2 accumulate to 3.5, which exceeds a threshold of 3 and gives +1.
         /// </summary>
         public void Evaluate(double value, out double levelEst, out int changeEst)
         {

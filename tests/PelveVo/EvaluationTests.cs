@@ -26,6 +26,8 @@ namespace Tests.PelveVo
                 FilterLengthU = 1,
                 AlgorithmNumber = algorithm,
                 PipetteThreshold = 1,
+                PintifThreshold = 0.2,
+                NintifThreshold = -0.2,
                 Matrix = new Matrix { M = 9, N = 9, Data = string.Join(";", rows) },
                 Wells = new WellConfigurations()
             };
@@ -95,6 +97,17 @@ namespace Tests.PelveVo
             for (int i = 0; i < 11; i++)
                 evaluation.Evaluate(Frame(zero, u));
             Assert.Equal(0, evaluation["E7"].Level, 6);
+        }
+
+        [Fact]
+        public void A_steady_rise_beyond_the_configured_step_threshold_is_a_change()
+        {
+            var evaluation = Create(0);
+            var zero = new double[9];
+            var u = new double[9];
+            // Steps of 0.8 exceed PintifThreshold 0.2 and add up past the well threshold 3 at the fourth frame.
+            var changes = Enumerable.Range(1, 4).Select(i => { u[8] = 0.8 * i; evaluation.Evaluate(Frame(zero, u)); return evaluation["E7"].Change; });
+            Assert.Equal(new[] { 0, 0, 0, 1 }, changes.ToArray());
         }
     }
 }
