@@ -157,7 +157,7 @@ namespace GALLANIX.DalleNix.ViewModel
             }
             else
             {
-                MeasurementCommonViewModel = new DaltavexMeasurementViewModel(sensor, _scanListEntryRepository);
+                MeasurementCommonViewModel = DaltavexMeasurementViewModel = new DaltavexMeasurementViewModel(sensor, _scanListEntryRepository);
             }
 
             // The application screen is chosen first by sensor type, then by the Trinity sensor's
@@ -217,9 +217,9 @@ namespace GALLANIX.DalleNix.ViewModel
         /// </summary>
         public void Disconnect()
         {
-            if ((((TrinitySensor)_sensor)?.Application is SelnobexApplication))
+            if (((_sensor as TrinitySensor)?.Application is SelnobexApplication))
             {
-                (((TrinitySensor)_sensor)?.Application as SelnobexApplication)?.Deinit();
+                ((_sensor as TrinitySensor)?.Application as SelnobexApplication)?.Deinit();
             }
             _sensor.Deinit();
             _sensor = null;
