@@ -125,7 +125,10 @@ namespace GALLANIX.DalleNix.Model
       string name = Encoding.ASCII.GetString(data.Take(16).ToArray()).TrimEnd('\0');
 
       // Folgender Schritt für Abwärtskompatibilität zu Firmware die ApplicationName nicht sentet.
-      name = "Standard Sensor";
+      if (name == "")
+      {
+        name = "Standard Sensor";
+      }
 
       // This upload continues where the previous one ended: major, minor, then a 16-bit revision
       // in the device byte order.

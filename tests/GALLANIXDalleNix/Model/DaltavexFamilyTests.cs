@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.Model.Applications.VelvatroDripTraySensor;
 using Gallanix.Framework.Xcp.Common;
@@ -131,6 +132,32 @@ namespace Tests.DalleNixModel
                     sensor.ScanList.CycleTime = 300;
                     sensor.DownloadScanList();
                     Assert.Equal(BitConverter.GetBytes((ushort)300), rig.Slave.Read(4, 4).Skip(2));
+                }
+                finally
+                {
+                    sensor.Deinit();
+                }
+            }
+        }
+
+        [Fact]
+        public void TrinitySensorTakesTheApplicationItReports()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Slave.KeyFromSeed = seed => seed + 321; // the Synolia application's key
+                rig.Identity("TRINITY_GUM", 2, 1, 1);
+                rig.Slave.Memory[0xF0] = Bytes(Encoding.ASCII.GetBytes("SYNOLIA_X".PadRight(16, '\0')), new byte[] { 0, 3 }, BitConverter.GetBytes((ushort)7));
+                ScanList(rig, 0x01, 0x06, new ScanListEntry2 { MeasurementType = MeasurementType.Daltavex });
+                var xcp = rig.OpenXcp();
+                Assert.True(xcp.Connect());
+                var sensor = Assert.IsType<TrinitySensor>(DaltavexSensorFactory.Create(xcp));
+                try
+                {
+                    sensor.Init(); // a sensor reporting no name gets the drip tray (TrinitySensorRunsItsApplication)
+                    Assert.IsType<GALLANIX.DalleNix.Model.Applications.Synolia.SynoliaApplication>(sensor.Application);
+                    Assert.Equal("SYNOLIA_X", sensor.SoftwareName);
                 }
                 finally
                 {
