@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using GALLANIX.DalleNix.Model;
+using GALLANIX.DalleNix.Model.Applications.Selnobex;
 using GALLANIX.DalleNix.Model.Applications.VelvatroDripTraySensor;
+using GALLANIX.DalleNix.ViewModel.Applications;
 using Gallanix.Framework.Xcp.Common;
 using Gallanix.Measurement.Model;
 using Xunit;
@@ -161,6 +163,42 @@ namespace Tests.DalleNixModel
                 }
                 finally
                 {
+                    sensor.Deinit();
+                }
+            }
+        }
+
+        [Fact]
+        public void SelnobexMeasurementScreenShowsTheRawAndTheApplicationValues()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Slave.KeyFromSeed = seed => seed + 321; // the Selnobex application's key
+                rig.Identity("TRINITY_GUM", 2, 1, 1);
+                rig.Slave.Memory[0xF0] = Bytes(Encoding.ASCII.GetBytes("SELNOBEX".PadRight(16, '\0')), new byte[4]);
+                ScanList(rig, 0x01, 0x06, new ScanListEntry2 { MeasurementType = MeasurementType.Daltavex });
+                rig.Slave.Memory[160] = Bytes(new byte[4], BitConverter.GetBytes((ushort)300), BitConverter.GetBytes((ushort)1500)); // button 0: steps, ADC
+                rig.Slave.Memory[191] = Bytes(BitConverter.GetBytes((short)235), new byte[4]);
+                rig.Slave.Memory[241] = Bytes(BitConverter.GetBytes((ushort)700), new byte[32], BitConverter.GetBytes((ushort)245)); // the application's first value ... temperature
+                var xcp = rig.OpenXcp();
+                Assert.True(xcp.Connect());
+                var sensor = (TrinitySensor)DaltavexSensorFactory.Create(xcp);
+                try
+                {
+                    sensor.Init();
+                    var screen = new SelnobexMeasurementViewModel((SelnobexApplication)sensor.Application); // as DaltavexSensorViewModel makes it
+                    screen.StartCommon(); // tab 0: raw values
+                    Assert.True(Tests.ViewModel.PanelTests.Until(() => screen.RawData?.Temperature == 23.5 && screen.RawDatas1?.Single().ADC == 1500));
+                    screen.StopCommon();
+                    screen.SelectedTabIndex = 1;
+                    screen.StartCommon();
+                    Assert.True(Tests.ViewModel.PanelTests.Until(() => screen.AppData?.Value == 24.5 && screen.AppDatas?[0].Value == 700));
+                    screen.StopCommon();
+                }
+                finally
+                {
+                    (sensor.Application as SelnobexApplication)?.Deinit(); // as DaltavexSensorViewModel.Disconnect
                     sensor.Deinit();
                 }
             }

@@ -108,6 +108,10 @@ namespace GALLANIX.DalleNix.ViewModel.Applications
             // This is a direct cast, so it throws InvalidCastException if the user configuration
             // is not a SelnobexConfiguration.
             Configuration = (SelnobexConfiguration)_sensor.UserConfiguration;
+            _sensor.RawDataReceived = OnRawDataMessage;
+            _sensor.TemperatureReceived = OnTemperatureMessage;
+            _sensor.AppDataReceived = OnAppDataMessage;
+            _sensor.AppTemperatureReceived = OnAppTemperatureMessage;
         }
 
         private void OnRawDataMessage(BindableCollection<RawData> message)

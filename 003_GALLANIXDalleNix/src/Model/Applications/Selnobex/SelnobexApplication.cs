@@ -47,6 +47,11 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
 
         public AppData AppTemperature { get; set; }
 
+        public Action<BindableCollection<RawData>> RawDataReceived { get; set; }
+        public Action<RawData> TemperatureReceived { get; set; }
+        public Action<BindableCollection<AppData>> AppDataReceived { get; set; }
+        public Action<AppData> AppTemperatureReceived { get; set; }
+
         // Empty, not null, until CreateSignals: the application is registered from its
         // constructor, and a null list broke SignalManager.Signals for every source.
         public List<ISignal> Signals { get; set; } = new List<ISignal>();
@@ -161,6 +166,7 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
                                 .FirstOrDefault()
                                 .AddValue(Steps);
                         }
+                        RawDataReceived?.Invoke(RawSignals);
                     }
                     else if (daq == 3)
                     {
@@ -169,6 +175,7 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
                         {
                             Temperature = (double)Temperatur /10.0
                         };
+                        TemperatureReceived?.Invoke(Temperature);
                         Signals
                             .Where(p => p.Name == "Temperature")
                             .FirstOrDefault()
@@ -293,6 +300,8 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
                 AppSignals[i].Name = Signals[i].Name;
                 AppSignals[i].Value = Convert.ToDouble(Signals[i].GetValue());
             }
+            AppDataReceived?.Invoke(AppSignals);
+            AppTemperatureReceived?.Invoke(AppTemperature);
 
             foreach (var sink in _triggerSinks)
             {
