@@ -227,6 +227,14 @@ namespace GALLANIX.DalleNix.ViewModel
             _signals1.Clear();
             var numberOfSignals = _sensor.GetSignals().ToList().Count;
             var mask = numberOfSignals / 2;
+            foreach (var signal in _sensor.GetSignals().Take(mask))
+            {
+                _signals0.Add(new SignalValueViewModel(signal));
+            }
+            foreach (var signal in _sensor.GetSignals().Skip(mask))
+            {
+                _signals1.Add(new SignalValueViewModel(signal));
+            }
         }
         public ObservableCollection<SignalValueViewModel> Signals0 => _signals0;
         public ObservableCollection<SignalValueViewModel> Signals1 => _signals1;

@@ -246,6 +246,39 @@ namespace Tests.ViewModel
         }
 
         [Fact]
+        public void DaltavexLiveView_ShowsTheSensorsSignalsInTwoHalves()
+        {
+            var start = SharedStart.Start;
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Identity("STM8S-CBASE", 1, 0, 800);
+                rig.Slave.Memory[0x01] = new byte[] { 7, 0, 0, 3 };
+                rig.Slave.Memory[0x03] = new byte[] { 1 }.Concat(new byte[30]).ToArray(); // one scan list entry
+                rig.Slave.Memory[0xB0] = SensorRig.Bytes(BitConverter.GetBytes(6u), BitConverter.GetBytes(20240101u), new byte[1]);
+                rig.Slave.Memory[0xA0] = SensorRig.Bytes(new byte[2], BitConverter.GetBytes((ushort)500), BitConverter.GetBytes((ushort)1234), new byte[6]);
+                var sensor = (DaltavexSensor)DaltavexSensorFactory.Create(rig.OpenXcp());
+                try
+                {
+                    sensor.Init();
+                    sensor.SetupRawDataMeasurement();
+                    sensor.StartDaq();
+                    var live = new DaltavexLiveValuesViewModel(sensor); // as DaltavexMeasurementViewModel.StartMeasurement makes it
+                    live.CreateSignals();
+                    var signals = sensor.GetSignals().ToList();
+                    Assert.Equal(signals.Take(signals.Count / 2).Select(s => s.Name), live.Signals0.Select(s => s.Name));
+                    Assert.Equal(signals.Skip(signals.Count / 2).Select(s => s.Name), live.Signals1.Select(s => s.Name));
+                    Assert.True(Until(() => { live.Update(); return live.Signals0[3].Value == "1234"; })); // the ADC
+                    sensor.StopDaq();
+                }
+                finally
+                {
+                    sensor.Deinit();
+                }
+            }
+        }
+
+        [Fact]
         public void TimeMultiplexedMeasurement_GivesEachSelectedSensorItsSlotInTurn_AndAllOnAfterStop()
         {
             var start = SharedStart.Start;
