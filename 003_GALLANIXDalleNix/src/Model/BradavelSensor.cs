@@ -38,17 +38,9 @@ namespace GALLANIX.DalleNix.Model
 
         public string Connection => _port.PortName;
 
-        /// <summary>
-        /// The signals receive the name "Bradavel" here; the later rename in Init does not reach them.
-        /// </summary>
         public BradavelSensor(SerialPort serialPort )
         {
             _port = serialPort;
-            _valueSignal = new SignalManagement.Signal<double>(Name, "Raw");
-            _temperatureSignal = new SignalManagement.Signal<double>(Name, "Temperatur");
-            _positionSignal = new SignalManagement.Signal<double>(Name, "Pos-Mess");
-            _coil1Signal = new SignalManagement.Signal<double>(Name, "Coil0");
-            _coil2Signal = new SignalManagement.Signal<double>(Name, "Coil1");
         }
 
         /// <summary>
@@ -57,10 +49,17 @@ namespace GALLANIX.DalleNix.Model
         /// </summary>
         public void Init()
         {
-            IoC.Get<ISignalManager>().RegisterSignalSource(this);
-            IoC.Get<ISignalManager>().RegisterTriggerSource(this);
             Connect();
             Name = $"BRADAVEL{SerialNumber:00000}";
+            // The signals are created once Name is known, so they carry the device name, and only
+            // then is the sensor registered.
+            _valueSignal = new SignalManagement.Signal<double>(Name, "Raw");
+            _temperatureSignal = new SignalManagement.Signal<double>(Name, "Temperatur");
+            _positionSignal = new SignalManagement.Signal<double>(Name, "Pos-Mess");
+            _coil1Signal = new SignalManagement.Signal<double>(Name, "Coil0");
+            _coil2Signal = new SignalManagement.Signal<double>(Name, "Coil1");
+            IoC.Get<ISignalManager>().RegisterSignalSource(this);
+            IoC.Get<ISignalManager>().RegisterTriggerSource(this);
             StartMeasurement();
         }
 

@@ -175,6 +175,7 @@ namespace Tests.DalleNixModel
                     Assert.Equal(512.0, signals[0].GetValue());
                     Assert.Equal(23.0, signals[1].GetValue());
                     Assert.Equal(40.0, signals[2].GetValue());
+                    Assert.Equal("BRADAVEL01764:Raw", signals[0].FullName); // named as the sensor, not "Bradavel"
                 }
                 finally
                 {
