@@ -243,8 +243,8 @@ namespace GALLANIX.DalleNix.Model
             if(daq == 0)
             {
                 _currentSignal.AddValue((int)BitConverter.ToUInt16(data, 0));
-                _encoderSignal.AddValue((int)BitConverter.ToUInt16(data, 2));
-                _temperatureSignal.AddValue((int)BitConverter.ToUInt16(data, 4));
+                _encoderSignal.AddValue((int)BitConverter.ToInt16(data, 2));
+                _temperatureSignal.AddValue((int)BitConverter.ToInt16(data, 4));
 
                 foreach (var sink in _triggerSinks)
                 {
@@ -258,8 +258,8 @@ namespace GALLANIX.DalleNix.Model
             if (daq == 0)
             {
                 _currentSignal.AddValue(BitConverter.ToUInt16(data, 0));
-                _encoderSignal.AddValue((int)BitConverter.ToUInt16(data, 2));
-                _temperatureSignal.AddValue((int)BitConverter.ToUInt16(data, 4));
+                _encoderSignal.AddValue((int)BitConverter.ToInt16(data, 2));
+                _temperatureSignal.AddValue((int)BitConverter.ToInt16(data, 4));
 
                 foreach (var sink in _triggerSinks)
                 {

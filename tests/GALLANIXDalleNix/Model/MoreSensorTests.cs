@@ -46,10 +46,11 @@ namespace Tests.DalleNixModel
                     Assert.NotEqual(0u, BitConverter.ToUInt32(rig.Slave.Read(0x10 + 4, 4), 0)); // production date stamped
 
                     // Measure all: the same values as a DAQ packet.
-                    rig.Slave.Memory[160] = Bytes(BitConverter.GetBytes((ushort)600), BitConverter.GetBytes((short)5), BitConverter.GetBytes((short)32), new byte[2]);
+                    rig.Slave.Memory[160] = Bytes(BitConverter.GetBytes((ushort)600), BitConverter.GetBytes((short)-300), BitConverter.GetBytes((short)-12), new byte[2]);
                     sensor.StartMeasureAll();
-                    Assert.True(WaitFor(sensor.GetSignals().Last(), 32));
+                    Assert.True(WaitFor(sensor.GetSignals().Last(), -12)); // signed, as polling reads them
                     Assert.Equal(600, sensor.Current);
+                    Assert.Equal(-300, sensor.Encoder);
                 }
                 finally
                 {
