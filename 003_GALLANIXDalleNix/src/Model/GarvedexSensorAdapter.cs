@@ -210,6 +210,9 @@ namespace GALLANIX.DalleNix.Model {
                     _outputSignal.AddValue(_sensor.Output);
                     _thresholdSignal.AddValue(_sensor.DaltavexThreshold);
                     _hysteresisSignal.AddValue(_sensor.DaltavexHysteresis);
+
+                    foreach (var sink in _triggerSinks)
+                        sink.Trigger();
                 }
                 catch (Exception) {
                 }

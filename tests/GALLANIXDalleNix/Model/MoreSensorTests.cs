@@ -279,6 +279,28 @@ namespace Tests.DalleNixModel
         }
 
         [Fact]
+        public void GarvedexAdapterPollingTriggersItsSinks()
+        {
+            using (var rig = new SensorRig())
+            {
+                GarvedexSlave(rig.Slave);
+                var adapter = GarvedexSensorAdapter.Create(rig.Port);
+                var sink = new Tests.SignalManagement.CountingSink(); // as a measurement on LS-Sensor04321:DataReceived subscribes
+                adapter.Subscribe(sink);
+                try
+                {
+                    adapter.Start(false); // raw mode: polling
+                    Assert.True(Tests.ViewModel.PanelTests.Until(() => sink.Count > 0));
+                    adapter.Stop();
+                }
+                finally
+                {
+                    adapter.Close();
+                }
+            }
+        }
+
+        [Fact]
         public void DorravelZaldedexConnectsUnlocksAndPolls()
         {
             using (var rig = new SensorRig(XcpFraming.OneWire))
