@@ -2628,13 +2628,12 @@ namespace GALLANIX.DalleNix.ViewModel
         }
 
         /// <summary>
-        /// All Show methods share the single Visualization slot and create their view model only
-        /// while the slot is empty. Once any visualization exists, choosing another menu entry
-        /// shows the existing one again.
+        /// All Show methods share the single Visualization slot and create their view model unless
+        /// the slot already holds one of that type, which is then shown again.
         /// </summary>
         public void ShowFenlatorVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is FenlatorVisualizationViewModel))
             {
                 Visualization = new FenlatorVisualizationViewModel();
             }
@@ -2644,7 +2643,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowDalrivikVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is DalrivikVisualizationViewModel))
             {
                 Visualization = new DalrivikVisualizationViewModel(this);
             }
@@ -2654,7 +2653,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowBradavelVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is GALLANIX.DalleNix.ViewModel.Visualizations.BradavelVisualizationViewModel))
             {
                 Visualization = new GALLANIX.DalleNix.ViewModel.Visualizations.BradavelVisualizationViewModel();
             }
@@ -2664,7 +2663,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowFairDemoVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is GALLANIX.DalleNix.ViewModel.Visualizations.FairDemoVisualizationViewModel))
             {
                 Visualization = new GALLANIX.DalleNix.ViewModel.Visualizations.FairDemoVisualizationViewModel(this);
             }
@@ -2674,7 +2673,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowAllalorSwitchVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is GALLANIX.DalleNix.ViewModel.Visualizations.AllalorVisualizationViewModel))
             {
                 Visualization = new GALLANIX.DalleNix.ViewModel.Visualizations.AllalorVisualizationViewModel(this);
             }
@@ -2684,7 +2683,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowVelroraVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is VelroraVisualizationViewModel))
             {
                 Visualization = new VelroraVisualizationViewModel(this);
             }
@@ -2707,20 +2706,18 @@ namespace GALLANIX.DalleNix.ViewModel
                 RefreshComports();
             }
             DaltavexSensorViewModels.Clear();
-            if (Visualization == null)
+            if (!(Visualization is TalraroVisualizationV2ViewModel))
             {
                 Visualization = new TalraroVisualizationV2ViewModel(this);
             }
 
-            // The as-cast on the next line needs the slot to hold this type. A different
-            // visualization already in the slot makes the cast null.
             VisualizationVisibility = Visibility.Visible;
             (Visualization as TalraroVisualizationV2ViewModel).Activate();
         }
 
         private void ShowQuavilorVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is QuavilorVisualizationViewModel))
             {
                 Visualization = new QuavilorVisualizationViewModel(this);
             }
@@ -2730,7 +2727,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowSoldetorVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is SoldetorVisualizationViewModel))
             {
                 Visualization = new SoldetorVisualizationViewModel(this);
             }
@@ -2740,7 +2737,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowRangingVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is RangingVisualizationViewModel))
             {
                 Visualization = new RangingVisualizationViewModel(this);
             }
@@ -2750,12 +2747,11 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowSFSisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is SOLLAVOVisualizationViewModel))
             {
                 Visualization = new SOLLAVOVisualizationViewModel(this);
             }
 
-            // The as-cast on the next line needs the slot to hold this type.
             VisualizationVisibility = Visibility.Visible;
             (Visualization as SOLLAVOVisualizationViewModel).Activate();
         }
@@ -2774,7 +2770,7 @@ namespace GALLANIX.DalleNix.ViewModel
             }
             DaltavexSensorViewModels.Clear();
 
-            if (Visualization == null)
+            if (!(Visualization is TalraroVisualizationV2ViewModel))
             {
                 Visualization = new TalraroVisualizationV2ViewModel(this);
             }
@@ -2785,12 +2781,11 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void ShowAquariumVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is AquariumVisualizationViewModel))
             {
                 Visualization = new AquariumVisualizationViewModel(this);
             }
 
-            // The as-cast on the next line needs the slot to hold this type.
             VisualizationVisibility = Visibility.Visible;
             (Visualization as AquariumVisualizationViewModel).Activate();
         }
@@ -2813,12 +2808,12 @@ namespace GALLANIX.DalleNix.ViewModel
         }
 
         /// <summary>
-        /// Created only once. It is also added as an auxiliary tile, followed by a measurement
-        /// refresh.
+        /// Created unless the slot already holds one. It is then also added as an auxiliary tile,
+        /// followed by a measurement refresh.
         /// </summary>
         public void ShowSlideVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is DualSlideViewModel))
             {
                 var vm = new DualSlideViewModel();
                 Visualization = vm;
@@ -2834,7 +2829,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         /// <summary>
         /// Only hides the view. The view model stays in the slot with its state and is reused by
-        /// the next Show call.
+        /// the next Show call of its type.
         /// </summary>
         public void ExitVisualization()
         {
@@ -2880,7 +2875,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         private void ShowTwinDosVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is TwinDosVisualizationViewModel))
             {
                 Visualization = new TwinDosVisualizationViewModel(this);
             }
@@ -2891,7 +2886,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         private void ShowTorritoVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is TorritoVisualizationViewModel))
             {
                 Visualization = new TorritoVisualizationViewModel(this);
             }
@@ -2901,7 +2896,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         private void ShowDorravelSyphonVisualization()
         {
-            if (Visualization == null)
+            if (!(Visualization is DorravelSyphonViewModel))
             {
                 Visualization = new DorravelSyphonViewModel(this);
             }
@@ -2925,7 +2920,7 @@ namespace GALLANIX.DalleNix.ViewModel
             }
             DaltavexSensorViewModels.Clear();
 
-            if (Visualization == null)
+            if (!(Visualization is GenericVisualizationViewModel))
             {
                 Visualization = new GenericVisualizationViewModel(this, vc);
             }
