@@ -854,6 +854,7 @@ namespace GALLANIX.DalleNix.ViewModel
             AddSensorMenuItem("Auto Detect", AutoDetectStart);
             AddSensorMenuItem("Bradavel", CreateBradavelSensor);
             AddSensorMenuItem("Bubble", CreateBubbleSensor);
+            AddSensorMenuItem("Callavik", CreateCallavikSensor);
             AddSensorMenuItem("CorTec", CreateCorTecSensor);
             AddSensorMenuItem("Cortec STM32", CreateCortecSTM32Sensor);
             AddSensorMenuItem("DOA", CreateDOA);
@@ -990,6 +991,17 @@ namespace GALLANIX.DalleNix.ViewModel
             var bubbleSensorViewModel = new BubbleSensorViewModel(new BubbleSensor(comport));
             DaltavexSensorViewModels.Add(bubbleSensorViewModel);
             SensorScreensMenu.Add(bubbleSensorViewModel);
+            foreach (var screen in MeasurementViewModels)
+            {
+                (screen as MeasurementViewModel)?.Update();
+            }
+        }
+
+        private void CreateCallavikSensor(string comPort)
+        {
+            var callavikViewModel = new CallavikSensorViewModel(new CallavikRawDataLogger(comPort));
+            DaltavexSensorViewModels.Add(callavikViewModel);
+            SensorScreensMenu.Add(callavikViewModel);
             foreach (var screen in MeasurementViewModels)
             {
                 (screen as MeasurementViewModel)?.Update();
