@@ -1,5 +1,9 @@
 using System;
+using System.Globalization;
+using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Caliburn.Micro;
 using Gallanix.Components.Keyence;
 using Gallanix.Components.Keysight;
@@ -7,6 +11,7 @@ using Gallanix.Components.RS;
 using Gallanix.Equipment.Rigol;
 using NationalInstruments.VisaNS;
 using SignalManagement;
+using Tests.Xcp;
 using Xunit;
 
 namespace Tests.Gallanix
@@ -172,6 +177,39 @@ namespace Tests.Gallanix
             LKIF2.SimulatedDistance = 12.5;
             var laser = new LKG5000();
             Assert.Equal(12.5, laser.LaserWay);
+        }
+
+        /// <summary>
+        /// Init finds its port in the Windows registry and Mono's SerialPort raises no DataReceived:
+        /// the test gives the laser the port Init opens, on a pty, and calls its handler.
+        /// </summary>
+        [Fact]
+        public void LKG5000_ParsesItsReadingInvariantOnACommaDecimalMachine()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            using (var pty = new PtyPair())
+            using (var head = new SerialPort(pty.DevicePort, 9600))
+            using (var port = new SerialPort(pty.HostPort, 9600))
+            {
+                head.Open();
+                port.Open();
+                var laser = new LKG5000();
+                typeof(LKG5000).GetField("_serialPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(laser, port);
+                head.Write("12.345");
+                for (var i = 0; i < 200 && port.BytesToRead < 6; i++) Thread.Sleep(10);
+                try
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    var received = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { SerialData.Chars }, null);
+                    typeof(LKG5000).GetMethod("SerialPortDataReceived", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(laser, new[] { port, received });
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+
+                Assert.Equal(12.345, laser.LaserWay);
+            }
         }
     }
 }

@@ -1932,7 +1932,9 @@ namespace GALLANIX.DalleNix.ViewModel
         {
             var loadedDeviceCount = DeviceViewModels.Where(m => m is KeyenceG5000ViewModel);
 
-            KeyenceG5000ViewModel keyenceGK5000 = new KeyenceG5000ViewModel(new LKG5000());
+            var lkg5000 = new LKG5000();
+            lkg5000.Init();
+            KeyenceG5000ViewModel keyenceGK5000 = new KeyenceG5000ViewModel(lkg5000);
             DeviceViewModels.Add(keyenceGK5000);
             AuxillaryScreensMenu.Add(keyenceGK5000);
             foreach (var screen in MeasurementViewModels)

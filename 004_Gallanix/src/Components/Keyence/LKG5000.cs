@@ -97,7 +97,7 @@ namespace Gallanix.Components.Keyence
         }
         /// <summary>
         /// SerialPort raises this on a worker thread. All buffered text is parsed as one number
-        /// with the current culture.
+        /// with the invariant culture.
         /// </summary>
         private void SerialPortDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -107,7 +107,7 @@ namespace Gallanix.Components.Keyence
                 return;
             }
 
-            _laserWay.AddValue(Convert.ToDouble(_serialPort.ReadExisting()));
+            _laserWay.AddValue(Convert.ToDouble(_serialPort.ReadExisting(), System.Globalization.CultureInfo.InvariantCulture));
 
             // Sinks fire after the new value is stored, so they see this reading.
             foreach (var sink in _triggerSinks)
