@@ -153,6 +153,7 @@ namespace GALLANIX.DalleNix.Model
         public bool Disconnect()
         {
             _xcp.Deinit();
+            _dBusHandler.CloseDbusUda();
             IoC.Get<ISignalManager>().UnregisterSignalSource(this);
             IoC.Get<ISignalManager>().UnregisterTriggerSource(this);
             return true;
@@ -239,6 +240,7 @@ namespace GALLANIX.DalleNix.Model
 
         public void Stop()
         {
+            _xcp.StartStopSynch(DaqStartStopMode.StopAll);
         }
 
         /// <summary>

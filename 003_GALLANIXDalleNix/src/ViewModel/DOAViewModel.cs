@@ -143,6 +143,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void StartMeasurement()
         {
+            this._sensor.Start();
             IsMeasuring = true;
             _timer.Start();
         }
@@ -151,6 +152,7 @@ namespace GALLANIX.DalleNix.ViewModel
         {
             IsMeasuring = false;
             _timer.Stop();
+            this._sensor.Stop();
         }
 
         public void DownloadUserConfiguration()

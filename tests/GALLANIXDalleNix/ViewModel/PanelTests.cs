@@ -5,8 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Caliburn.Micro;
+using Dorravel.Pellelix.DBusWrapper;
 using ClimateContoller;
 using GALLANIX.DalleNix.Model;
 using GALLANIX.DalleNix.ViewModel;
@@ -194,6 +196,31 @@ namespace Tests.ViewModel
             finally
             {
                 IoC.Get<ISignalManager>().UnregisterSignalSource(device);
+            }
+        }
+
+        [Fact]
+        public void DoaPanel_StartRunsTheDaq_StopEndsIt_DisconnectFreesTheDBus()
+        {
+            var start = SharedStart.Start;
+            RuntimeHelpers.RunClassConstructor(typeof(Tests.DBus.DBusTests).TypeHandle); // loads the stand-in D-Bus driver
+            using (var rig = new SensorRig())
+            {
+                rig.Slave.BlockAddresses = true;
+                rig.Identity("DOA_2021", 2, 0, 5);
+                rig.Slave.Memory[0xA0] = SensorRig.Bytes(BitConverter.GetBytes((ushort)700), new byte[14]);
+                var module = new DOAModule(rig.Port); // as the shell's CreateDOA makes it
+                module.Init();
+                var panel = new DOAViewModel(module);
+                panel.Connect();
+                Assert.True(panel.IsDBusConnected);
+
+                panel.StartMeasurement();
+                Assert.True(SensorRig.WaitFor(module.GetSignals().First(), 700u));
+                panel.StopMeasurement();
+                Assert.False(rig.Slave.DaqRunning);
+                panel.Disconnect(); // as the shell's Remove does
+                Assert.All(DBusDevice.AvailablePorts, p => Assert.False(p.Locked));
             }
         }
 
