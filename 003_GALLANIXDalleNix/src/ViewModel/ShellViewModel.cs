@@ -2223,7 +2223,7 @@ namespace GALLANIX.DalleNix.ViewModel
                         {
                             signal.IsChecked = true;
                         }
-                        if (signal.Name.StartsWith("Vötsch"))
+                        if (signal.Name.StartsWith("VC7018"))
                         {
                             signal.IsChecked = true;
                         }
@@ -2311,6 +2311,8 @@ namespace GALLANIX.DalleNix.ViewModel
                             }
                         }
                     }
+
+                    ApplyMetadata(measurement);
 
                     MeasurementViewModels.Add(measurement);
                     AuxillaryScreensMenu.Add(measurement);
