@@ -1985,7 +1985,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
 
         /// <summary>
-        /// Same once-only rule, keyed on "RSHMC8043" in the view model name.
+        /// Same once-only rule, keyed on "RsHmc8043" in the view model name.
         /// </summary>
         public void CreateRSHMC8043()
         {
@@ -1994,7 +1994,7 @@ namespace GALLANIX.DalleNix.ViewModel
             var configurations = IoC.Get<ConfigurationManager>().GetConfigurations<RsHmc8043Configuration>().Count();
             if (configurations > 0)
             {
-                if (deviceViewModels.Where(m => ((RSHMC8043ViewModel)m).Name.Contains("RSHMC8043")).Count() == 0)
+                if (deviceViewModels.Where(m => ((RSHMC8043ViewModel)m).Name.Contains("RsHmc8043")).Count() == 0)
                 {
                     foreach (var configuration in IoC.Get<ConfigurationManager>().GetConfigurations<RsHmc8043Configuration>())
                     {
