@@ -1203,8 +1203,7 @@ namespace GALLANIX.DalleNix.ViewModel
         /// <summary>
         /// Every detected port is marked connectable first, so each one found is attempted. The
         /// first substring that matches the lowercased device name decides the sensor type, so the
-        /// order of the checks matters. Names that match none are skipped. Unlike AutoConnect, this
-        /// method does not match "standard" or "selnobex".
+        /// order of the checks matters. Names that match none are skipped.
         /// </summary>
         public void AutoConnectAll()
         {
@@ -1228,7 +1227,8 @@ namespace GALLANIX.DalleNix.ViewModel
                         CreateRenveniaSensor(comPortDescription.ComPort);
                     }
                     else if (comPortDescription.ConnectedDeviceName.ToLower().Contains("zaldedex") ||
-                             comPortDescription.ConnectedDeviceName.ToLower().Contains("drip"))
+                             comPortDescription.ConnectedDeviceName.ToLower().Contains("drip") ||
+                             comPortDescription.ConnectedDeviceName.ToLower().Contains("standard"))
                     {
                         CreateDaltavexSensorOneWire(comPortDescription.ComPort);
                     }
@@ -1236,11 +1236,12 @@ namespace GALLANIX.DalleNix.ViewModel
                     {
                         CreateJalsaRaSensor(comPortDescription.ComPort);
                     }
-                    else if (comPortDescription.ConnectedDeviceName.ToLower().Contains("allalor"))
+                    else if (comPortDescription.ConnectedDeviceName.ToLower().Contains("allalor") ||
+                             comPortDescription.ConnectedDeviceName.ToLower().Contains("selnobex"))
                     {
                         CreateDaltavexSensor(comPortDescription.ComPort);
                     }
-                    else if (comPortDescription.ConnectedDeviceName.ToLower().Contains("lighting"))
+                    else if (comPortDescription.ConnectedDeviceName.ToLower().Contains("garrara"))
                     {
                         CreateGarraRaSensor(comPortDescription.ComPort);
                     }
@@ -1293,7 +1294,7 @@ namespace GALLANIX.DalleNix.ViewModel
                             {
                                 CreateDaltavexSensor(cp.ComPort);
                             }
-                            else if (cp.ConnectedDeviceName.ToLower().Contains("lighting"))
+                            else if (cp.ConnectedDeviceName.ToLower().Contains("garrara"))
                             {
                                 CreateGarraRaSensor(cp.ComPort);
                             }
