@@ -2963,13 +2963,13 @@ namespace GALLANIX.DalleNix.ViewModel
             {
                 collection = AuxillaryScreens;
                 columns = ColumnsAux;
-                rows = RowsAux;
+                rows = ((collection.Count - 1) / columns) + 1;
             }
             else if (SensorScreensMenu.Contains(screen))
             {
                 collection = SensorScreens;
                 columns = ColumnsSensor;
-                rows = RowsSensor;
+                rows = ((collection.Count - 1) / columns) + 1;
             }
 
             if (collection != null)
