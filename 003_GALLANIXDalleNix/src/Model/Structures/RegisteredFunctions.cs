@@ -53,7 +53,7 @@ namespace GALLANIX.DalleNix.Model.Structures
                 res.AddToResult("################### Measurement Help #####################");
                 res.AddToResult("##########################################################");
                 res.AddToResult("Measurement#CREATE#Measurement1 \t:Create Measurement1");
-                res.AddToResult("Measurement#Measurement1#NAME#Default \t:Change the name of measurement <Default> ");
+                res.AddToResult("Measurement#Measurement1#CHANGE#Default \t:Change the name of measurement <Default> ");
                 res.AddToResult("Measurement#Measurement1#START \t:Start Measurement Measurement1 ");
                 res.AddToResult("Measurement#Measurement1#STOP \t:Stop Measurement Measurement1 ");
                 res.AddToResult("Measurement#Measurement1#TRIGGER#0 \t:Set the Trigger option of Measurement1 from 0 to N ");
@@ -75,7 +75,7 @@ namespace GALLANIX.DalleNix.Model.Structures
             }
             else
             {
-                var measurementViewModel = _shellViewModel.AuxillaryScreens.Where(a => a.DisplayName == "Measurement").OfType<MeasurementViewModel>().ToList().Where(m => m.Name == _message[1]).FirstOrDefault();
+                var measurementViewModel = _shellViewModel.MeasurementViewModels.OfType<MeasurementViewModel>().ToList().Where(m => m.Name == _message[1]).FirstOrDefault();
 
                 if (measurementViewModel != null)
                 {
@@ -257,7 +257,7 @@ namespace GALLANIX.DalleNix.Model.Structures
                 res.AddToResult("###################### Sensor Help #######################");
                 res.AddToResult("##########################################################");
                 res.AddToResult("Sensor#AutoDetect \t:starts auto detection and list them");
-                res.AddToResult("Sensor#AutoConnect#All \t:detects available sensors and connect automatically all of them ");
+                res.AddToResult("Sensor#AutoConnect#ALL \t:detects available sensors and connect automatically all of them ");
                 res.AddToResult("Sensor#List \t:List of connected sensors");
                 res.AddToResult("Sensor#Connect#Fenririo#COM23 \t:Start a connection to Fenririo Sensor at ComPort 23 ");
                 res.AddToResult("Sensor#Sensor1#StartMeasurement \t:Start Measurement of Sensor1 ");
