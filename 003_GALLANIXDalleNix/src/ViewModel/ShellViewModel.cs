@@ -395,6 +395,11 @@ namespace GALLANIX.DalleNix.ViewModel
                 Directory.CreateDirectory(Settings.Default.ConfigurationDirectory);
             }
 
+            if (!Directory.Exists(Settings.Default.LoggingDirectory))
+            {
+                Directory.CreateDirectory(Settings.Default.LoggingDirectory);
+            }
+
             FileInfo genericDeviceConfigFile =
                 new FileInfo(Path.Combine(Settings.Default.ConfigurationDirectory, "GenericDevices.xml"));
             if (genericDeviceConfigFile.Exists)
