@@ -37,7 +37,7 @@ namespace GALLANIX.DalleNix.Model
         public BubbleSensor(string port)
         {
             this.Connection = port;
-            // Name was never set, and the measurement panel lists every registered source by name.
+            // The measurement panel lists every registered source by this name.
             this.Name = "Bubble_" + port;
             // 115200 baud, with the default 8 data bits.
             this._serialPort = new SerialPort(port, 115200);

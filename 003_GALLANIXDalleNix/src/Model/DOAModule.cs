@@ -126,12 +126,12 @@ namespace GALLANIX.DalleNix.Model
             _serialPort.Open();
             // Drops anything already queued, so reading starts with data received after opening.
             _serialPort.DiscardInBuffer();
-            // The D-Bus handler was never made, so every door command threw; its parameter tables
-            // are in the configuration directory.
+            // The door commands go through this D-Bus handler; its parameter tables are in the
+            // configuration directory.
             _dBusHandler = new DBusHandler(IoC.Get<ConfigurationManager>().ConfigurationDirectory.FullName);
 
-            // Name was never set: the signals carried no device name and the measurement panel,
-            // which lists every registered source by name, failed on it.
+            // The signals carry this device name, and the measurement panel lists every registered
+            // source by it.
             Name = "DOA_" + comPort;
             _callavikSignal0 = new Signal<uint>(Name, "Callavik0");
             _callavikSignal1 = new Signal<uint>(Name, "Callavik1");
@@ -196,7 +196,7 @@ namespace GALLANIX.DalleNix.Model
 
         public void Init()
         {
-            // The XCP link was never made, so every XCP call threw; it runs on the module's port.
+            // The XCP link runs on the module's port.
             _xcp = new XcpProtocol(new Gallanix.Framework.Xcp.Transport.Rs232XTransport(_serialPort));
             _xcp.Start();
             if (_xcp.Connect())

@@ -36,8 +36,8 @@ namespace GALLANIX.DalleNix.Model.TouchThroughMetal
         {
             if (_xcp.Connect())
             {
-                // The serial number is read first (it was never read, so every sensor was "TTM0000"),
-                // then padded to four digits, so serial 7 gives "TTM0007".
+                // The serial number is read first, then padded to four digits, so serial 7 gives
+                // "TTM0007".
                 LoadSoftwareInformation();
                 Name = $"TTM{SerialNumber:0000}";
 
