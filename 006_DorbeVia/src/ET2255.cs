@@ -150,8 +150,7 @@ namespace DorbeVia
 
         public IEnumerable<ISignal> GetSignals()
         {
-            // Only the output signals are returned.
-            return _digitalOutputs.Select(c => c.Signal);
+            return _digitalOutputs.Select(c => c.Signal).Concat(_digitalInputs.Select(c => c.Signal));
         }
     }
 }

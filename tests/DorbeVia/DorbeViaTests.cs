@@ -35,6 +35,7 @@ namespace Tests.DorbeVia
                 TestIoC.Eventually(() => module.Read(1) && module.Read(6));
                 Assert.False(module.Read(0));
                 Assert.Equal(1, module.DigitalInputs[6].Signal.GetValue());
+                Assert.Contains(module.DigitalInputs[6].Signal, sm.Signals);
                 Assert.True(module.ReadOutputState(2));
                 Assert.Equal(1, module.DigitalOutputs[2].Signal.GetValue());
 
