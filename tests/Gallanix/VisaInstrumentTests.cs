@@ -39,6 +39,8 @@ namespace Tests.Gallanix
             Assert.Equal("3.3", dp["SOUR1:VOLT"]);
             Assert.Equal("0.5", dp["SOUR1:CURR"]);
             Assert.Equal("12", dp["SOUR3:VOLT"]);
+            Assert.Equal(3.3, Bench.Value(supply, "CH1:VSET"));
+            Assert.Equal(0.5, Bench.Value(supply, "CH1:ISET"));
             Assert.True(channels[0].Output);
             Assert.False(channels[1].Output); // OUTP:STAT? CH2 unanswered
             channels[1].Output = true;

@@ -47,6 +47,7 @@ namespace Gallanix.Equipment.Rigol
          set
          {
             _voltage = value;
+            _voltageSignal.AddValue(_voltage);
             // Invariant culture keeps a dot decimal separator, so 3.3 is never sent as "3,3" under
             // a comma locale.
             string command = _voltage.ToString(CultureInfo.InvariantCulture);
@@ -59,6 +60,7 @@ namespace Gallanix.Equipment.Rigol
          set
          {
             _current = value;
+            _currentSignal.AddValue(_current);
             string command = _current.ToString(CultureInfo.InvariantCulture);
             _commander.ExecuteCommand($"SOUR{_index}:CURR {command}");
          }
