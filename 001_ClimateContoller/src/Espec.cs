@@ -63,18 +63,18 @@ namespace ClimateContoller
         }
 
         /// <summary>
-        /// A reply too short to split gives zeros rather than an exception, and those zeros are
-        /// published.
+        /// A reply too short to split (such as NA:DATA NOT READY) publishes nothing and keeps the
+        /// last readings, as a reply that does not parse does.
         /// </summary>
         private void ReadActualValues()
         {
             try
             {
                 double temperatureActual, temperatureDesired;
-                _protocol.MonitorTemperature(out temperatureActual, out temperatureDesired);
+                if (!_protocol.MonitorTemperature(out temperatureActual, out temperatureDesired)) return;
 
                 double humidityActual, humidityDesired;
-                _protocol.MonitorHumidity(out humidityActual, out humidityDesired);
+                if (!_protocol.MonitorHumidity(out humidityActual, out humidityDesired)) return;
 
                 DesiredTemperature = temperatureDesired;
                 ActualTemperature = temperatureActual;

@@ -120,7 +120,7 @@ namespace Tests.ClimateContoller
         }
 
         [Fact]
-        public void Espec_NoChamber_ConnectFails_BadReplyLeavesPollingAlive()
+        public void Espec_NoChamber_ConnectFails_BadOrNotReadyReplyKeepsLastReadings()
         {
             Assert.Throws<SocketException>(() => new EspecTcpTransport("127.0.0.1").Connect());
 
@@ -137,6 +137,9 @@ namespace Tests.ClimateContoller
                     Assert.Equal(0.0, Value(manager, "Espec:H_Actual"));
                     peer.Replies["TEMP?"] = "20.0,25.0";
                     Assert.True(WaitFor(() => Value(manager, "Espec:H_Actual") == 40.0));
+                    peer.Replies["TEMP?"] = peer.Replies["HUMI?"] = "NA:DATA NOT READY";
+                    Thread.Sleep(400);
+                    Assert.Equal(new[] { 20.0, 40.0 }, new[] { "Espec:T_Actual", "Espec:H_Actual" }.Select(n => Value(manager, n)));
                 }
                 finally
                 {
