@@ -98,12 +98,12 @@ namespace UniversalRobots
                     // Update inputs and X, Y, Z
                     try
                     {
-                        // Registers 400..402 are unsigned 16-bit, so X, Y and Z arrive as
-                        // 0..65535.
+                        // Registers 400..402 hold the tool position X, Y and Z in 0.1 mm as signed
+                        // 16-bit values, so 63536 is -2000 (-200 mm).
                         var coordinates = _master.ReadHoldingRegisters(255, 400, 3);
-                        _xSignal.AddValue(coordinates[0]);
-                        _ySignal.AddValue(coordinates[1]);
-                        _zSignal.AddValue(coordinates[2]);
+                        _xSignal.AddValue((Int16)coordinates[0]);
+                        _ySignal.AddValue((Int16)coordinates[1]);
+                        _zSignal.AddValue((Int16)coordinates[2]);
 
                         // Show input bits
                         var receivedInputs = _master.ReadHoldingRegisters(255, 0, 1);

@@ -24,7 +24,7 @@ namespace Tests.UniversalRobots
             using (var arm = new ModbusServer(configuration.RobotIpAddress, 502, 255))
             {
                 var armStore = arm.Slave.DataStore;
-                armStore.HoldingRegisters.WritePoints(400, new ushort[] { 11, 22, 65535 });
+                armStore.HoldingRegisters.WritePoints(400, new ushort[] { 11, 63536, 65535 });
                 armStore.HoldingRegisters.WritePoints(0, new ushort[] { 0x0081 });
 
                 var robot = new Robot(configuration);
@@ -39,7 +39,8 @@ namespace Tests.UniversalRobots
                     TestIoC.Eventually(() => robot.ActualPosition == 1234);
                     Assert.Equal(1234, Value("ActualPostion"));
                     Assert.Equal(11, Value("X"));
-                    Assert.Equal(65535, Value("Z"));
+                    Assert.Equal(-2000, Value("Y"));
+                    Assert.Equal(-1, Value("Z"));
                     Assert.Equal((ushort)0x0081, Value("Inputs"));
 
                     robot.DesiredPosition = 70000;
