@@ -47,6 +47,8 @@ namespace Tests.Gallanix
             Assert.False(SimulatedDaq.GetLine("BenchDev/port0/line0"));
             Assert.True(SimulatedDaq.GetLine("BenchDev/port0/line1"));
             Assert.Equal(1, (int)Signal("Direction"));
+            _bench.Trigger();
+            Assert.Equal(8, SimulatedDaq.GetVoltage("BenchDev/ao0"), 6); // 200 N at factor 25
             _bench.DesiredForce = 50;
             _bench.Trigger();
             Assert.Equal(2, SimulatedDaq.GetVoltage("BenchDev/ao0"), 6);

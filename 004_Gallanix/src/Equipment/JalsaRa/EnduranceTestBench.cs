@@ -90,6 +90,7 @@ namespace Gallanix.Equipment.JalsaRa
             {
                 _direction = value;
                 _channelGroup.SelectChannel(_direction);
+                DesiredForce = _force;
                 // Direction is published as the position of the name in ChannelNames; a name not
                 // in the group yields -1.
                 _directionSignal.AddValue(_channelGroup.ChannelNames.ToList().IndexOf(_direction));
