@@ -32,7 +32,7 @@ namespace SignalManagement
         {
             get
             {
-                return this._actualValue.ToString();
+                return this._actualValue?.ToString() ?? "";
             }
         }
 
@@ -52,7 +52,7 @@ namespace SignalManagement
 
         public override string ToString()
         {
-            return this._actualValue.ToString();
+            return this._actualValue?.ToString() ?? "";
         }
 
         public void AddValue(object value)

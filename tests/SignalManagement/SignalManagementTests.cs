@@ -78,14 +78,15 @@ namespace Tests.SignalManagement
             var manager = new SignalManager();
             var temperature = new Signal<double>("Chamber", "Temp");
             var mode = new Signal<int>("Chamber", "Mode");
+            var status = new Signal<string>("Chamber", "Status");
             var wave = new TestBlockSignal("Scope", "Wave");
-            manager.RegisterSignalSource(new TestSource("Chamber", temperature, mode));
+            manager.RegisterSignalSource(new TestSource("Chamber", temperature, mode, status));
             manager.RegisterSignalSource(new TestSource("Scope", wave));
             var directory = NewDirectory();
 
             var measurement = new Measurement("run") { LoggingDirectory = directory, IncludeDeviceNames = true };
             measurement.Metadata.Add("Comment:\tnone");
-            foreach (var name in new[] { "Chamber:Temp", "Chamber:Mode", "Scope:Wave" })
+            foreach (var name in new[] { "Chamber:Temp", "Chamber:Mode", "Chamber:Status", "Scope:Wave" })
             {
                 measurement.AddSignal(manager.Signals.First(s => s.FullName == name));
             }
@@ -100,15 +101,16 @@ namespace Tests.SignalManagement
             measurement.Trigger();
             Assert.True(WaitFor(() => ReadLines(file).Length == 3));
             temperature.AddValue(22.5);
+            status.AddValue("OPEN");
             measurement.Trigger();
             Assert.True(WaitFor(() => ReadLines(file).Length == 4));
             manager.StopLogging();
 
             var lines = ReadLines(file);
             Assert.Equal("*\tComment:\tnone", lines[0]);
-            Assert.Equal("Time(ms)\tChamber:Temp\tChamber:Mode\t", lines[1]);
-            Assert.EndsWith("\t21.5\t3\t", lines[2]);
-            Assert.EndsWith("\t22.5\t3\t", lines[3]);
+            Assert.Equal("Time(ms)\tChamber:Temp\tChamber:Mode\tChamber:Status\t", lines[1]);
+            Assert.EndsWith("\t21.5\t3\t\t", lines[2]); // a string signal without a value gives an empty cell
+            Assert.EndsWith("\t22.5\t3\tOPEN\t", lines[3]);
             var blockDirectory = file.Substring(0, file.Length - 4);
             Assert.True(WaitFor(() => Directory.GetFiles(blockDirectory, "*.csv").Length == 1));
             var block = Directory.GetFiles(blockDirectory, "*.csv").Single();
