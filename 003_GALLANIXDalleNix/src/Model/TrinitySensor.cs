@@ -709,8 +709,6 @@ namespace GALLANIX.DalleNix.Model
 
       var signalSource = Application as ISignalSource;
 
-      signals.Clear();
-
       if (signalSource != null)
       {
         signals.AddRange(signalSource.GetSignals());

@@ -236,6 +236,9 @@ namespace Tests.DalleNixModel
                     sensor.SetupRawDataMeasurement();
                     sensor.StartDaq();
                     var raw = (ScanSignalList2)sensor.GetSignalLists().Single();
+                    var offered = sensor.GetSignals().ToList(); // the sensor's own signals, then the application's
+                    Assert.Equal(raw.Adc, offered.Single(s => s.Name == "Adc_0"));
+                    Assert.Equal(application.GetSignals(), offered.Skip(offered.Count - application.GetSignals().Count()));
                     Assert.True(WaitFor(raw.Adc, (ushort)1900));
                     Assert.Equal((short)12, raw.Dac.GetValue());
                     sensor.StopDaq();
