@@ -136,6 +136,7 @@ namespace GALLANIX.DalleNix.ViewModel
         _sensor.MeasurementMode = CallavikMeasurementMode.Sequential;
 
       _sensor.MeasurementTime = MeasurementTime;
+      _sensor.Configure();
     }
 
     public void Disconnect()

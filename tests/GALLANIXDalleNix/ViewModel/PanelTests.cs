@@ -224,6 +224,27 @@ namespace Tests.ViewModel
             }
         }
 
+        [Fact]
+        public void CallavikPanel_ConfigureSendsModeAndTimeToTheDevice()
+        {
+            var start = SharedStart.Start;
+            using (var rig = new SensorRig())
+            {
+                var panel = new CallavikSensorViewModel(new CallavikRawDataLogger(rig.Port)); // as the shell's CreateCallavikSensor makes it
+                try
+                {
+                    panel.IsModeParallelSelected = true;
+                    panel.MeasurementTime = 300;
+                    panel.Configure();
+                    Assert.Equal(new byte[] { (byte)CallavikMeasurementMode.Parallel, 44 }, rig.Slave.Read(0, 2)); // the time's low byte
+                }
+                finally
+                {
+                    panel.Disconnect();
+                }
+            }
+        }
+
         /// <summary>A Duotec sensor on the rig (scan list of three entries, two active), connected as the shell's CreateSensor(port) does.</summary>
         private static DuotecSensor Duotec(SensorRig rig, uint serial)
         {
