@@ -193,6 +193,12 @@ namespace GALLANIX.DalleNix.Model
         public void Stop()
         {
             _pollingActive = false;
+            if (_pollingTask == null)
+            {
+                // "measure all" streams through the DAQ list, not the polling task
+                _xcp.StartStopSynch(DaqStartStopMode.StopAll);
+                return;
+            }
             // Waits at most 2 s, and the reference is dropped whether or not the loop has ended.
             _pollingTask.Wait(2000);
             _pollingTask = null;

@@ -51,6 +51,8 @@ namespace Tests.DalleNixModel
                     Assert.True(WaitFor(sensor.GetSignals().Last(), -12)); // signed, as polling reads them
                     Assert.Equal(600, sensor.Current);
                     Assert.Equal(-300, sensor.Encoder);
+                    sensor.Stop(); // ends the DAQ streaming
+                    Assert.False(rig.Slave.DaqRunning);
                 }
                 finally
                 {
