@@ -1939,7 +1939,15 @@ namespace GALLANIX.DalleNix.ViewModel
             var loadedDeviceCount = DeviceViewModels.Where(m => m is KeyenceG5000ViewModel);
 
             var lkg5000 = new LKG5000();
-            lkg5000.Init();
+            try
+            {
+                lkg5000.Init();
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show($"Error creating Keyence GK5000: {e.Message}");
+                return;
+            }
             KeyenceG5000ViewModel keyenceGK5000 = new KeyenceG5000ViewModel(lkg5000);
             DeviceViewModels.Add(keyenceGK5000);
             AuxillaryScreensMenu.Add(keyenceGK5000);
@@ -2728,13 +2736,13 @@ namespace GALLANIX.DalleNix.ViewModel
                 RefreshComports();
             }
             DaltavexSensorViewModels.Clear();
-            if (!(Visualization is TalraroVisualizationV2ViewModel))
+            if (!(Visualization is TalraroVisualizationViewModel))
             {
-                Visualization = new TalraroVisualizationV2ViewModel(this);
+                Visualization = new TalraroVisualizationViewModel(this);
             }
 
             VisualizationVisibility = Visibility.Visible;
-            (Visualization as TalraroVisualizationV2ViewModel).Activate();
+            (Visualization as TalraroVisualizationViewModel).Activate();
         }
 
         private void ShowQuavilorVisualization()
