@@ -86,9 +86,10 @@ namespace GALLANIX.DalleNix.Model.Structures
                             res.AddToResult("Measurement Name " + _message[1] + " is changed to " + _message[3] + ".");
                             break;
                         case "COMMENT":
-                            measurementViewModel.Comment = _message[3];
+                            if (_message[3] != "Get")
+                                measurementViewModel.Comment = _message[3];
                             measurementViewModel.NotifyOfPropertyChange("Comment");
-                            res.AddToResult("Measurement Comment " + _message[3] + " is updated.");
+                            res.AddToResult("Measurement Comment " + measurementViewModel.Comment + " is updated.");
                             break;
                         case "INCLUDEDEVICENAMES":
                             if (_message[3] == "1" || _message[3] == "0")
@@ -177,6 +178,10 @@ namespace GALLANIX.DalleNix.Model.Structures
                                 }
                                 res.AddToResult("##########################################################");
                             }
+                            else if (_message[3] == "Get")
+                            {
+                                res.AddToResult("Measurement " + _message[1] + " trigger source is set as " + measurementViewModel.TriggerSource?.TriggerSourceName);
+                            }
                             else
                             {
                                 measurementViewModel.TriggerSource = measurementViewModel.TriggerSources[int.Parse(_message[3])];
@@ -184,7 +189,7 @@ namespace GALLANIX.DalleNix.Model.Structures
                             }
                             break;
                         case "STARTAFTER":
-                            int time = int.Parse(_message[3]);
+                            int time = _message[3] != "Get" ? int.Parse(_message[3]) : measurementViewModel.DelayedStart ? measurementViewModel.DelayedStartSeconds : 0;
                             if (time > 0)
                             {
                                 measurementViewModel.DelayedStart = true;
@@ -198,7 +203,7 @@ namespace GALLANIX.DalleNix.Model.Structures
                             }
                             break;
                         case "AUTOSTOP":
-                            int timeout = int.Parse(_message[3]);
+                            int timeout = _message[3] != "Get" ? int.Parse(_message[3]) : measurementViewModel.AutoStop ? measurementViewModel.AutoStopSeconds : 0;
                             if (timeout > 0)
                             {
                                 measurementViewModel.AutoStop = true;
@@ -250,6 +255,17 @@ namespace GALLANIX.DalleNix.Model.Structures
                     _shellViewModel.AutoConnectAll();
                     res.AddToResult("AutoConnection is completed!");
                 }
+            }
+            else if (_message[1] == "List")
+            {
+                res.AddToResult("##########################################################");
+                res.AddToResult("################# Connected Sensor List ##################");
+                res.AddToResult("##########################################################");
+                foreach (var sensorScreen in _shellViewModel.SensorScreensMenu.Where(s => s is IServerViewModel))
+                {
+                    res.Results.Add(sensorScreen.DisplayName);
+                }
+                res.AddToResult("##########################################################");
             }
             else if (_message[1] == "Help")
             {
