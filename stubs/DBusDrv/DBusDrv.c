@@ -151,8 +151,8 @@ static void node_frame(Node *n, const uint8_t *d, u32 length)
         answer(m, 6 + size);
         return;
     }
-    /* 7 bytes with byte 3 = 01 read from DORRAVEL: answered as a 3-byte read, nothing stored */
-    switch (length == 7 && d[3] == 0x01 ? 3 : length) {
+    /* 7 bytes with the value 01 00 00 00 read from DORRAVEL: answered as a 3-byte read, nothing stored */
+    switch (length == 7 && d[3] == 0x01 && d[4] == 0 && d[5] == 0 && d[6] == 0 ? 3 : length) {
     case 3: {
         uint8_t m[7] = { d[0], d[1], d[2] };
         uint8_t *value = parameter(n, d, 0);

@@ -137,6 +137,9 @@ namespace Tests.DBus
                 Assert.Equal(5, handler.ReadDorravelParamsValue("DoaDurationDoa1", out error));
                 Assert.Equal("", error);
                 Assert.Equal(5, handler.ReadParamsValue("DoaDurationDoa1", out error));
+                // A write whose value begins with 01 is stored, not taken for such a read.
+                handler.WriteBytes("PressureSensorSerial", new byte[] { 0x00, 0x00, 0x00, 0x01, 0x34, 0xD8, 0xDF });
+                Assert.Equal(20240607, handler.ReadParamsValue("PressureSensorSerial", out error));
             }
             finally
             {
