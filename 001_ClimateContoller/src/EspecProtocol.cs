@@ -151,11 +151,16 @@ namespace ClimateContoller
             _stream.Write(data, 0, data.Length);
 
             var buffer = new byte[100];
-            // One Read call of at most 100 bytes is taken as the whole reply, without waiting for
-            // bytes that have not yet arrived.
-            var bytesRead = _stream.Read(buffer, 0, 100);
+            var reply = new StringBuilder();
+            // Reads of at most 100 bytes continue until the reply ends with LF or the connection closes.
+            int bytesRead;
+            do
+            {
+                bytesRead = _stream.Read(buffer, 0, 100);
+                reply.Append(System.Text.Encoding.ASCII.GetString(buffer.Take(bytesRead).ToArray()));
+            } while (bytesRead > 0 && (reply.Length == 0 || reply[reply.Length - 1] != '\n'));
 
-            string result = System.Text.Encoding.ASCII.GetString(buffer.Take(bytesRead).ToArray());
+            string result = reply.ToString();
             return result;
         }
     }

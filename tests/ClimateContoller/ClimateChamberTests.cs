@@ -17,6 +17,7 @@ namespace Tests.ClimateContoller
     internal sealed class EspecPeer : IDisposable
     {
         public readonly ConcurrentDictionary<string, string> Replies = new ConcurrentDictionary<string, string>();
+        public volatile bool SplitReplies; // each reply in two TCP segments, 100 ms apart
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 57732);
 
         public EspecPeer()
@@ -38,7 +39,13 @@ namespace Tests.ClimateContoller
                     while ((line = reader.ReadLine()) != null)
                     {
                         var reply = System.Text.Encoding.ASCII.GetBytes(Replies[line] + "\r\n");
-                        stream.Write(reply, 0, reply.Length);
+                        var first = SplitReplies ? 3 : reply.Length;
+                        stream.Write(reply, 0, first);
+                        if (first < reply.Length)
+                        {
+                            Thread.Sleep(100);
+                            stream.Write(reply, first, reply.Length - first);
+                        }
                     }
                 }
             }
@@ -115,6 +122,11 @@ namespace Tests.ClimateContoller
 
                 peer.Replies["HUMI?"] = "4x.0,50.0";
                 Assert.Throws<FormatException>(() => protocol.MonitorHumidity(out actual, out desired));
+
+                peer.SplitReplies = true; // the whole reply is read, and the next command gets its own
+                Assert.True(protocol.MonitorTemperature(out actual, out desired));
+                Assert.Equal((21.0, 0.0), (actual, desired));
+                Assert.True(protocol.MonitorTemperature(out actual, out desired));
                 protocol.Close();
             }
         }
