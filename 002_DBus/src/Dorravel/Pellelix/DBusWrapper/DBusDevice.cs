@@ -605,15 +605,25 @@ namespace Dorravel.Pellelix.DBusWrapper
             {
                 while (true)
                 {
-                    if (sendQueue.Count == 0)
+                    bool empty;
+                    DBusFrame frame = default(DBusFrame);
+                    lock (sendQueue)
                     {
-                        sendWaitHandle.Reset();
+                        empty = sendQueue.Count == 0;
+                        if (empty)
+                            sendWaitHandle.Reset();
+                        else
+                            frame = sendQueue.Dequeue();
+                    }
+
+                    if (empty)
+                    {
                         sendWaitHandle.WaitOne();
                         // The queue is checked again after every wake-up.
                         continue;
                     }
 
-                    onFrameSend(sendQueue.Dequeue());
+                    onFrameSend(frame);
                 }
             }
             catch (ThreadAbortException)
@@ -632,14 +642,24 @@ namespace Dorravel.Pellelix.DBusWrapper
             {
                 while (true)
                 {
-                    if (receiveQueue.Count == 0)
+                    bool empty;
+                    DBusFrame frame = default(DBusFrame);
+                    lock (receiveQueue)
                     {
-                        receiveWaitHandle.Reset();
+                        empty = receiveQueue.Count == 0;
+                        if (empty)
+                            receiveWaitHandle.Reset();
+                        else
+                            frame = receiveQueue.Dequeue();
+                    }
+
+                    if (empty)
+                    {
                         receiveWaitHandle.WaitOne();
                         continue;
                     }
 
-                    onFrameReceived(receiveQueue.Dequeue());
+                    onFrameReceived(frame);
                 }
             }
             catch (ThreadAbortException)
