@@ -25,7 +25,7 @@ namespace GALLANIX.DalleNix.Model
         private ISignal _encoderSignal;
         private List<ITriggerSink> _triggerSinks = new List<ITriggerSink>();
         private Task _pollingTask;
-        private bool _pollingActive;
+        private volatile bool _pollingActive;
 
         public IEnumerable<ISignal> GetSignals()
         {
@@ -155,10 +155,11 @@ namespace GALLANIX.DalleNix.Model
 
         public void OpenDoor()
         {
-            // Polling shares the link with the door command. The 100 ms sleep is the only wait for
-            // the loop to leave its current pass.
+            // Polling shares the link with the door command. The polling task is awaited so the
+            // loop has left its current pass before the command is sent.
             _pollingActive = false;
             Thread.Sleep(100);
+            WaitForPollingToEnd();
 
             _xcp.UserCommand(0xB0);
             Thread.Sleep(10);
@@ -171,6 +172,7 @@ namespace GALLANIX.DalleNix.Model
             // Same stop, command and restart order as OpenDoor.
             _pollingActive = false;
             Thread.Sleep(100);
+            WaitForPollingToEnd();
 
             _xcp.UserCommand(0xB1);
             Thread.Sleep(10);
@@ -183,11 +185,27 @@ namespace GALLANIX.DalleNix.Model
             // Same stop, command and restart order as OpenDoor.
             _pollingActive = false;
             Thread.Sleep(100);
+            WaitForPollingToEnd();
 
             _xcp.UserCommand(0xB2);
             Thread.Sleep(10);
 
             Start();
+        }
+
+        private void WaitForPollingToEnd()
+        {
+            if (_pollingTask == null)
+            {
+                return;
+            }
+            try
+            {
+                _pollingTask.Wait();
+            }
+            catch (AggregateException)
+            {
+            }
         }
 
         public void Stop()
@@ -208,6 +226,7 @@ namespace GALLANIX.DalleNix.Model
         {
             _pollingActive = false;
             Thread.Sleep(100);
+            WaitForPollingToEnd();
 
             // 0 and 0xFFFFFFFF count as unset. The date is stored as decimal year*10000 +
             // month*100 + day, so month 3, day 7 adds 307.
