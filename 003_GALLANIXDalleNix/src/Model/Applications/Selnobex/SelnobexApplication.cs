@@ -74,6 +74,9 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
 
         private bool _isMeasureApp = false;
 
+        private readonly object _daqQueueLock = new object();
+        private Task _daqQueue = Task.FromResult(true);
+
         public SelnobexApplication(XcpProtocol xcp, string name, SoftwareVersion version)
         {
             _xcp = xcp;
@@ -135,7 +138,7 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
 
         private void SmallDaqMultiPacketReceived(byte daq, byte odt, byte[] data)
         {
-            Task.Run(() =>
+            lock (_daqQueueLock) _daqQueue = _daqQueue.ContinueWith(_ =>
             {
                 try
                 {
@@ -192,7 +195,7 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
                     Logger.Error(ex.Message);
                     Console.WriteLine(ex.Message);
                 }
-            });
+            }, TaskScheduler.Default);
         }
 
        /// <summary>
