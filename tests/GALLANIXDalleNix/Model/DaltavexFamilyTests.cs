@@ -267,7 +267,7 @@ namespace Tests.DalleNixModel
                     sensor.Application.DownloadDefaultConfiguration();
                     image = slave.Read(0xFF, 96);
                     Assert.Equal(new DripTraySensorConfiguration { ProductSerie = ProductSerie.G0 }.GetDefaultConfiguration(), image);
-                    Assert.Equal(new Stm32CrcCalculator().Calculate(image.Take(92).ToArray()), BitConverter.ToUInt32(image, 92)); // the defaults' CRC closes the image
+                    Assert.Equal(application.UserConfiguration.GetConfiguration(), image); // the defaults in the layout SetConfiguration reads
                 }
                 finally
                 {

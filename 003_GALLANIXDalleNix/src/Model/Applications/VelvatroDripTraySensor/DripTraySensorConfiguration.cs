@@ -258,7 +258,6 @@ namespace GALLANIX.DalleNix.Model.Applications.VelvatroDripTraySensor
             if (ProductSerie == ProductSerie.F0)
             {
                 m.AddRange(BitConverter.GetBytes(calOffsetNorm = 0));
-                m.AddRange(BitConverter.GetBytes(calOffsetNorm = 0));
                 m.AddRange(BitConverter.GetBytes(calOffsetLZV = 4));
                 m.AddRange(BitConverter.GetBytes(factorNorm = 1.000f));
                 m.AddRange(BitConverter.GetBytes(factorLZV = 1.000f));
@@ -287,7 +286,6 @@ namespace GALLANIX.DalleNix.Model.Applications.VelvatroDripTraySensor
             }
             else if (ProductSerie == ProductSerie.G0)
             {
-                m.AddRange(BitConverter.GetBytes(calOffsetNorm = 0));
                 m.AddRange(BitConverter.GetBytes(calOffsetNorm = 0));
                 m.AddRange(BitConverter.GetBytes(calOffsetLZV = 4));
                 m.AddRange(BitConverter.GetBytes(factorNorm = 1.000f));
@@ -324,6 +322,8 @@ namespace GALLANIX.DalleNix.Model.Applications.VelvatroDripTraySensor
             var crcCalculator = new Stm32CrcCalculator();
             calculatedCrc = crcCalculator.Calculate(m.ToArray());
             m.AddRange(BitConverter.GetBytes(calculatedCrc));
+            if (ProductSerie == ProductSerie.G0)
+                m.AddRange(BitConverter.GetBytes(0xFFFFFFFF)); // crc confirmation bytes
 
             return m.ToArray();
         }
