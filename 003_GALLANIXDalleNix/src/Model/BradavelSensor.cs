@@ -106,7 +106,7 @@ namespace GALLANIX.DalleNix.Model
                     {
                         _bytes.Enqueue(b);
                     }
-                    while (_bytes.Count > 20)
+                    while (_bytes.Count > 20 && !(_receiveState == BradavelReceiveState.WaitForData && _bytes.Count < _expectedLength))
                     {
                         ReceiveStateMachine();
                     }
@@ -280,7 +280,8 @@ namespace GALLANIX.DalleNix.Model
 
         /// <summary>
         /// Before each login the RTS line is held high for 1 s, then stale input is discarded after
-        /// 1.2 s. There are six attempts in total. It returns false only when every reply is empty.
+        /// 1.2 s. There are six attempts in total. It returns false only when every reply is shorter than
+        /// five bytes.
         /// </summary>
         private bool Connect()
         {                        
@@ -306,7 +307,7 @@ namespace GALLANIX.DalleNix.Model
                 message.AddRange(encodedpw);
                 answer = SendMessage(message);
 
-                if (answer.Length == 0)
+                if (answer.Length < 5)
                 {
                     if (triesLeft-- > 0) continue;
                     return false;
