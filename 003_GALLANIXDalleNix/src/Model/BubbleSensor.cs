@@ -55,6 +55,7 @@ namespace GALLANIX.DalleNix.Model
             List<byte> enableAutomaticMeasurement = new List<byte> { 0xf1, 0x00, 0x05, 0x25 }; // enable automatic measurement
             enableAutomaticMeasurement.Add(this.GetCRCOut(enableAutomaticMeasurement));
 
+            this._serialPort.Write(start.ToArray(), 0, start.Count);
             this._serialPort.Write(enableAutomaticMeasurement.ToArray(), 0, enableAutomaticMeasurement.Count);
 
             IoC.Get<ISignalManager>().RegisterSignalSource(this);

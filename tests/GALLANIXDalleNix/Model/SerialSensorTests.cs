@@ -53,16 +53,17 @@ namespace Tests.DalleNixModel
             {
                 peer.Open();
                 new BubbleSensor(pty.HostPort);
-                var frame = new byte[5];
+                var frame = new byte[11];
                 var read = 0;
                 var until = DateTime.Now.AddSeconds(3);
-                while (read < 5 && DateTime.Now < until)
+                while (read < 11 && DateTime.Now < until)
                 {
-                    if (peer.BytesToRead > 0) read += peer.Read(frame, read, 5 - read);
+                    if (peer.BytesToRead > 0) read += peer.Read(frame, read, 11 - read);
                     else Thread.Sleep(10);
                 }
 
-                Assert.Equal(new byte[] { 0xF1, 0x00, 0x05, 0x25, 0x06 }, frame); // 0x06: the frame's 6-bit CRC
+                Assert.Equal(new byte[] { 0xF1, 0x00, 0x06, 0x32, 0x03 }, frame.Take(5)); // measurement frequency and time first
+                Assert.Equal(new byte[] { 0xF1, 0x00, 0x05, 0x25, 0x06 }, frame.Skip(6)); // 0x06: the frame's 6-bit CRC
             }
         }
 
