@@ -84,7 +84,7 @@ namespace GALLANIX.DalleNix.Model
         {
             try
             {
-                using (var stream = new FileStream(file.FullName, FileMode.Open))
+                using (var stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     // Any exception while opening or parsing, including a missing file, ends in
                     // null instead of propagating.
