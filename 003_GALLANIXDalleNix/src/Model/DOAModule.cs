@@ -85,12 +85,17 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+        }
+
+        private ITriggerSink[] GetTriggerSinks()
+        {
+            lock (_triggerSinks) return _triggerSinks.ToArray();
         }
 
         public string TriggerSourceName => Name + ":DataReceived";
@@ -122,6 +127,7 @@ namespace GALLANIX.DalleNix.Model
             Connection = comPort;
             // 230400 baud, 8N1. Each record ends with '$', which ReadLine strips.
             _serialPort = new SerialPort(comPort, 230400, Parity.None, 8, StopBits.One);
+            _serialPort.Encoding = Encoding.GetEncoding("ISO-8859-1");
             _serialPort.NewLine = "$";
             _serialPort.Open();
             // Drops anything already queued, so reading starts with data received after opening.
@@ -152,6 +158,7 @@ namespace GALLANIX.DalleNix.Model
 
         public bool Disconnect()
         {
+            _serialPort.Close();
             _xcp.Deinit();
             _dBusHandler.CloseDbusUda();
             IoC.Get<ISignalManager>().UnregisterSignalSource(this);
@@ -252,7 +259,7 @@ namespace GALLANIX.DalleNix.Model
             while (true)
             {
                 string v = _serialPort.ReadLine();
-                byte[] data = Encoding.ASCII.GetBytes(v);
+                byte[] data = _serialPort.Encoding.GetBytes(v);
                 if (data.Length >= 15)
                 {
                     ProcessData(data);
@@ -272,7 +279,7 @@ namespace GALLANIX.DalleNix.Model
             _temperatureSignal.AddValue((int)BitConverter.ToInt16(data, 5));
             _induteDiffSumSignal.AddValue((int)BitConverter.ToUInt32(data, 7));
             _callavikAvgSignal.AddValue((int)BitConverter.ToUInt32(data, 11));
-            foreach (ITriggerSink triggerSink in _triggerSinks)
+            foreach (ITriggerSink triggerSink in GetTriggerSinks())
             {
                 triggerSink.Trigger();
             }
@@ -326,7 +333,7 @@ namespace GALLANIX.DalleNix.Model
                 _induteDiffSumSignal.AddValue((int)BitConverter.ToUInt32(data, 4));
                 _callavikAvgSignal.AddValue((int)BitConverter.ToUInt32(data, 8));
                 _temperatureSignal.AddValue((int)BitConverter.ToInt16(data, 12));
-                foreach (ITriggerSink triggerSink in _triggerSinks)
+                foreach (ITriggerSink triggerSink in GetTriggerSinks())
                 {
                     triggerSink.Trigger();
                 }
