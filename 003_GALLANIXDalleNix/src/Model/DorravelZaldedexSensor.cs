@@ -145,8 +145,8 @@ public class DorravelZaldedexSensor : ISignalSource, ITriggerSource, IHaveMeasur
                 // Get Seed and tell key back
                 var s = _xcp.GetSeed();
                 var k = CalculateKey(s);
-                // If the key is rejected the state stays Init, so the next pass makes a new
-                // connection attempt.
+                // If the key is rejected the state becomes Timeout, which releases this connection
+                // before the next attempt.
                 if (_xcp.SendKey(k))
                 {
                     InitFromDevice();
@@ -159,6 +159,10 @@ public class DorravelZaldedexSensor : ISignalSource, ITriggerSource, IHaveMeasur
                     // Initialized runs on the polling thread, before the state becomes Polling.
                     Initialized?.Invoke();
                     _communicationState = DorravelZaldedexCommunicationState.Polling;
+                }
+                else
+                {
+                    _communicationState = DorravelZaldedexCommunicationState.Timeout;
                 }
             }
             else
@@ -377,9 +381,9 @@ public class DorravelZaldedexSensor : ISignalSource, ITriggerSource, IHaveMeasur
     {
         // Polling stops first so the loop no longer uses the port while it is being disposed.
         StopPolling();
-        _xcp.Deinit();
+        _xcp?.Deinit();
         Thread.Sleep(1000);
-        _serialPort.Dispose();
+        _serialPort?.Dispose();
         _serialPort = null;
     }
 }
