@@ -249,13 +249,18 @@ namespace GALLANIX.DalleNix.Model
                 // The common values are delivered as DAQ list 31 and the entries as lists 0..n-1,
                 // matching the DAQ layout. Per XCP, each upload advances the MTA, so successive
                 // 10-byte uploads read successive entries.
-                _xcp.SetMta(191, 0xff);
+                _xcp.SetMta((byte)(this.SoftwareVersion.Revision < 931 ? 191 : 223), 0xff);
                 var data = _xcp.Upload(6);
                 SmallDaqPacketReceived(31, 0, data);
 
                 _xcp.SetMta(160, 0xff);
                 for (var i = 0; i < ScanList.Length; i++)
                 {
+                    if (i == 16 && this.SoftwareVersion.Revision >= 931)
+                    {
+                        _xcp.SetMta(208, 0xff);
+                    }
+
                     data = _xcp.Upload(10);
                     SmallDaqPacketReceived((byte)i, 0, data);
                 }
@@ -607,8 +612,10 @@ namespace GALLANIX.DalleNix.Model
             _userApplicationState = UserApplicationState.Inactive;
             DownloadUserapplicationState();
 
+            _xcp.ProgramStart();
             _xcp.SetMta(192, 0xff);
             _xcp.ProgramClear(8);
+            _xcp.ProgramReset();
         }
 
         public void DownloadUserApplication(List<byte> data)
