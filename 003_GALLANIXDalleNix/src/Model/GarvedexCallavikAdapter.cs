@@ -19,6 +19,7 @@ namespace GALLANIX.DalleNix.Model
     public class GarvedexCallavikAdapter : ISignalSource, ITriggerSource, IMeasurement
     {
         GarvedexSensor _sensor;
+        SerialPort _serialPort;
         bool _exit;
         ISignal _daltavexShortSignal;
         ISignal _daltavexLongSignal;
@@ -115,6 +116,7 @@ namespace GALLANIX.DalleNix.Model
 
                 var adapter = new GarvedexCallavikAdapter(sensor);
                 adapter.Connection = comport;
+                adapter._serialPort = serialPort;
 
                 return adapter;
             }
@@ -155,7 +157,10 @@ namespace GALLANIX.DalleNix.Model
 
             // Sinks are fired only after all seven values are appended, so a triggered reader sees
             // one complete sample. This runs on the reader task, not the UI thread.
-            foreach (var sink in _triggerSinks)
+            ITriggerSink[] sinks;
+            lock (_triggerSinks)
+                sinks = _triggerSinks.ToArray();
+            foreach (var sink in sinks)
                 sink.Trigger();
         }
 
@@ -171,12 +176,14 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks)
+                _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks)
+                _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName => Name + ":DataReceived";
@@ -192,6 +199,7 @@ namespace GALLANIX.DalleNix.Model
             _exit = true;
 
             _sensor.DeInit();
+            _serialPort?.Close();
         }
     }
 }
