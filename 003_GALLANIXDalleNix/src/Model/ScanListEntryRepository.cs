@@ -65,13 +65,23 @@ namespace GALLANIX.DalleNix.Model
             {
                 FileInfo info = new FileInfo(file);
                 // Replace removes every ".xml" in the name, not only a trailing one. So "a" and
-                // "a.xml" both map to key "a", and the second Add throws ArgumentException.
-                _entries.Add(info.Name.Replace(".xml", ""), LoadFile(info));
+                // "a.xml" both map to key "a"; only the first file read for a key is kept.
+                string key = info.Name.Replace(".xml", "");
+                var loaded = LoadFile(info);
+                if (loaded != null && !_entries.ContainsKey(key))
+                {
+                    _entries.Add(key, loaded);
+                }
             }
             foreach (string file in lists)
             {
                 FileInfo info = new FileInfo(file);
-                _lists.Add(info.Name.Replace(".xml", ""), LoadListFile(info));
+                string key = info.Name.Replace(".xml", "");
+                var loaded = LoadListFile(info);
+                if (loaded != null && !_lists.ContainsKey(key))
+                {
+                    _lists.Add(key, loaded);
+                }
             }
         }
         
@@ -191,7 +201,15 @@ namespace GALLANIX.DalleNix.Model
             TryUpgrade(fileInfo.FullName); 
             using (var stream = new FileStream(fileInfo.FullName, FileMode.Open))
             {
-                return (ScanListEntry2)XamlReader.Load(stream);
+                // A file that is not valid XAML gives null and is left out of the cache.
+                try
+                {
+                    return (ScanListEntry2)XamlReader.Load(stream);
+                }
+                catch (XamlParseException)
+                {
+                    return null;
+                }
             }
         }
 
@@ -200,7 +218,15 @@ namespace GALLANIX.DalleNix.Model
             TryUpgrade(fileInfo.FullName);
             using (var stream = new FileStream(fileInfo.FullName, FileMode.Open))
             {
-                return (ScanList2)XamlReader.Load(stream);
+                // A file that is not valid XAML gives null and is left out of the cache.
+                try
+                {
+                    return (ScanList2)XamlReader.Load(stream);
+                }
+                catch (XamlParseException)
+                {
+                    return null;
+                }
             }
         }
 
