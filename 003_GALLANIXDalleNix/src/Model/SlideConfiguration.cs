@@ -28,7 +28,7 @@ namespace GALLANIX.DalleNix.Model
         /// </summary>
         public static SlideConfiguration Load(string fileName)
         {
-            using (var stream = new FileStream(fileName, FileMode.Open))
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             using (var reader = new XamlXmlReader(stream, System.Windows.Markup.XamlReader.GetWpfSchemaContext()))
             using (var writer = new XamlObjectWriter(reader.SchemaContext))
             {
