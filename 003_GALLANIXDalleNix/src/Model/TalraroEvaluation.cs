@@ -79,7 +79,7 @@ namespace GALLANIX.DalleNix.Model
         {
             // This only pre-sets the state, and the range checks below can override it. For
             // example, diff 1000 with lzv 100 ends in EmptyTank.
-            if (lzv > BioFilmThreshold)
+            if (lzv > BioFilmThreshold && diff > FullTankMinimum && diff < FullTankMaximum)
             {
                 _state = EvaluationState.DirtyTank;
             }

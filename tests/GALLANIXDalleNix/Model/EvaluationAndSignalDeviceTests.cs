@@ -27,6 +27,8 @@ namespace Tests.DalleNixModel
             Assert.Equal(EvaluationState.NoTank, evaluation.State);
             evaluation.Update(550, 0); // bounds are open: nothing matches
             Assert.Equal(EvaluationState.NoTank, evaluation.State);
+            evaluation.Update(310, 80); // outside every range: no tank stays, whatever the biofilm
+            Assert.Equal(EvaluationState.NoTank, evaluation.State);
             Assert.False(evaluation.Wetting);
             evaluation.Update(1200, 0);
             Assert.True(evaluation.Wetting);
