@@ -291,7 +291,7 @@ namespace GALLANIX.DalleNix.Model
             while (_pollingActive)
             {
                 Application?.Poll();
-                foreach (var ts in _triggerSinks)
+                foreach (var ts in SnapshotTriggerSinks())
                 {
                     ts.Trigger();
                 }
@@ -369,7 +369,7 @@ namespace GALLANIX.DalleNix.Model
         private void UserDaqPacketReceived(byte arg1, byte arg2, byte[] arg3)
         {
             Application?.ProcessMeasurementData(arg3);
-            foreach (var ts in _triggerSinks)
+            foreach (var ts in SnapshotTriggerSinks())
             {
                 ts.Trigger();
             }
@@ -455,7 +455,7 @@ namespace GALLANIX.DalleNix.Model
                     // before this point skips that round's trigger.
                     if (daq == ScanList.Length - 1)
                     {
-                        foreach (var ts in _triggerSinks)
+                        foreach (var ts in SnapshotTriggerSinks())
                         {
                             ts.Trigger();
                         }
@@ -642,12 +642,26 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks)
+            {
+                _triggerSinks.Add(triggerSink);
+            }
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks)
+            {
+                _triggerSinks.Remove(triggerSink);
+            }
+        }
+
+        private ITriggerSink[] SnapshotTriggerSinks()
+        {
+            lock (_triggerSinks)
+            {
+                return _triggerSinks.ToArray();
+            }
         }
 
         public string TriggerSourceName => $"{Name}:DataReceived";
