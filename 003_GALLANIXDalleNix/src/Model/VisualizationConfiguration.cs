@@ -42,6 +42,8 @@ namespace GALLANIX.DalleNix.Model
             var writer = XmlWriter.Create(uriSourceFile, settings);
 
             XamlWriter.Save(configuration, writer);
+            writer.Flush();
+            File.WriteAllText(fileName, uriSourceFile.ToString());
             System.Console.WriteLine(uriSourceFile.ToString());
         }
 
