@@ -47,7 +47,7 @@ namespace GALLANIX.DalleNix.ViewModel
                 // These names must match the property names of CalculatedSignalViewModel, or the
                 // binding does not refresh.
                 s.NotifyOfPropertyChange("Value");
-                s.NotifyOfPropertyChange("Foreground");
+                s.NotifyOfPropertyChange("ForeGround");
             }
         }
 
