@@ -114,6 +114,7 @@ namespace GALLANIX.DalleNix.ViewModel
       _sensor.Start();
       NotifyOfPropertyChange("CanStart");
       NotifyOfPropertyChange("CanStop");
+      NotifyOfPropertyChange("CanConfigure");
       _timer.Start();
     }
 
@@ -124,6 +125,7 @@ namespace GALLANIX.DalleNix.ViewModel
       _sensor.Stop();
       NotifyOfPropertyChange("CanStart");
       NotifyOfPropertyChange("CanStop");
+      NotifyOfPropertyChange("CanConfigure");
     }
 
     public void Configure()
