@@ -78,7 +78,14 @@ namespace GALLANIX.DalleNix.ViewModel
         {
             // The profile runs on a thread-pool task, so the per-step Thread.Sleep does not block
             // the UI.
-            System.Threading.Tasks.Task.Factory.StartNew(AutomaticTask);
+            System.Threading.Tasks.Task.Factory.StartNew(AutomaticTask).ContinueWith(t =>
+            {
+                this._automaticRunning = false;
+                ActualCycle = "";
+                NotifyOfPropertyChange(() => CanStartAutomatic);
+                NotifyOfPropertyChange(() => CanStopAutomatic);
+                System.Windows.MessageBox.Show(t.Exception.GetBaseException().Message);
+            }, System.Threading.CancellationToken.None, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted, System.Threading.Tasks.TaskScheduler.Default);
         }
 
         public void StopAutomatic()
@@ -109,8 +116,9 @@ namespace GALLANIX.DalleNix.ViewModel
 
         void AutomaticTask()
         {
+            var steps = new System.Collections.Generic.List<VoltageTestStep>(TestSteps);
             // Clears the Active highlight on every step before a run starts.
-            foreach (var item in TestSteps)
+            foreach (var item in steps)
             {
                 item.Active = false;
             }
@@ -121,7 +129,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
             for (int cycle = 0; cycle < this.CycleCount; cycle++)
             {
-                foreach (var item in TestSteps)
+                foreach (var item in steps)
                 {
                     // This break leaves only the step loop. The cycle loop still counts through
                     // the remaining cycles, but each one breaks before running a step.
