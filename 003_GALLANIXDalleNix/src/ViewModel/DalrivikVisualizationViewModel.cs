@@ -410,7 +410,7 @@ namespace GALLANIX.DalleNix.ViewModel
         {
             try
             {
-                if (!string.IsNullOrEmpty(Config.ComPortGreyWater))
+                if (_grayWaterSensor != null && !string.IsNullOrEmpty(Config.ComPortGreyWater))
                 {
                     const int adcChannels = 24;
                     var adcValues = new double[adcChannels];
@@ -455,7 +455,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     if (!double.IsNaN(C_LZV))
                     {
                         this.C_LZV = _filters["C_LZV"].Filter(C_LZV);
-                        _clzvSignal.AddValue(C_LZV);
+                        _clzvSignal.AddValue(this.C_LZV);
                     }
 
                     if (!double.IsNaN(C_SSF))
