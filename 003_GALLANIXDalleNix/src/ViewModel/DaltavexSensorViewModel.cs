@@ -177,9 +177,9 @@ namespace GALLANIX.DalleNix.ViewModel
                 }
                
             }
-            else if (_sensor is Model.Applications.SynoliaDebug.SynoliaDebugApplication)
+            else if (trinitySensor?.Application is Model.Applications.SynoliaDebug.SynoliaDebugApplication)
             {
-                UserApplicationViewModel = new SynoliaDebugViewModel(_sensor as Model.Applications.SynoliaDebug.SynoliaDebugApplication);
+                UserApplicationViewModel = new SynoliaDebugViewModel(trinitySensor?.Application as Model.Applications.SynoliaDebug.SynoliaDebugApplication);
             }
             else if (trinitySensor?.Application is Model.Applications.DorravelZaldedex.DorravelZaldedexApplication)
             {
