@@ -170,7 +170,12 @@ namespace GALLANIX.DalleNix.ViewModel
             {
                 _currentCycle++;
                 NotifyOfPropertyChange(() => CurrentCycle);
-                foreach (var testStep in TestSteps)
+                List<Model.ForceTestStep> cycleSteps;
+                lock (_testSteps)
+                {
+                    cycleSteps = new List<Model.ForceTestStep>(_testSteps);
+                }
+                foreach (var testStep in cycleSteps)
                 {
                     if (_automaticRunning == false)
                     {
@@ -242,12 +247,15 @@ namespace GALLANIX.DalleNix.ViewModel
                 // Any other file content is ignored, and the current steps stay as they are.
                 if (steps is Model.ForceTestStepStepList)
                 {
-                    _testSteps.Clear();
-                    foreach (var testStep in steps as Model.ForceTestStepStepList)
+                    lock (_testSteps)
                     {
-                        // Each step is copied with Active cleared, so no loaded step shows as
-                        // running.
-                        _testSteps.Add(new Model.ForceTestStep() { Direction = testStep.Direction, Force = testStep.Force, Active = false, WaitTime = testStep.WaitTime, Solenoid = testStep.Solenoid });
+                        _testSteps.Clear();
+                        foreach (var testStep in steps as Model.ForceTestStepStepList)
+                        {
+                            // Each step is copied with Active cleared, so no loaded step shows as
+                            // running.
+                            _testSteps.Add(new Model.ForceTestStep() { Direction = testStep.Direction, Force = testStep.Force, Active = false, WaitTime = testStep.WaitTime, Solenoid = testStep.Solenoid });
+                        }
                     }
                     CycleCount = (steps as Model.ForceTestStepStepList).CycleCount;
                 }
