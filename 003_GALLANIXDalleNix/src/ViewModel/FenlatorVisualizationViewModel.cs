@@ -81,8 +81,8 @@ namespace GALLANIX.DalleNix.ViewModel
             var configurationPath = Path.Combine(Settings.Default.ConfigurationDirectory, "FenlatorConfig.xml");
             if (File.Exists(configurationPath))
             {
-                FileStream s = new FileStream(configurationPath, FileMode.Open);
-                Config = (FenlatorConfiguration)XamlReader.Load(s);
+                using (FileStream s = new FileStream(configurationPath, FileMode.Open))
+                    Config = (FenlatorConfiguration)XamlReader.Load(s);
                 // Each Create method catches its own exceptions, so one failing port does not stop
                 // the remaining sensors from starting.
                 this.CreateMilkTankSensor();
@@ -155,6 +155,7 @@ namespace GALLANIX.DalleNix.ViewModel
         /* Create Milchtank-Sensor */
         private void CreateMilkTankSensor()
         {
+            SerialPort serialPort = null;
             try
             {
                 if (!(string.IsNullOrEmpty(this.Config.ComPortMilkTank)))
@@ -164,7 +165,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     this._filters.Add("MilkTankDeltaC", new MovingAverage(8));
                     this._filters.Add("MilkTankDeltaC2", new MovingAverage(8));
 
-                    var serialPort = new SerialPort(this.Config.ComPortMilkTank, 115200);
+                    serialPort = new SerialPort(this.Config.ComPortMilkTank, 115200);
                     serialPort.Open();
                     var protocol = new XcpProtocol(new Rs232XTransport(serialPort));
                     protocol.Start();
@@ -180,6 +181,7 @@ namespace GALLANIX.DalleNix.ViewModel
             catch (Exception ex)
             {
                 MessageBox.Show("Fehler beim Initialisieren des Milchtanksensors:\n " + ex.Message);
+                serialPort?.Close();
                 // A null sensor makes UpdateMilkTankSensor skip it. The filters added above stay
                 // registered.
                 this._milkTankSensor = null;
