@@ -185,7 +185,8 @@ namespace GALLANIX.DalleNix.ViewModel
 
         private void AutomaticTask()
         {
-            foreach (var item in TestSteps)
+            var steps = new List<TestStep>(TestSteps);
+            foreach (var item in steps)
             {
                 item.Active = false;
             }
@@ -198,14 +199,14 @@ namespace GALLANIX.DalleNix.ViewModel
                 // Cycle signal is 1-based; the step signal below is the 0-based list index,
                 // recorded when the step starts.
                 _cycleSignal.AddValue(i + 1);
-                foreach (var testStep in TestSteps)
+                foreach (var testStep in steps)
                 {
                     if (!_automaticRunning)
                     {
                         stopped = true;
                         break;
                     }
-                    _stepSignal.AddValue(TestSteps.IndexOf(testStep));
+                    _stepSignal.AddValue(steps.IndexOf(testStep));
                     RunTestStep(testStep);
                 }
                 if (stopped) break;
