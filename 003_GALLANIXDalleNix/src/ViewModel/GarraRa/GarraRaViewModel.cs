@@ -405,6 +405,7 @@ namespace GALLANIX.DalleNix.ViewModel.GarraRa
             _running = false;
             _sensor.Stop();
             _refreshTimer.Stop();
+            NotifyOfPropertyChange(() => MeasurementState);
 
             NotifyOfPropertyChange(() => CanStart);
             NotifyOfPropertyChange(() => CanStop);
