@@ -125,17 +125,24 @@ namespace GALLANIX.DalleNix.ViewModel
             NotifyOfPropertyChange(() => CanStartAutomatic);
             NotifyOfPropertyChange(() => CanStopAutomatic);
 
-            for (int cycle = 0; cycle < this.CycleCount; cycle++)
+            try
             {
-                foreach (var item in TestSteps)
+                for (int cycle = 0; cycle < this.CycleCount; cycle++)
                 {
-                    // This break leaves only the step loop. The remaining cycles each break before
-                    // running a step.
-                    if (this._automaticRunning == false)
-                        break;
-                    ActualCycle = (cycle + 1).ToString();
-                    RunTestStep(item);
+                    foreach (var item in new System.Collections.Generic.List<VoltageTestStep>(TestSteps))
+                    {
+                        // This break leaves only the step loop. The remaining cycles each break before
+                        // running a step.
+                        if (this._automaticRunning == false)
+                            break;
+                        ActualCycle = (cycle + 1).ToString();
+                        RunTestStep(item);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
             }
             this._automaticRunning = false;
             ActualCycle = "";
