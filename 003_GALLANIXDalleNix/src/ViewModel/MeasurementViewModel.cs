@@ -200,7 +200,7 @@ namespace GALLANIX.DalleNix.ViewModel
             if (AutoStop && AutoStopSeconds > 0)
             {
                 _autoStopTimer = new DispatcherTimer();
-                _autoStopTimer.Interval = TimeSpan.FromSeconds(AutoStopSeconds);
+                _autoStopTimer.Interval = TimeSpan.FromSeconds(AutoStopSeconds + (DelayedStart ? DelayedStartSeconds : 0));
                 _autoStopTimer.Tick += _autoStopTimer_Tick;
                 _autoStopTimer.Start();
             }
