@@ -377,10 +377,12 @@ namespace GALLANIX.DalleNix.ViewModel
             NotifyOfPropertyChange("CanStartAutomatic");
             NotifyOfPropertyChange("CanStopAutomatic");
             bool stopped = false;
+            try
+            {
             // A CycleCount of zero or less runs no step and re-enables Start straight away.
             for(int i=0;i<CycleCount;i++)
             {
-                foreach (var testStep in TestSteps)
+                foreach (var testStep in new System.Collections.Generic.List<PositionTestStep>(TestSteps))
                 {
                     if (!_automaticRunning)
                     {
@@ -392,9 +394,13 @@ namespace GALLANIX.DalleNix.ViewModel
                 if (stopped) break;
             }
             
-            _automaticRunning = false;
-            NotifyOfPropertyChange("CanStartAutomatic");
-            NotifyOfPropertyChange("CanStopAutomatic");
+            }
+            finally
+            {
+                _automaticRunning = false;
+                NotifyOfPropertyChange("CanStartAutomatic");
+                NotifyOfPropertyChange("CanStopAutomatic");
+            }
         }
 
         private void RunTestStep(PositionTestStep testStep)
