@@ -124,6 +124,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void Close()
         {
+            _dispatcherTimer.Stop();
             _sensor.DeInit();
         }
     }
