@@ -27,6 +27,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
         private Model.TrinitySensor _daltavexTankSensor;
         private Model.TrinitySensor _daltavexFillLevelSensor;
+        private SerialPort _daltavexFillLevelPort;
 
         private Model.TrinitySensor _cortecTankSensor;
         private Model.TrinitySensor _cortecFillLevelSensor;
@@ -112,6 +113,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
         {
             // The relative path resolves against the current working directory. With CT.dll
             // present, the shell leaves the visualization; otherwise the shell itself closes.
+            _daltavexFillLevelPort?.Close();
             if (System.IO.File.Exists("CT.dll"))
             {
                 _shellViewModel.ExitVisualization();
@@ -212,6 +214,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                     _filters.Add("CDiff_II_LZV_63_filter", new MovingAverage(8));
                     _filters.Add("CDiff_IV_filter", new MovingAverage(8));
                     SerialPort port1 = new SerialPort(_configuration.ComPortDaltavexFillLevelSensor, 115200);
+                    _daltavexFillLevelPort = port1;
                     port1.Open();
                     Gallanix.Framework.Xcp.Protocol.XcpProtocol xcpImpl1 = new Gallanix.Framework.Xcp.Protocol.XcpProtocol(new Gallanix.Framework.Xcp.Transport.Rs232XTransport(port1));
                     xcpImpl1.Start();
@@ -234,6 +237,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             {
                 MessageBox.Show("Daltavex fill level sensor initialisation failed:" + '\n' + ex.Message);
                 _daltavexFillLevelSensor = null;
+                _daltavexFillLevelPort?.Close();
             }
         }
 
