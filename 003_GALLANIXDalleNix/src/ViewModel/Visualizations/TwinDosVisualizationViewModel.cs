@@ -454,8 +454,10 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
         public void Dispose()
         {
+            _timer.Stop();
+            _timer.Tick -= _timer_Tick;
             _sensor.StopMeasurement();
-            
+            _scale?.Dispose();
         }
     }
 

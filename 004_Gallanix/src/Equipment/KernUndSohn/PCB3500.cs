@@ -13,7 +13,7 @@ namespace Gallanix.Equipment.KernUndSohn
     /// Kern PCB 3500 scale on a serial port: "w" asks for the weight (a line such as "   12.34 g"),
     /// "t" tares. Weight asks on every get and keeps the answer in the signal "Weight".
     /// </summary>
-    public class PCB3500 : ISignalSource, IHaveMeasurementMetadata
+    public class PCB3500 : ISignalSource, IHaveMeasurementMetadata, IDisposable
     {
         private static int DeviceIndex = 1;
         private static readonly ILogger Logger = Logging.Logger<PCB3500>.Create();
@@ -79,6 +79,11 @@ namespace Gallanix.Equipment.KernUndSohn
         public IEnumerable<string> GetMetadata()
         {
             return new List<string> { "COM Port:\t" + _port?.PortName };
+        }
+
+        public void Dispose()
+        {
+            _port?.Close();
         }
     }
 }
