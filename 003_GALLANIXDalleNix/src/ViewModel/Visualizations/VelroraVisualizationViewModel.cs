@@ -75,6 +75,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
         public VelroraVisualizationViewModel(ShellViewModel shellViewModel)
         {
+            _shellViewModel = shellViewModel;
             PelveVo.Configuration configuration = null;
             try
             {
@@ -89,7 +90,6 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
             try
             {
-                _shellViewModel = shellViewModel;
                 _ascii = new string[] { "A", "B", "C", "D", "E", "F", "G", "H" };
                 _evaluation = new Evaluation(configuration);
                 _sensor = new VelroraSensor(configuration.ComPort);
@@ -140,7 +140,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
 
         public void RequestReset()
         {
-            _evaluation.Reset();
+            _evaluation?.Reset();
         }
 
         public void LoadingConfiguration()
