@@ -149,8 +149,9 @@ namespace Gallanix.Components.Keysight
                 Token
                 );
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Error(e, "StartMeasurement");
             }
         }
 
