@@ -152,6 +152,8 @@ namespace Gallanix.Equipment.LevelControl
         public void LevelControllerTask()
         {
             _run = true;
+            try
+            {
             while (_run)
             {
                 ActualFillLevel = ReadActualLevelFunc();
@@ -227,8 +229,12 @@ namespace Gallanix.Equipment.LevelControl
                 // pumping.
                 Thread.Sleep(200);
             }
-            // Outputs are left off when the loop ends.
-            AllOff();
+            }
+            finally
+            {
+                // Outputs are left off when the loop ends.
+                AllOff();
+            }
         }
 
         public void StartEmpty()
