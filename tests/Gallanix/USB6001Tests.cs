@@ -81,6 +81,10 @@ namespace Tests.Gallanix
             SimulatedDaq.SetVoltage("UsbDev/ai0", 6);
             Thread.Sleep(100);
             Assert.Equal(4.5, device.DataCh1[0]);
+            Call(device, "_dispatcherTimer_Tick", null, EventArgs.Empty);
+            var published = sink.Count;
+            Call(device, "_dispatcherTimer_Tick", null, EventArgs.Empty); // no new block: nothing is published again
+            Assert.Equal(published, sink.Count);
         }
     }
 }

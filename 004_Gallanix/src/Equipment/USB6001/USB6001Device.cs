@@ -40,6 +40,7 @@ namespace Gallanix.Equipment.USB6001
 
       private AsyncCallback _analogAsyncCallback;
       private AnalogWaveform<double>[] _data;
+      private bool _hasNewBlock;
       private Task _analogMultiInTask;
       private Task _runningTask;
       private AnalogMultiChannelReader _analogMultiChannelReader;
@@ -135,6 +136,8 @@ namespace Gallanix.Equipment.USB6001
                   }
                }
 
+               _hasNewBlock = true;
+
                // Re-arms the next read into the same waveform array, so no new arrays are
                // allocated per block.
                _analogMultiChannelReader.BeginMemoryOptimizedReadWaveform(_configuration.NumberofSamples, _analogAsyncCallback, _analogMultiInTask, _data);
@@ -153,8 +156,10 @@ namespace Gallanix.Equipment.USB6001
       private void _dispatcherTimer_Tick(object sender, EventArgs e)
       {
          // Nothing is published until all three channels have received a first block.
-         if (DataCh1 == null || DataCh2 == null || DataCh3 == null)
+         // Each block is published only once.
+         if (!_hasNewBlock || DataCh1 == null || DataCh2 == null || DataCh3 == null)
             return;
+         _hasNewBlock = false;
          // Each list is assumed to hold at least NumberofSamples values. Each sample pushes one
          // value per channel and then triggers every sink, so sinks run NumberofSamples times per
          // tick.
