@@ -86,7 +86,14 @@ namespace DorbeVia
         void IoTask()
         {
 
-            InitFromDevice();
+            try
+            {
+                InitFromDevice();
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "InitFromDevice");
+            }
             Stopwatch sw = Stopwatch.StartNew();
 
             while (true)
