@@ -103,7 +103,14 @@ namespace DorbeVia
 
         void IoTask()
         {
-            InitFromDevice();
+            try
+            {
+                InitFromDevice();
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex);
+            }
             Stopwatch sw = Stopwatch.StartNew();
 
             while (true)
@@ -113,31 +120,38 @@ namespace DorbeVia
                 {
                     sw.Restart();
                     // Analog inputs are read before digital inputs in each cycle. A read failure
-                    // is not caught and ends the polling task.
-                    var analogInput = _master.ReadInputRegisters(1, 0, (ushort)_analogInputs.Length);
-
-                    for (int i = 0; i < _analogInputs.Length; i++)
+                    // skips the rest of the cycle and polling continues.
+                    try
                     {
-                        // This is the inverse of the output scaling: raw 16383 gives about 5.0,
-                        // and raw 32767 gives exactly 10.0.
-                        double value = analogInput[i] * 10.0 / 0x7FFF;
-                        // Raw readings above 32767, such as 65535, exceed 10.0 and are reported as
-                        // 0.0.
-                        if (value > 10.0)
-                        {
-                            _analogInputs[i].Update(0.0);
-                        }
-                        else
-                        {
-                            _analogInputs[i].Update(value);
-                        }
+                        var analogInput = _master.ReadInputRegisters(1, 0, (ushort)_analogInputs.Length);
 
+                        for (int i = 0; i < _analogInputs.Length; i++)
+                        {
+                            // This is the inverse of the output scaling: raw 16383 gives about 5.0,
+                            // and raw 32767 gives exactly 10.0.
+                            double value = analogInput[i] * 10.0 / 0x7FFF;
+                            // Raw readings above 32767, such as 65535, exceed 10.0 and are reported as
+                            // 0.0.
+                            if (value > 10.0)
+                            {
+                                _analogInputs[i].Update(0.0);
+                            }
+                            else
+                            {
+                                _analogInputs[i].Update(value);
+                            }
+
+                        }
+                        var digitalInput = _master.ReadInputs(1, 0, (ushort)_digitalInputs.Length);
+
+                        for (int i = 0; i < _digitalInputs.Length; i++)
+                        {
+                            _digitalInputs[i].Update(digitalInput[i]);
+                        }
                     }
-                    var digitalInput = _master.ReadInputs(1, 0, (ushort)_digitalInputs.Length);
-
-                    for (int i = 0; i < _digitalInputs.Length; i++)
+                    catch (Exception ex)
                     {
-                        _digitalInputs[i].Update(digitalInput[i]);
+                        Debug.WriteLine(ex);
                     }
                 }
                 else
