@@ -55,6 +55,7 @@ namespace NationalDaq
                 }
                 catch (Exception)
                 {
+                    ret = double.NaN;
                 }
 
                 return ret;

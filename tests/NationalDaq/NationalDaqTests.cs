@@ -65,7 +65,7 @@ namespace Tests.NationalDaq
         }
 
         [Fact]
-        public void Missing_device_fails_at_setup_and_a_lost_one_reads_zero()
+        public void Missing_device_fails_at_setup_and_a_lost_one_reads_NaN()
         {
             Assert.Throws<DaqException>(() => new NiAnalogMeasurement("NoSuchDev/ai0"));
             Assert.Throws<DaqException>(() => new NiDigitalChannels().SetChannel("NoSuchDev/port0/line0", true));
@@ -75,7 +75,7 @@ namespace Tests.NationalDaq
             var measurement = new NiAnalogMeasurement("LostDev/ai0");
             Assert.Equal(5, measurement.Sample(), 6);
             SimulatedDaq.Detach("LostDev");
-            Assert.Equal(0, measurement.Sample());
+            Assert.True(double.IsNaN(measurement.Sample()));
             Assert.DoesNotContain("LostDev", NiHelpers.GetDevices());
         }
     }
