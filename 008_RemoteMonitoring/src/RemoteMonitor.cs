@@ -92,7 +92,8 @@ namespace RemoteMonitoring
                     // This must be reset before the task starts. Otherwise the flag left by an
                     // earlier Close would end the new loop at once.
                     _exit = false;
-                    _publishTask = Task.Factory.StartNew(PublishTask);
+                    _publishTask = new Task(PublishTask);
+                    _publishTask.Start();
                 }
                 catch (Exception exception)
                 {
@@ -123,7 +124,7 @@ namespace RemoteMonitoring
         bool _exit = false;
         void PublishTask()
         {
-            while (!_exit)
+            while (!_exit && Task.CurrentId == _publishTask?.Id)
             {
                 try
                 {

@@ -74,7 +74,9 @@ namespace Tests.RemoteMonitoring
             Set(monitor, "_connection", connection);
             Set(monitor, "_channel", channel);
             var publishTask = typeof(RemoteMonitor).GetMethod("PublishTask", BindingFlags.NonPublic | BindingFlags.Instance);
-            Set(monitor, "_publishTask", Task.Factory.StartNew(() => publishTask.Invoke(monitor, null)));
+            var task = new Task(() => publishTask.Invoke(monitor, null)); // as Start: the loop runs while it is the monitor's task
+            Set(monitor, "_publishTask", task);
+            task.Start();
             return monitor;
         }
 
