@@ -10,19 +10,19 @@ namespace LevelSwitch
             // Value must be a boxed CalibrationStepState; anything else throws on unboxing.
             CalibrationStepState state = (CalibrationStepState)value;
             if (state == CalibrationStepState.Inactive)
-                return System.Drawing.Brushes.DarkGray;
+                return System.Windows.Media.Brushes.DarkGray;
             else if (state == CalibrationStepState.Running)
-                return System.Drawing.Brushes.Orange;
+                return System.Windows.Media.Brushes.Orange;
             else if (state == CalibrationStepState.Ready)
-                return System.Drawing.Brushes.GreenYellow;
+                return System.Windows.Media.Brushes.GreenYellow;
             else if (state == CalibrationStepState.Finished)
-                return System.Drawing.Brushes.Green;
+                return System.Windows.Media.Brushes.Green;
             else if (state == CalibrationStepState.TestOk)
-                return System.Drawing.Brushes.LawnGreen;
+                return System.Windows.Media.Brushes.LawnGreen;
             else if (state == CalibrationStepState.TestError)
-                return System.Drawing.Brushes.Red;
+                return System.Windows.Media.Brushes.Red;
             else
-                return System.Drawing.Brushes.Pink;
+                return System.Windows.Media.Brushes.Pink;
         }
 
         /// <summary>
