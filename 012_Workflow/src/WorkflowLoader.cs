@@ -39,7 +39,7 @@ namespace Workflow
 
             // Verification only walked the nodes; XamlReader.Load builds the objects from a fresh
             // stream.
-            using (var stream = new FileStream(fileName, FileMode.Open))
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 return (TestWorkflow)XamlReader.Load(stream);
             }
@@ -47,11 +47,14 @@ namespace Workflow
 
         private static void TryUpgrade(string fileName)
         {
-            // The file is rewritten in place on every load, even when nothing matched.
+            // The file is rewritten in place only when the old mapping was found.
             var text = File.ReadAllText(fileName);
-            text = text.Replace("clr-namespace:GALLANIX.DalleNix.Model;assembly=GALLANIX.DalleNix", "clr-namespace:Workflow;assembly=Workflow");
+            var upgraded = text.Replace("clr-namespace:GALLANIX.DalleNix.Model;assembly=GALLANIX.DalleNix", "clr-namespace:Workflow;assembly=Workflow");
 
-            File.WriteAllText(fileName, text);
+            if (upgraded != text)
+            {
+                File.WriteAllText(fileName, upgraded);
+            }
         }
 
         private static void VerifyTypes(string fileName)
