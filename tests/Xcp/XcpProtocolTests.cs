@@ -139,6 +139,14 @@ namespace Tests.Xcp
             Assert.False(Xcp.Connect());
             Xcp.ThrowTimeoutException = true;
             Assert.Throws<ApplicationException>(() => Xcp.Connect());
+
+            Xcp.ThrowTimeoutException = false;
+            Slave.Intercept = c => { Thread.Sleep(c[0] == 0xFF ? 400 : 0); return null; }; // the reply comes after the timeout
+            Assert.False(Xcp.Connect());
+            Thread.Sleep(400);
+            Slave.Intercept = null;
+            Xcp.SetMta(0x10);
+            Assert.Equal(new byte[] { 5, 5 }, Xcp.Upload(2)); // each command waits for its own reply, not the late one
         }
 
         [Fact]

@@ -160,6 +160,7 @@ namespace Gallanix.Framework.Xcp.Protocol
         private bool ExecuteCommand(byte[] commandBytes)
         {
             bool success = false;
+            _responseEvent.Reset();
             _xcpTranport.Transmit(commandBytes);
 
             if (_responseEvent.WaitOne(CommandTimeoutInMs))
