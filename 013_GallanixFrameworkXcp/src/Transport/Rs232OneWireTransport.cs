@@ -191,6 +191,7 @@ namespace Gallanix.Framework.Xcp.Transport
                     if (receiveBuffer[0] <= 50)
                     {
                         _receiveBuffer = new ReceiveBuffer(receiveBuffer[0]);
+                        _timeout.Restart();
                         _receiveState = ReceiveState.CollectProtocolData;
                     }
                 }
@@ -217,6 +218,13 @@ namespace Gallanix.Framework.Xcp.Transport
                     _receiveBuffer = null;
                     // This is harmless when nothing was written, because a zero skip count passes
                     // straight through.
+                    _receiveState = ReceiveState.SkipTransmittedBytes;
+                }
+                else if (_timeout.ElapsedMilliseconds > 500)
+                {
+                    Logger.Info("ProcessReceive - Timeout");
+                    _serialPort.DiscardInBuffer();
+                    _receiveBuffer = null;
                     _receiveState = ReceiveState.SkipTransmittedBytes;
                 }
             }
