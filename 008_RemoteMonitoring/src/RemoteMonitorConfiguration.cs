@@ -35,7 +35,7 @@ namespace RemoteMonitoring
 
         public static RemoteMonitorConfiguration Load(string fileName)
         {
-            using (FileStream fs = new FileStream(fileName, FileMode.Open))
+            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 // The cast throws if the file's root element is not a RemoteMonitorConfiguration.
                 var rc = (RemoteMonitorConfiguration)XamlReader.Load(fs);

@@ -41,7 +41,7 @@ namespace GALLANIX.DalleNix.Model
 
         public static GenericDeviceList Load(string fileName)
         {
-            using (FileStream stream = new FileStream(fileName, FileMode.Open))
+            using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             using (var xamlReader = new System.Xaml.XamlXmlReader(stream, XamlReader.GetWpfSchemaContext()))
             using (var objectWriter = new System.Xaml.XamlObjectWriter(xamlReader.SchemaContext))
             {

@@ -199,7 +199,7 @@ namespace GALLANIX.DalleNix.Model
             // The namespace rewrite must come before parsing, because XamlReader resolves types
             // through the clr-namespace mapping written in the file.
             TryUpgrade(fileInfo.FullName); 
-            using (var stream = new FileStream(fileInfo.FullName, FileMode.Open))
+            using (var stream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read))
             {
                 // A file that is not valid XAML gives null and is left out of the cache.
                 try
@@ -216,7 +216,7 @@ namespace GALLANIX.DalleNix.Model
         private ScanList2 LoadListFile(FileInfo fileInfo)
         {
             TryUpgrade(fileInfo.FullName);
-            using (var stream = new FileStream(fileInfo.FullName, FileMode.Open))
+            using (var stream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read))
             {
                 // A file that is not valid XAML gives null and is left out of the cache.
                 try

@@ -53,7 +53,8 @@ namespace GALLANIX.DalleNix.Model
         /// </summary>
         public static VisualizationConfiguration Load(string fileName)
         {
-            return (VisualizationConfiguration)XamlReader.Load(new FileStream(fileName, FileMode.Open));
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+                return (VisualizationConfiguration)XamlReader.Load(stream);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace GALLANIX.DalleNix.ViewModel
             var configurationPath = Path.Combine(Settings.Default.ConfigurationDirectory, "FenlatorConfig.xml");
             if (File.Exists(configurationPath))
             {
-                using (FileStream s = new FileStream(configurationPath, FileMode.Open))
+                using (FileStream s = new FileStream(configurationPath, FileMode.Open, FileAccess.Read))
                     Config = (FenlatorConfiguration)XamlReader.Load(s);
                 // Each Create method catches its own exceptions, so one failing port does not stop
                 // the remaining sensors from starting.

@@ -15,7 +15,7 @@ namespace GALLANIX.DalleNix.ViewModel
     {
         public static MeasurementMetadataCollection Load(string fileName)
         {
-            using (var stream = new FileStream(fileName, FileMode.Open))
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 return (MeasurementMetadataCollection)XamlReader.Load(stream);
             }

@@ -65,8 +65,8 @@ namespace GALLANIX.DalleNix.ViewModel
             var configFilePath = Path.Combine(Settings.Default.ConfigurationDirectory, @"TorritoConfig.xml");
             if (File.Exists(configFilePath))
             {
-                var openConfigExportJsonExportLoad = new FileStream(configFilePath, FileMode.Open);
-                Config = (TorritoConfiguration)XamlReader.Load(openConfigExportJsonExportLoad);
+                using (var stream = new FileStream(configFilePath, FileMode.Open, FileAccess.Read))
+                    Config = (TorritoConfiguration)XamlReader.Load(stream);
 
                 // A window below one sample is raised to one. A length of 1 passes each raw LZV
                 // reading through unchanged.
