@@ -161,7 +161,9 @@ namespace PelveVo
             _evaluationDurationSignal.AddValue((int)(sw.ElapsedTicks * 1000000 / Stopwatch.Frequency));
 
             // Sinks fire only after every well and pipette state has been updated for this frame.
-            foreach (var source in _triggerSinks)
+            ITriggerSink[] sinks;
+            lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+            foreach (var source in sinks)
             {
                 source.Trigger();
             }
@@ -205,12 +207,12 @@ namespace PelveVo
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName => $"{Name}:Evaluated";

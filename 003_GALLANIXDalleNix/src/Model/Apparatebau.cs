@@ -135,7 +135,7 @@ namespace GALLANIX.DalleNix.Model
                 _temperatureSignal.AddValue((int)BitConverter.ToInt16(result, 4));
 
                 // Sinks run on the polling thread, once per sample.
-                foreach (var sink in _triggerSinks)
+                foreach (var sink in GetTriggerSinks())
                 {
                     sink.Trigger();
                 }
@@ -271,7 +271,7 @@ namespace GALLANIX.DalleNix.Model
                 _encoderSignal.AddValue((int)BitConverter.ToInt16(data, 2));
                 _temperatureSignal.AddValue((int)BitConverter.ToInt16(data, 4));
 
-                foreach (var sink in _triggerSinks)
+                foreach (var sink in GetTriggerSinks())
                 {
                     sink.Trigger();
                 }
@@ -286,7 +286,7 @@ namespace GALLANIX.DalleNix.Model
                 _encoderSignal.AddValue((int)BitConverter.ToInt16(data, 2));
                 _temperatureSignal.AddValue((int)BitConverter.ToInt16(data, 4));
 
-                foreach (var sink in _triggerSinks)
+                foreach (var sink in GetTriggerSinks())
                 {
                     sink.Trigger();
                 }
@@ -310,12 +310,17 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+        }
+
+        private ITriggerSink[] GetTriggerSinks()
+        {
+            lock (_triggerSinks) return _triggerSinks.ToArray();
         }
 
         public string TriggerSourceName

@@ -222,7 +222,9 @@ namespace GALLANIX.DalleNix.Model
                 _positionSignal.AddValue((double)pos);
                 _coil1Signal.AddValue((double)coil1);
                 _coil2Signal.AddValue((double)coil2);
-                foreach( var sink in _triggerSinks)
+                ITriggerSink[] sinks;
+                lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                foreach( var sink in sinks)
                 {
                     sink.Trigger();
                 }
@@ -256,12 +258,12 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         /// <summary>

@@ -103,7 +103,9 @@ namespace GALLANIX.DalleNix.Model
                 _callavikSignal0.AddValue((int)BitConverter.ToUInt16(data, 2));
                 _callavikSignal1.AddValue((int)BitConverter.ToUInt16(data, 4));
                 _temperatureSignal.AddValue((int)BitConverter.ToUInt16(data, 0));
-                foreach (var triggerSink in _triggerSinks)
+                ITriggerSink[] sinks;
+                lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                foreach (var triggerSink in sinks)
                 {
                     triggerSink.Trigger();
                 }
@@ -128,12 +130,12 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName

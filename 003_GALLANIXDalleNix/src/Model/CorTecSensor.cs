@@ -142,7 +142,9 @@ namespace GALLANIX.DalleNix.Model
                 }
 
                 // Sinks are triggered for every two-part line, even when neither prefix matched.
-                foreach (var s in this._triggerSinks)
+                ITriggerSink[] sinks;
+                lock (this._triggerSinks) sinks = this._triggerSinks.ToArray();
+                foreach (var s in sinks)
                 {
                     s.Trigger();
                 }
@@ -192,7 +194,7 @@ namespace GALLANIX.DalleNix.Model
         /// <param name="triggerSink">The trigger sink.</param>
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         /// <summary>
@@ -201,7 +203,7 @@ namespace GALLANIX.DalleNix.Model
         /// <param name="triggerSink">The trigger sink.</param>
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         /// <summary>

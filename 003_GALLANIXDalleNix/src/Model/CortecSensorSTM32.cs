@@ -196,12 +196,12 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName => Name + ":DataReceived";
@@ -283,7 +283,9 @@ namespace GALLANIX.DalleNix.Model
                     // uint subtraction wraps and no trigger fires.
                     if (daq == ScanList.Length - 1)
                     {
-                        foreach (var triggerSink in _triggerSinks)
+                        ITriggerSink[] sinks;
+                        lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                        foreach (var triggerSink in sinks)
                         {
                             triggerSink.Trigger();
                         }

@@ -564,7 +564,7 @@ namespace GALLANIX.DalleNix.Model
                     // ScanList.Length 5, this is daq 4.
                     if (index == ScanList.Length - 1)
                     {
-                        foreach (var triggerSink in _triggerSinks)
+                        foreach (var triggerSink in GetTriggerSinks())
                         {
                             triggerSink.Trigger();
                         }
@@ -627,7 +627,7 @@ namespace GALLANIX.DalleNix.Model
 
                     if (daq == ScanList.Length - 1)
                     {
-                        foreach (var triggerSink in _triggerSinks)
+                        foreach (var triggerSink in GetTriggerSinks())
                         {
                             triggerSink.Trigger();
                         }
@@ -686,7 +686,7 @@ namespace GALLANIX.DalleNix.Model
 
                     if (daq == ScanList.Length - 1)
                     {
-                        foreach (var triggerSink in _triggerSinks)
+                        foreach (var triggerSink in GetTriggerSinks())
                         {
                             triggerSink.Trigger();
                         }
@@ -745,7 +745,7 @@ namespace GALLANIX.DalleNix.Model
 
                     if (daq == ScanList.Length - 1)
                     {
-                        foreach (var triggerSink in _triggerSinks)
+                        foreach (var triggerSink in GetTriggerSinks())
                         {
                             triggerSink.Trigger();
                         }
@@ -863,12 +863,17 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+        }
+
+        private ITriggerSink[] GetTriggerSinks()
+        {
+            lock (_triggerSinks) return _triggerSinks.ToArray();
         }
 
         public string TriggerSourceName

@@ -298,7 +298,9 @@ public class DorravelZaldedexSensor : ISignalSource, ITriggerSource, IHaveMeasur
             _dutyCycleSignal.AddValue((int)DutyCycle);
 
             // Trigger sinks run after the signals already hold the new values.
-            foreach (var s in _triggerSinks)
+            ITriggerSink[] sinks;
+            lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+            foreach (var s in sinks)
             {
                 s.Trigger();
             }
@@ -350,12 +352,12 @@ public class DorravelZaldedexSensor : ISignalSource, ITriggerSource, IHaveMeasur
     
     public void Subscribe(ITriggerSink triggerSink)
     {
-        _triggerSinks.Add(triggerSink);
+        lock (_triggerSinks) _triggerSinks.Add(triggerSink);
     }
 
     public void Unsubscribe(ITriggerSink triggerSink)
     {
-        _triggerSinks.Remove(triggerSink);
+        lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
     }
 
     public string TriggerSourceName => Name + ":DataReceived";

@@ -440,7 +440,9 @@ namespace GALLANIX.DalleNix.Model
                 // never triggers.
                 if (daq == this.ScanList.Length - 1)
                 {
-                    foreach (var sink in _triggerSinks)
+                    ITriggerSink[] sinks;
+                    lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                    foreach (var sink in sinks)
                     {
                         sink.Trigger();
                     }
@@ -579,12 +581,12 @@ namespace GALLANIX.DalleNix.Model
         // Support for ITriggerSource
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
 

@@ -140,7 +140,7 @@ namespace GALLANIX.DalleNix.Model {
             _lzvSignal.AddValue(_sensor.DaltavexShortCompensated - _sensor.DaltavexLongCompensated);
             _temperatureSignal.AddValue(_sensor.Temperature);
 
-            foreach (var sink in _triggerSinks)
+            foreach (var sink in GetTriggerSinks())
                 sink.Trigger();
         }
 
@@ -153,11 +153,15 @@ namespace GALLANIX.DalleNix.Model {
         }
 
         public void Subscribe(ITriggerSink triggerSink) {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink) {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+        }
+
+        private ITriggerSink[] GetTriggerSinks() {
+            lock (_triggerSinks) return _triggerSinks.ToArray();
         }
 
         public string TriggerSourceName => Name + ":DataReceived";
@@ -211,7 +215,7 @@ namespace GALLANIX.DalleNix.Model {
                     _thresholdSignal.AddValue(_sensor.DaltavexThreshold);
                     _hysteresisSignal.AddValue(_sensor.DaltavexHysteresis);
 
-                    foreach (var sink in _triggerSinks)
+                    foreach (var sink in GetTriggerSinks())
                         sink.Trigger();
                 }
                 catch (Exception) {

@@ -242,7 +242,7 @@ namespace GALLANIX.DalleNix.Model
                 this._callavikSignal1.AddValue((int)BitConverter.ToUInt16(data, 4));
                 this._differenceSignal.AddValue((int)BitConverter.ToInt16(data, 6));
 
-                foreach (var triggerSink in _triggerSinks)
+                foreach (var triggerSink in GetTriggerSinks())
                 {
                     triggerSink.Trigger();
                 }
@@ -267,7 +267,7 @@ namespace GALLANIX.DalleNix.Model
                 this._pullAlgorithmStateSignal.AddValue((int)data[12]);
                 this._pullAlgorithmOpenSignal.AddValue((int)data[13]);
 
-                foreach (var triggerSink in _triggerSinks)
+                foreach (var triggerSink in GetTriggerSinks())
                 {
                     triggerSink.Trigger();
                 }
@@ -292,7 +292,7 @@ namespace GALLANIX.DalleNix.Model
                 this._algorithmStateSignal.AddValue((int)data[12]);
                 this._algorithmOpenSignal.AddValue((int)data[13]);
 
-                foreach (var triggerSink in _triggerSinks)
+                foreach (var triggerSink in GetTriggerSinks())
                 {
                     triggerSink.Trigger();
                 }
@@ -320,12 +320,17 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            this._triggerSinks.Add(triggerSink);
+            lock (this._triggerSinks) this._triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            this._triggerSinks.Remove(triggerSink);
+            lock (this._triggerSinks) this._triggerSinks.Remove(triggerSink);
+        }
+
+        private ITriggerSink[] GetTriggerSinks()
+        {
+            lock (this._triggerSinks) return this._triggerSinks.ToArray();
         }
 
         public string TriggerSourceName { get { return this.Name + ":DataReceived"; } }

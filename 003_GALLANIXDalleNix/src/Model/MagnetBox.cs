@@ -218,9 +218,9 @@ namespace GALLANIX.DalleNix.Model
                 // The count is decoded in host byte order and cast to int, so counts above
                 // int.MaxValue turn negative; for example, 0x80000000 becomes -2147483648.
                 _cycleCount.AddValue((int)BitConverter.ToUInt32(data, 0));
-                // Subscribing or unsubscribing from inside Trigger changes the list during this
-                // loop and throws InvalidOperationException.
-                foreach (var triggerSink in _triggerSinks)
+                ITriggerSink[] sinks;
+                lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                foreach (var triggerSink in sinks)
                 {
                     triggerSink.Trigger();
                 }
@@ -255,7 +255,7 @@ namespace GALLANIX.DalleNix.Model
         {
             // Duplicates are kept, so a sink added twice is triggered twice per cycle, and each
             // Unsubscribe call removes one occurrence.
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace GALLANIX.DalleNix.Model
         /// <param name="triggerSink">The trigger sink.</param>
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         /// <summary>

@@ -187,7 +187,9 @@ namespace GALLANIX.DalleNix.Model
                     // throws.
                     GestureDetected.Invoke(gesture);
                 }
-                foreach (var triggerSink in _triggerSinks)
+                ITriggerSink[] sinks;
+                lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                foreach (var triggerSink in sinks)
                 {
                     triggerSink.Trigger();
                 }
@@ -230,12 +232,12 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName

@@ -70,7 +70,7 @@ namespace GALLANIX.DalleNix.Model
                 _humidtiy1Signal.AddValue(humidity1 / 100.0f);
                 _temperature0Signal.AddValue(temperature0/100.0f);                
                 _temperature1Signal.AddValue(temperature1 / 100.0f);
-                foreach (var t in _triggerSinks)
+                foreach (var t in GetTriggerSinks())
                 {
                     t.Trigger();
                 }
@@ -117,7 +117,7 @@ namespace GALLANIX.DalleNix.Model
                 }
 
                 
-                foreach (var t in _triggerSinks)
+                foreach (var t in GetTriggerSinks())
                 {
                     t.Trigger();
                 }
@@ -165,12 +165,17 @@ namespace GALLANIX.DalleNix.Model
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+        }
+
+        private ITriggerSink[] GetTriggerSinks()
+        {
+            lock (_triggerSinks) return _triggerSinks.ToArray();
         }
 
         /// <summary>

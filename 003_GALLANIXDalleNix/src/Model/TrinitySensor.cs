@@ -352,7 +352,7 @@ namespace GALLANIX.DalleNix.Model
       {
         Application?.Poll();
 
-        foreach (ITriggerSink triggerSink in this._triggerSinks)
+        foreach (ITriggerSink triggerSink in GetTriggerSinks())
         {
           triggerSink.Trigger();
         }
@@ -430,7 +430,7 @@ namespace GALLANIX.DalleNix.Model
     {
       Application?.ProcessMeasurementData(message);
 
-      foreach (ITriggerSink triggerSink in this._triggerSinks)
+      foreach (ITriggerSink triggerSink in GetTriggerSinks())
       {
         triggerSink.Trigger();
       }
@@ -521,7 +521,7 @@ namespace GALLANIX.DalleNix.Model
           // Sinks fire once per scan, on the packet of the last entry.
           if (daq == ScanList.Length - 1)
           {
-            foreach (ITriggerSink triggerSink in this._triggerSinks)
+            foreach (ITriggerSink triggerSink in GetTriggerSinks())
             {
               triggerSink.Trigger();
             }
@@ -729,12 +729,17 @@ namespace GALLANIX.DalleNix.Model
 
     public void Subscribe(ITriggerSink triggerSink)
     {
-      _triggerSinks.Add(triggerSink);
+      lock (_triggerSinks) _triggerSinks.Add(triggerSink);
     }
 
     public void Unsubscribe(ITriggerSink triggerSink)
     {
-      _triggerSinks.Remove(triggerSink);
+      lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+    }
+
+    private ITriggerSink[] GetTriggerSinks()
+    {
+      lock (_triggerSinks) return _triggerSinks.ToArray();
     }
 
     public string TriggerSourceName

@@ -251,9 +251,10 @@ namespace GALLANIX.DalleNix.Model.Fenririo
             if (PacketAllReceived)
             {
 
-                // Sinks run in subscription order. A sink must not subscribe or unsubscribe from
-                // inside Trigger, because changing the list during foreach throws.
-                foreach (var triggerSink in _triggerSinks)
+                // Sinks run in subscription order.
+                ITriggerSink[] sinks;
+                lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                foreach (var triggerSink in sinks)
                     triggerSink.Trigger();
 
             }
@@ -272,12 +273,12 @@ namespace GALLANIX.DalleNix.Model.Fenririo
         {
             // Duplicates are kept, so a sink added twice is triggered twice. Remove drops only one
             // entry.
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName

@@ -284,7 +284,9 @@ namespace GALLANIX.DalleNix.Model.Fenririo
 
             if (PacketAllReceived)
             {
-                foreach (var triggerSink in _triggerSinks)
+                ITriggerSink[] sinks;
+                lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                foreach (var triggerSink in sinks)
                 {
                     triggerSink.Trigger();
                 }
@@ -341,7 +343,7 @@ namespace GALLANIX.DalleNix.Model.Fenririo
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         /// <summary>
@@ -349,7 +351,7 @@ namespace GALLANIX.DalleNix.Model.Fenririo
         /// </summary>
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName

@@ -137,7 +137,9 @@ namespace GALLANIX.DalleNix.Model.GarraRa
             _p2S.AddValue((int)BitConverter.ToInt16(data, 14));
             _state.AddValue((int)data[16]);
             _push.AddValue((int)data[17]);
-            foreach (var triggerSink in _triggerSinks)
+            ITriggerSink[] sinks;
+            lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+            foreach (var triggerSink in sinks)
             {
                 triggerSink.Trigger();
             }
@@ -153,12 +155,12 @@ namespace GALLANIX.DalleNix.Model.GarraRa
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName => Name + ":DataReceived";

@@ -118,12 +118,12 @@ namespace GALLANIX.DalleNix.Model.TouchThroughMetal
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName => this.Name + ":DataReceived";
@@ -191,7 +191,9 @@ namespace GALLANIX.DalleNix.Model.TouchThroughMetal
                 // Only DAQ list 0 fires the trigger sinks.
                 if (daq == 0)
                 {
-                    foreach (var sink in _triggerSinks)
+                    ITriggerSink[] sinks;
+                    lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+                    foreach (var sink in sinks)
                         sink.Trigger();
                 }            
             }

@@ -142,7 +142,7 @@ namespace GALLANIX.DalleNix.Model.Velrora
 					// overwritten.
 					if (scan == 0)
 					{
-						foreach (var triggerSink in _triggerSinks)
+						foreach (var triggerSink in GetTriggerSinks())
 						{
 							triggerSink.Trigger();
 						}
@@ -182,7 +182,7 @@ namespace GALLANIX.DalleNix.Model.Velrora
 				{
 					if (scan == 0)  // blöde art zu triggern, da das bestätigen, dass es eine dynamische Bewegung von TX nach RX0 war und nicht umgekehrt
 					{
-						foreach (var triggerSink in _triggerSinks)
+						foreach (var triggerSink in GetTriggerSinks())
 						{
 							triggerSink.Trigger();
 						}
@@ -254,12 +254,17 @@ namespace GALLANIX.DalleNix.Model.Velrora
 		{
 			// Duplicates are allowed. A sink added twice fires twice, and Unsubscribe removes one
 			// instance.
-			_triggerSinks.Add(triggerSink);
+			lock (_triggerSinks) _triggerSinks.Add(triggerSink);
 		}
 
 		public void Unsubscribe(ITriggerSink triggerSink)
 		{
-			_triggerSinks.Remove(triggerSink);
+			lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+		}
+
+		private ITriggerSink[] GetTriggerSinks()
+		{
+			lock (_triggerSinks) return _triggerSinks.ToArray();
 		}
 
 		public string TriggerSourceName

@@ -110,7 +110,9 @@ namespace Gallanix.Components.Keyence
             _laserWay.AddValue(Convert.ToDouble(_serialPort.ReadExisting(), System.Globalization.CultureInfo.InvariantCulture));
 
             // Sinks fire after the new value is stored, so they see this reading.
-            foreach (var sink in _triggerSinks)
+            ITriggerSink[] sinks;
+            lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+            foreach (var sink in sinks)
             {
                 sink.Trigger(); 
             }
@@ -143,12 +145,12 @@ namespace Gallanix.Components.Keyence
         }
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         /// <summary>

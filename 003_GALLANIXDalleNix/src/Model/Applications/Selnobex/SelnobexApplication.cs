@@ -184,7 +184,7 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
                             .FirstOrDefault()
                             .AddValue(Temperatur);
 
-                        foreach (var sink in _triggerSinks)
+                        foreach (var sink in GetTriggerSinks())
                         {
                             sink.Trigger();
                         }
@@ -306,7 +306,7 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
             AppDataReceived?.Invoke(AppSignals);
             AppTemperatureReceived?.Invoke(AppTemperature);
 
-            foreach (var sink in _triggerSinks)
+            foreach (var sink in GetTriggerSinks())
             {
                 sink.Trigger();
             }
@@ -519,12 +519,17 @@ namespace GALLANIX.DalleNix.Model.Applications.Selnobex
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
+        }
+
+        private ITriggerSink[] GetTriggerSinks()
+        {
+            lock (_triggerSinks) return _triggerSinks.ToArray();
         }
 
         public IEnumerable<string> GetMetadata()

@@ -124,7 +124,9 @@ namespace GALLANIX.DalleNix.Model.Applications.SynoliaDebug
             _tankState_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(32).Take(2).ToArray(), 0));
             _temperature_Signal.AddValue((int)_xcp.BitConverter.ToInt16(data.Skip(34).Take(2).ToArray(), 0));
 
-            foreach (var trigger in _triggerSinks)
+            ITriggerSink[] sinks;
+            lock (_triggerSinks) sinks = _triggerSinks.ToArray();
+            foreach (var trigger in sinks)
                 trigger.Trigger();
 
         }
@@ -220,12 +222,12 @@ namespace GALLANIX.DalleNix.Model.Applications.SynoliaDebug
 
         public void Subscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Add(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Add(triggerSink);
         }
 
         public void Unsubscribe(ITriggerSink triggerSink)
         {
-            _triggerSinks.Remove(triggerSink);
+            lock (_triggerSinks) _triggerSinks.Remove(triggerSink);
         }
 
         public string TriggerSourceName => Name + ":DataReceived";
