@@ -100,7 +100,7 @@ namespace GALLANIX.DalleNix.Model
             {
                 Directory.CreateDirectory(configPath);
             }
-            var uriSourceFile = new StreamWriter(configPath+"\\" + name + ".xml");
+            var file = new StreamWriter(configPath+"\\" + name + ".xml");
             var settings = new XmlWriterSettings
             {
                 Indent = true,
@@ -109,10 +109,10 @@ namespace GALLANIX.DalleNix.Model
                 OmitXmlDeclaration = true
             };
 
-            var writer = XmlWriter.Create(uriSourceFile, settings);
+            var writer = XmlWriter.Create(file, settings);
 
             XamlWriter.Save(entry, writer);
-            uriSourceFile.Close();
+            file.Close();
             // The reload rereads every entry and list file and passes each through TryUpgrade, not
             // only the file just saved.
             RefreshEntries();
@@ -125,7 +125,7 @@ namespace GALLANIX.DalleNix.Model
             {
                 Directory.CreateDirectory(configPath);
             }
-            var uriSourceFile = new StreamWriter(configPath + "\\" + name + ".xml");
+            var file = new StreamWriter(configPath + "\\" + name + ".xml");
             var settings = new XmlWriterSettings
             {
                 Indent = true,
@@ -134,10 +134,10 @@ namespace GALLANIX.DalleNix.Model
                 OmitXmlDeclaration = true
             };
 
-            var writer = XmlWriter.Create(uriSourceFile, settings);
+            var writer = XmlWriter.Create(file, settings);
 
             XamlWriter.Save(entry, writer);
-            uriSourceFile.Close();
+            file.Close();
             RefreshEntries();
         } 
 

@@ -36,15 +36,15 @@ namespace GALLANIX.DalleNix.Model
 
         public static void Save(string fileName, VisualizationConfiguration configuration)
         {
-            var uriSourceFile = new StringWriter();
+            var xaml = new StringWriter();
             var settings = new XmlWriterSettings {Indent = true, IndentChars="\t", NewLineOnAttributes = true,OmitXmlDeclaration = true};
 
-            var writer = XmlWriter.Create(uriSourceFile, settings);
+            var writer = XmlWriter.Create(xaml, settings);
 
             XamlWriter.Save(configuration, writer);
             writer.Flush();
-            File.WriteAllText(fileName, uriSourceFile.ToString());
-            System.Console.WriteLine(uriSourceFile.ToString());
+            File.WriteAllText(fileName, xaml.ToString());
+            System.Console.WriteLine(xaml.ToString());
         }
 
         /// <summary>
