@@ -235,12 +235,10 @@ namespace GALLANIX.DalleNix.ViewModel
             _measurement.Metadata.Add("Trigger:\t" + TriggerSource.TriggerSourceName);
 
 
-            // AR3536-1 
             foreach (var md in Metadatas)
             {
                 _measurement.Metadata.Add(md.Name + ":\t" + md.Value);
             }
-            // AR3536-1 
 
             foreach (var source in allSources)
             {
@@ -257,7 +255,6 @@ namespace GALLANIX.DalleNix.ViewModel
 
             _measurement.IncludeDeviceNames = IncludeDeviceNames;
 
-            // AR3536-2 
             if (!DelayedStart)
             {
                 IsMeasurementActive = true;
@@ -272,7 +269,6 @@ namespace GALLANIX.DalleNix.ViewModel
                 _delayedStartTimer.Tick += _delayedStartTimer_Tick;
                 _delayedStartTimer.Start();
             }
-            // AR3536-2 
 
             this.Refresh();
         }
