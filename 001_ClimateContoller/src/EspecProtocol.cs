@@ -160,8 +160,7 @@ namespace ClimateContoller
                 reply.Append(System.Text.Encoding.ASCII.GetString(buffer.Take(bytesRead).ToArray()));
             } while (bytesRead > 0 && (reply.Length == 0 || reply[reply.Length - 1] != '\n'));
 
-            string result = reply.ToString();
-            return result;
+            return reply.ToString();
         }
     }
 }
