@@ -263,8 +263,12 @@ namespace GALLANIX.DalleNix.Model
         private static void TryUpgrade(string fileName)
         {
             string text = File.ReadAllText(fileName);
-            text = text.Replace("clr-namespace:GALLANIX.DalleNix.Model;assembly=GALLANIX.DalleNix", "clr-namespace:Gallanix.Measurement.Model;assembly=Gallanix.Measurement.Model");
-            File.WriteAllText(fileName,text);
+            string upgraded = text.Replace("clr-namespace:GALLANIX.DalleNix.Model;assembly=GALLANIX.DalleNix", "clr-namespace:Gallanix.Measurement.Model;assembly=Gallanix.Measurement.Model");
+            // Rewritten only when the old mapping was found, so a read-only file still loads.
+            if (upgraded != text)
+            {
+                File.WriteAllText(fileName, upgraded);
+            }
         }
         #endregion
     }
