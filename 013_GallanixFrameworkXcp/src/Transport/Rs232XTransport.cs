@@ -111,7 +111,9 @@ namespace Gallanix.Framework.Xcp.Transport
                 {
                     _dataToProcessEvent.WaitOne(10);
                     ProcessTransmit();
-                    while (_serialPort.BytesToRead > 0)
+                    while (_serialPort.BytesToRead > 0 &&
+                           (_receiveState == ReceiveState.WaitForLengthByte ||
+                            _serialPort.BytesToRead >= _receiveBuffer.Data.Length))
                     {
                         ProcessReceive();
                     }
