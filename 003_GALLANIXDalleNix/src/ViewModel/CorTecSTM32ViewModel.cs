@@ -359,6 +359,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void Close()
         {
+            _dispatcherTimer.Stop();
             _sensor.DeInit();
         }
 

@@ -70,7 +70,7 @@ namespace GALLANIX.DalleNix.ViewModel
 
         public void Close()
         {
-            // This only closes the sensor and leaves the timer untouched.
+            this._dispatcherTimer.Stop();
             this._sensor.Close();
         }
 
