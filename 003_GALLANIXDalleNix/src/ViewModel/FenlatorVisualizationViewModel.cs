@@ -191,6 +191,7 @@ namespace GALLANIX.DalleNix.ViewModel
         /* Create Frischwasser Sensor */
         private void CreateFreshWaterSensor()
         {
+            SerialPort serialPort = null;
             try
             {
                 if (!(string.IsNullOrEmpty(this.Config.ComPortFreshWater)))
@@ -200,7 +201,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     // a change.
                     this._filters.Add("FreshLZV", new MovingAverage(64));
 
-                    var serialPort = new SerialPort(this.Config.ComPortFreshWater, 115200);
+                    serialPort = new SerialPort(this.Config.ComPortFreshWater, 115200);
                     serialPort.Open();
                     var protocol = new XcpProtocol(new Rs232XTransport(serialPort));
                     protocol.Start();
@@ -220,6 +221,7 @@ namespace GALLANIX.DalleNix.ViewModel
             catch (Exception ex)
             {
                 MessageBox.Show("Fehler beim Initialisieren des Frischwassersensors:\n " + ex.Message);
+                serialPort?.Close();
                 this._freshWaterSensor = null;
             }
         }
@@ -251,6 +253,7 @@ namespace GALLANIX.DalleNix.ViewModel
         /* Create Abtropfschale Sensor */
         private void CreateGrayWaterSensor()
         {
+            SerialPort serialPort = null;
             try
             {
                 if (!(string.IsNullOrEmpty(this.Config.ComPortGreyWater)))
@@ -260,7 +263,7 @@ namespace GALLANIX.DalleNix.ViewModel
                     this._filters.Add("C1", new MovingAverage(8));
                     this._filters.Add("C3", new MovingAverage(8));
 
-                    var serialPort = new SerialPort(this.Config.ComPortGreyWater, 115200);
+                    serialPort = new SerialPort(this.Config.ComPortGreyWater, 115200);
                     serialPort.Open();
                     var protocol = new XcpProtocol(new Rs232XTransport(serialPort));
                     protocol.Start();
@@ -274,6 +277,7 @@ namespace GALLANIX.DalleNix.ViewModel
             catch (Exception ex)
             {
                 MessageBox.Show("Fehler beim Initialisieren des Abtropschalensensors:\n " + ex.Message);
+                serialPort?.Close();
                 this._grayWaterSensor = null;
             }
         }

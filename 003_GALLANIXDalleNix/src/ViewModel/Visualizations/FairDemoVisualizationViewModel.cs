@@ -26,11 +26,14 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
         private readonly System.Windows.Threading.DispatcherTimer _refreshTimer;
 
         private Model.TrinitySensor _daltavexTankSensor;
+        private SerialPort _daltavexTankPort;
         private Model.TrinitySensor _daltavexFillLevelSensor;
         private SerialPort _daltavexFillLevelPort;
 
         private Model.TrinitySensor _cortecTankSensor;
+        private SerialPort _cortecTankPort;
         private Model.TrinitySensor _cortecFillLevelSensor;
+        private SerialPort _cortecFillLevelPort;
 
         private SensorTriggerAdapter _daltavexFillLevelSensorTriggerAdapter;
         private SensorTriggerAdapter _daltavexTankSensorTriggerAdapter;
@@ -113,7 +116,10 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
         {
             // The relative path resolves against the current working directory. With CT.dll
             // present, the shell leaves the visualization; otherwise the shell itself closes.
+            _daltavexTankPort?.Close();
             _daltavexFillLevelPort?.Close();
+            _cortecTankPort?.Close();
+            _cortecFillLevelPort?.Close();
             if (System.IO.File.Exists("CT.dll"))
             {
                 _shellViewModel.ExitVisualization();
@@ -138,6 +144,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                 {
                     // Runs at 115200 baud; all other port settings keep the SerialPort defaults.
                     SerialPort port1 = new SerialPort(_configuration.ComPortCortecTankSensor, 115200);
+                    _cortecTankPort = port1;
                     port1.Open();
                     Gallanix.Framework.Xcp.Protocol.XcpProtocol xcpImpl1 = new Gallanix.Framework.Xcp.Protocol.XcpProtocol(new Gallanix.Framework.Xcp.Transport.Rs232XTransport(port1));
                     xcpImpl1.Start();
@@ -162,6 +169,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                 // the field. The calculation method then stops at its null check.
                 System.Windows.MessageBox.Show("Cortec tank sensor initialisation failed:" + '\n' + ex.Message);
                 _cortecTankSensor = null;
+                _cortecTankPort?.Close();
             }
         }
 
@@ -175,6 +183,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                 if (!string.IsNullOrEmpty(_configuration.ComPortCortecFillLevelSensor))
                 {
                     SerialPort port1 = new SerialPort(_configuration.ComPortCortecFillLevelSensor, 115200);
+                    _cortecFillLevelPort = port1;
                     port1.Open();
                     Gallanix.Framework.Xcp.Protocol.XcpProtocol xcpImpl1 = new Gallanix.Framework.Xcp.Protocol.XcpProtocol(new Gallanix.Framework.Xcp.Transport.Rs232XTransport(port1));
                     xcpImpl1.Start();
@@ -199,6 +208,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             {
                 System.Windows.MessageBox.Show("Cortec fill level sensor initialisation failed:" + '\n' + ex.Message);
                 _cortecFillLevelSensor = null;
+                _cortecFillLevelPort?.Close();
             }
         }
 
@@ -256,6 +266,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                     _filters.Add("CDiff_II_LZV_63_filterTank", new MovingAverage(8));
                     _filters.Add("CDiff_IV_filterTank", new MovingAverage(8));
                     SerialPort port1 = new SerialPort(_configuration.ComPortDaltavexTankSensor, 115200);
+                    _daltavexTankPort = port1;
                     port1.Open();
                     Gallanix.Framework.Xcp.Protocol.XcpProtocol xcpImpl1 = new Gallanix.Framework.Xcp.Protocol.XcpProtocol(new Gallanix.Framework.Xcp.Transport.Rs232XTransport(port1));
                     xcpImpl1.Start();
@@ -278,6 +289,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             {
                 MessageBox.Show("Daltavex tank detection sensor initialisation failed:" + '\n' + ex.Message);
                 _daltavexTankSensor = null;
+                _daltavexTankPort?.Close();
             }
         }
 

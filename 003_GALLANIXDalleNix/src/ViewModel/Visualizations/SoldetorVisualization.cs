@@ -96,11 +96,12 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
             // Paths are built from the working directory, so Visu\Resources must lie beneath the
             // directory the process was started in.
             _images.Add(1, new BitmapImage(new Uri($"{Directory.GetCurrentDirectory()}\\Visu\\Resources\\Soldetor_Tank.PNG")));
+            SerialPort port = null;
             try
             {
                 if (!string.IsNullOrEmpty(_soldetorConfiguration.SoldetorSensorComPort))
                 {
-                    var port = new SerialPort(_soldetorConfiguration.SoldetorSensorComPort, 115200);
+                    port = new SerialPort(_soldetorConfiguration.SoldetorSensorComPort, 115200);
                     port.Open();
                     var protocol = new xcp.Protocol.XcpProtocol(new xcp.Transport.Rs232OneWireTransport(port));
                     protocol.Start();
@@ -132,6 +133,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                 // stay 0.
                 System.Windows.MessageBox.Show($"Daltavex sensor initialisation failed:\n{ex.Message}");
                 _soldetorSensor = null;
+                port?.Close();
             }
 
         }
