@@ -46,7 +46,7 @@ namespace Tests.Gallanix
             channels[1].Output = true;
             Assert.Equal("ON", dp["OUTP:STAT? CH2"]);
 
-            Assert.True(Bench.Until(() => 1.Equals(Bench.Value(supply, "CH1:MODE"))));
+            Assert.True(Bench.Until(() => 1.Equals(Bench.Value(supply, "CH1:MODE")) && 0.5.Equals(Bench.Value(supply, "CH2:IOUT")))); // both channels polled
             Assert.Equal(3.3, Bench.Value(supply, "CH1:VOUT"));
             Assert.Equal(0.12, Bench.Value(supply, "CH1:IOUT"));
             Assert.Equal(0.0, Bench.Value(supply, "CH2:VOUT")); // readings above 1000 count as 0
