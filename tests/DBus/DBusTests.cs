@@ -186,6 +186,9 @@ namespace Tests.DBus
                     Assert.True(handler.MoveReference());
                     Assert.NotNull(Poll(observer, f => f.TargetAddress == 131 && f.Data.Length == 3));
                 }
+                // With the bus closed every send fails, and the command says so.
+                handler.CloseDbusUda();
+                Assert.False(handler.MoveReference());
             }
             finally
             {

@@ -1000,16 +1000,16 @@ namespace DBus
 
         /// <summary>
         /// DOA 1 is sent to 131 and any other DoaNumber to 132. Up to four send attempts are made,
-        /// with 20, 40, 60 and 80 ms pauses after failures. False comes back only when an exception
-        /// is thrown; a send that keeps failing still ends in true.
+        /// with 20, 40, 60 and 80 ms pauses after failures. False comes back when all four fail or
+        /// an exception is thrown.
         /// </summary>
         public bool WriteParam(byte[] bytes, int doaNumber)
         {
             try
             {
+                int retry = 1;
                 if (doaNumber == 1)
                 {
-                    int retry = 1;
                     while (retry < 5 && !_dBusComm.SendMessage(131, bytes))
                     {
                         Thread.Sleep(retry * 20);
@@ -1018,7 +1018,6 @@ namespace DBus
                 }
                 else
                 {
-                    int retry = 1;
                     while (retry < 5 && !_dBusComm.SendMessage(132, bytes))
                     {
                         Thread.Sleep(retry * 20);
@@ -1026,7 +1025,7 @@ namespace DBus
                     }
                 }
                 Thread.Sleep(20);
-                return true;
+                return retry < 5;
             }
             catch(Exception ex)
             {
@@ -1043,9 +1042,9 @@ namespace DBus
         {
             try
             {
+                int retry = 1;
                 if (doaNumber == 1)
                 {
-                    int retry = 1;
                     while (retry < 5 && !_dBusComm.SendMessage(0, bytes))
                     {
                         Thread.Sleep(retry * 20);
@@ -1054,7 +1053,6 @@ namespace DBus
                 }
                 else
                 {
-                    int retry = 1;
                     while (retry < 5 && !_dBusComm.SendMessage(0, bytes))
                     {
                         Thread.Sleep(retry * 20);
@@ -1062,7 +1060,7 @@ namespace DBus
                     }
                 }
                 Thread.Sleep(20);
-                return true;
+                return retry < 5;
             }
             catch (Exception ex)
             {
