@@ -304,9 +304,13 @@ namespace GALLANIX.DalleNix.ViewModel
             }
             set
             {
-                // Accepts text with or without the 0x prefix. Unparsable or out-of-range text
-                // makes TryParse write 0, so the value becomes 0x0000.
-                ushort.TryParse(value.Replace("0x", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _prbsStartValue);
+                // Accepts text with or without the 0x prefix. Unparsable or out-of-range text is
+                // dropped; the notification still fires so the bound field snaps back.
+                ushort startValue;
+                if (ushort.TryParse(value.Replace("0x", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out startValue))
+                {
+                    _prbsStartValue = startValue;
+                }
                 NotifyOfPropertyChange("PrbsStartValue");
             }
         }
@@ -319,7 +323,11 @@ namespace GALLANIX.DalleNix.ViewModel
             }
             set
             {
-                ushort.TryParse(value.Replace("0x", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _prbsToggleMask);
+                ushort toggleMask;
+                if (ushort.TryParse(value.Replace("0x", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out toggleMask))
+                {
+                    _prbsToggleMask = toggleMask;
+                }
                 NotifyOfPropertyChange("PrbsToggleMask");
             }
         }

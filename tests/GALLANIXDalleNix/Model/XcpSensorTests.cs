@@ -98,6 +98,11 @@ namespace Tests.DalleNixModel
                     Assert.Equal(15, sensor.ScanList.Entries.Count);
                     Assert.Equal(16, sensor.PrbsConfiguration.Length);
 
+                    // The panel keeps its PRBS start value when the typed text is not hex.
+                    var panel = new GALLANIX.DalleNix.ViewModel.CorTecSTM32ViewModel(sensor) { PrbsStartValue = "0x00AB" };
+                    panel.PrbsStartValue = "0xAG";
+                    Assert.Equal("0x00AB", panel.PrbsStartValue);
+
                     sensor.StartMeasurement();
                     var signals = sensor.GetSignals().ToList(); // 3 per active entry, then temperature, boost voltage, result
                     Assert.Equal(9, signals.Count);
