@@ -182,21 +182,30 @@ namespace Tests.Gallanix
         }
 
         /// <summary>
-        /// Init finds its port in the Windows registry and Mono's SerialPort raises no DataReceived:
-        /// the test gives the laser the port Init opens, on a pty, and calls its handler.
+        /// Init finds its port in the registry (Mono keeps one in files): the pty's end is entered as
+        /// the laser's PortName. Mono's SerialPort raises no DataReceived, so the test calls the
+        /// handler.
         /// </summary>
         [Fact]
         public void LKG5000_ParsesItsReadingInvariantOnACommaDecimalMachine()
         {
             var culture = Thread.CurrentThread.CurrentCulture;
+            const string device = @"SYSTEM\CurrentControlSet\Enum\USB\VID_0720&PID_0013";
             using (var pty = new PtyPair())
             using (var head = new SerialPort(pty.DevicePort, 9600))
-            using (var port = new SerialPort(pty.HostPort, 9600))
             {
                 head.Open();
-                port.Open();
                 var laser = new LKG5000();
-                typeof(LKG5000).GetField("_serialPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(laser, port);
+                Microsoft.Win32.Registry.LocalMachine.CreateSubKey(device + @"\LKG0001\Device Parameters").SetValue("PortName", pty.HostPort);
+                try
+                {
+                    laser.Init();
+                }
+                finally
+                {
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(device);
+                }
+                var port = (SerialPort)typeof(LKG5000).GetField("_serialPort", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(laser);
                 head.Write("12.345");
                 for (var i = 0; i < 200 && port.BytesToRead < 6; i++) Thread.Sleep(10);
                 try
@@ -211,6 +220,7 @@ namespace Tests.Gallanix
                 }
 
                 Assert.Equal(12.345, laser.LaserWay);
+                port.Close();
             }
         }
     }

@@ -75,19 +75,12 @@ namespace Gallanix.Components.Keyence
                         RegistryKey rk3 = rk2.OpenSubKey(s);
                         foreach (String s2 in rk3.GetSubKeyNames())
                         {
-                            string locationInfo = (string)rk3.OpenSubKey(s2).GetValue("LocationInformation");
-                            if (!string.IsNullOrEmpty(locationInfo))
+                            // The port the driver gave the device, e.g. "COM3", is its PortName
+                            // under Device Parameters; an instance without one is skipped.
+                            string portName = (string)rk3.OpenSubKey(s2 + "\\Device Parameters")?.GetValue("PortName");
+                            if (!string.IsNullOrEmpty(portName))
                             {
-                                // Takes the four characters after the first '#' and drops leading
-                                // zeros, so "Port_#0003.Hub_#0001" gives "3" and then "COM3". All
-                                // zeros leaves an empty string, which is skipped.
-                                var x = locationInfo.Substring(locationInfo.IndexOf('#') + 1, 4).TrimStart('0');
-                                if (!string.IsNullOrEmpty(x))
-                                {
-                                    // The argument is a string, so the "####" format is ignored
-                                    // and the text is inserted as is.
-                                    comports.Add(String.Format("COM{0:####}", x));
-                                }
+                                comports.Add(portName);
                             }
                         }
                     }
