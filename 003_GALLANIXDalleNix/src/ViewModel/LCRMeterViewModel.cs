@@ -629,7 +629,8 @@ namespace GALLANIX.DalleNix.ViewModel
 
             // When this runs on the UI thread, the timer ticks on that same dispatcher. No Tick
             // can run before this method returns, and by then PreparePlotModel has built the
-            // models that Plot writes into.
+            // models that Plot writes into. A timer left by an earlier start is stopped first.
+            _dispatcherTimer?.Stop();
             _dispatcherTimer = new System.Windows.Threading.DispatcherTimer();
             // Each tick raises eight change notifications and appends one plot point. This
             // interval therefore sets both the display refresh rate and the plot sample rate.

@@ -120,6 +120,7 @@ namespace Tests.ViewModel
             try
             {
                 panel.StartMeasurement();
+                panel.StartMeasurement();
                 Assert.True(MorePanelTests.Pump(() => lcr["BIAS:VOLT:LEV"] != null && meter.VDC_V == 4.7));
             }
             finally
@@ -127,6 +128,11 @@ namespace Tests.ViewModel
                 panel.StopMeasurement();
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+            // Started twice, stopped once: no timer goes on refreshing the panel.
+            var refreshes = 0;
+            panel.PropertyChanged += (s, e) => { if (e.PropertyName == "VDC_V") refreshes++; };
+            MorePanelTests.Pump(() => false, 300);
+            Assert.Equal(0, refreshes);
             Assert.Equal("1200", lcr["FREQ:CW"]);
             Assert.Equal("1.5", lcr["BIAS:VOLT:LEV"]);
             Assert.Equal($"{4.7} V", panel.VDC_V);
