@@ -41,8 +41,6 @@ namespace GALLANIX.DalleNix.ViewModel
 
 			_mDrive.SetAcceleration(configuration.Acceleration);
 			_mDrive.SetDeceleration(configuration.Acceleration);
-			_mDrive.SetAcceleration(0);
-			_mDrive.SetDeceleration(0);
 
 			_mDrive.SetMaximumVelocity(configuration.MaximumVelocity);
 

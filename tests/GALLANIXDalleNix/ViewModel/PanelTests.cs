@@ -177,8 +177,11 @@ namespace Tests.ViewModel
         [Fact]
         public void SlideOfADualSlide_ShowsItsEndPositionWithTheSlidesPolarity()
         {
-            var slide = new SingleSlideViewModel(new SlideConfiguration { ComPort = "COM9", EndPosition = 200, IsDirectionLeftPositive = true, DistancePerRotationInMm = 5 });
+            var slide = new SingleSlideViewModel(new SlideConfiguration { ComPort = "COM9", EndPosition = 200, IsDirectionLeftPositive = true, DistancePerRotationInMm = 5, Acceleration = 400 });
             Assert.Equal(-200, slide.EndPosition);
+            var drive = (IMDrive)typeof(SingleSlideViewModel).GetField("_mDrive", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(slide);
+            Assert.Equal(400, drive.GetAcceleration());
+            Assert.Equal(400, drive.GetDeceleration());
         }
 
         [Fact]
