@@ -108,6 +108,13 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                     _soldetorSensor = DaltavexSensorFactory.Create(protocol) as TrinitySensor;
                     _soldetorSensor.Init();
 
+                    // CalculateDaltavexFillLevel looks up this key and reads _scale on every
+                    // trigger, so both must exist before triggers arrive.
+                    _filters.Add("CDiff_II_cal_filter", new MovingAverage(16));  // Use Daltavex value
+
+                    _scale = new PCB3500();
+                    _scale.Init(_soldetorConfiguration.ScaleComPort);
+
                     // Subscribe to DAQ event
                     _soldetorSensorTriggerAdapter = new SoldetorSensorTriggerAdapter()
                     {
@@ -118,13 +125,6 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                     _soldetorSensor.ConfigureDaq(1, 1);   // PreScaler = 1
                     _soldetorSensor.SetupUserMeasurement();
                     _soldetorSensor.StartUserDaq();
-
-                    // CalculateDaltavexFillLevel looks up this key and reads _scale on every
-                    // trigger, so both must exist before triggers arrive.
-                    _filters.Add("CDiff_II_cal_filter", new MovingAverage(16));  // Use Daltavex value
-
-                    _scale = new PCB3500();
-                    _scale.Init(_soldetorConfiguration.ScaleComPort);
                 }
             }
             catch (Exception ex)
