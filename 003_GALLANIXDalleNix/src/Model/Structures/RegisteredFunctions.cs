@@ -182,10 +182,14 @@ namespace GALLANIX.DalleNix.Model.Structures
                             {
                                 res.AddToResult("Measurement " + _message[1] + " trigger source is set as " + measurementViewModel.TriggerSource?.TriggerSourceName);
                             }
+                            else if (int.TryParse(_message[3], out int triggerIndex) && triggerIndex >= 0 && triggerIndex < measurementViewModel.TriggerSources.Count)
+                            {
+                                measurementViewModel.TriggerSource = measurementViewModel.TriggerSources[triggerIndex];
+                                res.AddToResult("Measurement " + _message[1] + " trigger source is set as " + measurementViewModel.TriggerSource.TriggerSourceName);
+                            }
                             else
                             {
-                                measurementViewModel.TriggerSource = measurementViewModel.TriggerSources[int.Parse(_message[3])];
-                                res.AddToResult("Measurement " + _message[1] + " trigger source is set as " + measurementViewModel.TriggerSource.TriggerSourceName);
+                                res.Results.Add("Failure: " + _message[3] + " is not available!");
                             }
                             break;
                         case "STARTAFTER":
