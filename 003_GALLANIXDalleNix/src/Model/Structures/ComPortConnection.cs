@@ -77,7 +77,7 @@ namespace GALLANIX.DalleNix.Model.Structures
                 ConnectedDeviceName = name,
                 Description = device.GetPropertyValue("Description").ToString(),
                 ComPort = comPort,
-                BaudRate = _serialPort.BaudRate,
+                BaudRate = _serialPort?.BaudRate ?? 0,
                 CanConnect = false
             };
             return datum;
@@ -375,7 +375,7 @@ namespace GALLANIX.DalleNix.Model.Structures
             }
             finally
             {
-                if (_serialPort.IsOpen)
+                if (_serialPort?.IsOpen == true)
                     _xcp.Deinit();
             }
 
