@@ -29,6 +29,8 @@ namespace ClimateContoller
         /// </summary>
         public SerialPort SerialPort { get; private set; }
 
+        private readonly object _executeLock = new object();
+
         public Voetsch(SerialPort serialPort)
         {
             this.SerialPort = serialPort;
@@ -50,13 +52,16 @@ namespace ClimateContoller
 
         /// <summary>
         /// Replaces SerialPort with COM1 at 115200 baud and CR line ends. It sends the read command
-        /// 100 times and prints the timing and the four values to the console.
+        /// 100 times and prints the timing and the four values to the console, then closes COM1
+        /// and gives the polling task the chamber's port back.
         /// </summary>
         public void Test()
         {
-            SerialPort = new SerialPort("COM1", 115200);
-            SerialPort.NewLine = "\r";
-            SerialPort.Open();
+            var serialPort = new SerialPort("COM1", 115200);
+            serialPort.NewLine = "\r";
+            serialPort.Open();
+            var chamberPort = SerialPort;
+            SerialPort = serialPort;
 
             for (int i = 0; i < 100; i++)
             {
@@ -79,6 +84,7 @@ namespace ClimateContoller
                 }
             }
             SerialPort.Close();
+            SerialPort = chamberPort;
         }
         private void ReadActualValues()
         {
@@ -125,10 +131,13 @@ namespace ClimateContoller
         {
             // Example: with address "01", the command "I" goes out as "$01I" followed by
             // SerialPort.NewLine. ReadLine then blocks until NewLine arrives or ReadTimeout
-            // expires.
+            // expires. The polling task and Test take turns, so each reads its own reply.
             command = "$" + BusAddress + command;
-            SerialPort.WriteLine(command);
-            return SerialPort.ReadLine();
+            lock (_executeLock)
+            {
+                SerialPort.WriteLine(command);
+                return SerialPort.ReadLine();
+            }
         }
 
         public IEnumerable<ISignal> GetSignals()
