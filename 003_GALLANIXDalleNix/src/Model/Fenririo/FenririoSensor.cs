@@ -110,8 +110,7 @@ namespace GALLANIX.DalleNix.Model.Fenririo
 
             Connection = port;
 
-            // The port was opened without being made, so the constructor always threw; made as in
-            // FenririoDebugSensor.
+            // The port is made and opened as in FenririoDebugSensor.
             _serialPort = new SerialPort(port, 115200);
             _serialPort.Open();
             IXcpTranport xcpTransport = new Rs232OneWireTransport(_serialPort) { ConnectWithReset = Properties.Settings.Default.ConnectWithReset };
