@@ -134,6 +134,7 @@ namespace GALLANIX.DalleNix.ViewModel.Visualizations
                 System.Windows.MessageBox.Show($"Daltavex sensor initialisation failed:\n{ex.Message}");
                 _soldetorSensor = null;
                 port?.Close();
+                _scale?.Dispose();
             }
 
         }
