@@ -131,8 +131,10 @@ namespace Tests.ViewModel
             // Started twice, stopped once: no timer goes on refreshing the panel.
             var refreshes = 0;
             panel.PropertyChanged += (s, e) => { if (e.PropertyName == "VDC_V") refreshes++; };
+            MorePanelTests.Pump(() => false, 100); // a tick queued before the stop may still run
+            var afterStop = refreshes;
             MorePanelTests.Pump(() => false, 300);
-            Assert.Equal(0, refreshes);
+            Assert.Equal(afterStop, refreshes);
             Assert.Equal("1200", lcr["FREQ:CW"]);
             Assert.Equal("1.5", lcr["BIAS:VOLT:LEV"]);
             Assert.Equal($"{4.7} V", panel.VDC_V);
