@@ -538,11 +538,11 @@ namespace GALLANIX.DalleNix.ViewModel
             FuncList.Add(new FUNCObject() { FUNC1 = "Lp", FUNC2 = "Rdc", UnitFUNC1 = "H", UnitFUNC2 = "Ω", FactorFUNC1 = 1000000.0, FactorFUNC2 = 1000.0 });
             FuncList.Add(new FUNCObject() { FUNC1 = "R", FUNC2 = "X", UnitFUNC1 = "Ω", UnitFUNC2 = "Ω", FactorFUNC1 = 1000.0, FactorFUNC2 = 1000.0 });
             FuncList.Add(new FUNCObject() { FUNC1 = "Z", FUNC2 = "TD", UnitFUNC1 = "Ω", UnitFUNC2 = "°", FactorFUNC1 = 1000.0, FactorFUNC2 = 1.0 });
-            FuncList.Add(new FUNCObject() { FUNC1 = "Z", FUNC2 = "TR", UnitFUNC1 = "F", UnitFUNC2 = "rad", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1000.0 });
-            FuncList.Add(new FUNCObject() { FUNC1 = "G", FUNC2 = "B", UnitFUNC1 = "F", UnitFUNC2 = "S", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1000.0 });
-            FuncList.Add(new FUNCObject() { FUNC1 = "Y", FUNC2 = "TD", UnitFUNC1 = "F", UnitFUNC2 = "°", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1.0 });
-            FuncList.Add(new FUNCObject() { FUNC1 = "Y", FUNC2 = "TR", UnitFUNC1 = "F", UnitFUNC2 = "rad", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1000.0 });
-            FuncList.Add(new FUNCObject() { FUNC1 = "Vdc", FUNC2 = "Idc", UnitFUNC1 = "F", UnitFUNC2 = "", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1.0 });
+            FuncList.Add(new FUNCObject() { FUNC1 = "Z", FUNC2 = "TR", UnitFUNC1 = "Ω", UnitFUNC2 = "rad", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1000.0 });
+            FuncList.Add(new FUNCObject() { FUNC1 = "G", FUNC2 = "B", UnitFUNC1 = "S", UnitFUNC2 = "S", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1000.0 });
+            FuncList.Add(new FUNCObject() { FUNC1 = "Y", FUNC2 = "TD", UnitFUNC1 = "S", UnitFUNC2 = "°", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1.0 });
+            FuncList.Add(new FUNCObject() { FUNC1 = "Y", FUNC2 = "TR", UnitFUNC1 = "S", UnitFUNC2 = "rad", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1000.0 });
+            FuncList.Add(new FUNCObject() { FUNC1 = "Vdc", FUNC2 = "Idc", UnitFUNC1 = "V", UnitFUNC2 = "A", FactorFUNC1 = 1000000000.0, FactorFUNC2 = 1.0 });
         }
 
         /// <summary>

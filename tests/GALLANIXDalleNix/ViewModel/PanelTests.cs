@@ -113,15 +113,16 @@ namespace Tests.ViewModel
             var start = SharedStart.Start;
             var lcr = SimulatedInstruments.Connect("USB0::0x2A8D::0x2F01::MY4980042::INSTR");
             lcr["FETC:SMON:VDC?"] = "4.7";
+            lcr["FETC:IMP:FORM?"] = "2.5,0.5";
             var meter = new KeySightE4980AL(new KeySightE4980ALConfiguration { VisaAddress = "MY4980042" }) { MilliSecondsBetweenMeasurements = 1 };
-            var panel = new LCRMeterViewModel(meter) { SelectedFunc1 = "Cp", SelectedFunc2 = "D", Frequency = "1.2 kHz", BIAS = "1.5 V" };
+            var panel = new LCRMeterViewModel(meter) { SelectedFunc1 = "Vdc", SelectedFunc2 = "Idc", Frequency = "1.2 kHz", BIAS = "1.5 V" };
             var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try
             {
                 panel.StartMeasurement();
                 panel.StartMeasurement();
-                Assert.True(MorePanelTests.Pump(() => lcr["BIAS:VOLT:LEV"] != null && meter.VDC_V == 4.7));
+                Assert.True(MorePanelTests.Pump(() => lcr["BIAS:VOLT:LEV"] != null && meter.VDC_V == 4.7 && meter.ImpReal == 2.5));
             }
             finally
             {
@@ -138,6 +139,8 @@ namespace Tests.ViewModel
             Assert.Equal("1200", lcr["FREQ:CW"]);
             Assert.Equal("1.5", lcr["BIAS:VOLT:LEV"]);
             Assert.Equal($"{4.7} V", panel.VDC_V);
+            Assert.Equal($"{2.5} V", panel.ImpReal);
+            Assert.Equal("500 mA", panel.ImpImag);
         }
 
         [Fact]
