@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using DBus;
 using Dorravel.Pellelix.DBusWrapper;
 using Xunit;
@@ -140,6 +141,29 @@ namespace Tests.DBus
                 // A write whose value begins with 01 is stored, not taken for such a read.
                 handler.WriteBytes("PressureSensorSerial", new byte[] { 0x00, 0x00, 0x00, 0x01, 0x34, 0xD8, 0xDF });
                 Assert.Equal(20240607, handler.ReadParamsValue("PressureSensorSerial", out error));
+            }
+            finally
+            {
+                handler.CloseDbusUda();
+            }
+        }
+
+        [Fact]
+        public void ReadWaitsPastAFrameOfParameter9540()
+        {
+            var handler = OpenHandler("0");
+            try
+            {
+                using (var module = new DBusDevice(false, DBusPortId.USB1, DBusPortFlags.NoFlags))
+                {
+                    module.SendFrame(0, new byte[] { 0x25, 0x44, 0x00, 0x00, 0x00, 0x00, 0x07 });
+                    Assert.True(WaitFor(() => handler.GetReceivedBytes()[0] == 0x25));
+                    var read = Task.Run(() => handler.ReadParamsValue("MotorCurrent", out _));
+                    var request = Poll(module, f => f.Data.Length == 3);
+                    Thread.Sleep(200);
+                    module.SendFrame(0, request.Data.Concat(new byte[] { 0x00, 0x00, 0x08, 0xFC }).ToArray());
+                    Assert.Equal(2300, read.Result);
+                }
             }
             finally
             {

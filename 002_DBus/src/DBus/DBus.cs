@@ -1086,7 +1086,7 @@ namespace DBus
                 //Wert wird vom Controller nicht quitiert
                 //wenn Parameter 9540 empfangen dann ist es der falsche Parameter
                 //ansonsten darf jeder andere problemlos empfangen werden
-                while (receivedBytesHeaderCompare != 9540 && parameterId != sendBytes[2] && retryCount < 100)
+                while ((receivedBytesHeaderCompare == 9540 || parameterId != sendBytes[2]) && retryCount < 100)
                 {
                     bytes = GetReceivedBytes();
                     receivedBytesHeaderCompare = bytes[0] * 0x100 + bytes[1];
