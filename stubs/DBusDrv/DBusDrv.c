@@ -14,6 +14,7 @@
  * handshake (appliance type, init response, door status subscription answered, exchanged data),
  * answered by the subscriptions and door status InitSequence waits for. Broadcasts naming the
  * module in byte 2 ask for its identity (FF 00 node) or read its ID string (F0 00 node 32 FC 00/10).
+ * A frame names its target as the partner that acknowledged it.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -220,8 +221,8 @@ static void *receive_thread(void *arg)
             p->count--;
             p->hasCurrent = 1;
             memset(&entry, 0, sizeof entry);
-            entry.info = (FrameInfo){ sizeof(FrameInfo), ALL_VALID, p->current.target, ACK_OK, 0,
-                                      p->current.length, 0 };
+            entry.info = (FrameInfo){ sizeof(FrameInfo), ALL_VALID, p->current.target, ACK_OK,
+                                      p->current.target, p->current.length, 0 };
             memcpy(entry.message, p->current.data, p->current.length);
             entry.timestampFrame = entry.timestampAck = p->current.time;
             pthread_mutex_unlock(&mutex);
@@ -370,7 +371,8 @@ u32 dbusGetFrameInfo(u32 handle, FrameInfo *info)
         p->head = (p->head + 1) % QUEUE;
         p->count--;
         p->hasCurrent = 1;
-        *info = (FrameInfo){ sizeof(FrameInfo), ALL_VALID, p->current.target, ACK_OK, 0, p->current.length, 0 };
+        *info = (FrameInfo){ sizeof(FrameInfo), ALL_VALID, p->current.target, ACK_OK, p->current.target,
+                             p->current.length, 0 };
     }
     pthread_mutex_unlock(&mutex);
     return result;

@@ -77,7 +77,8 @@ namespace Tests.DBus
 
                 // DOA 1 answers the read with the key and the value written before.
                 Assert.True(WaitFor(() => { lock (received) return received.Any(d => d.SequenceEqual(write)); }));
-                Assert.NotNull(Poll(observer, f => f.TargetAddress == 131 && f.Data.Length == 3));
+                // A polled frame names the partner that acknowledged it as the event does.
+                Assert.NotNull(Poll(observer, f => f.TargetAddress == 131 && f.Data.Length == 3 && f.AckCommPartner == 131));
                 Assert.NotNull(Poll(observer, f => f.TargetAddress == 0 && f.Data.SequenceEqual(write)));
             }
         }

@@ -326,9 +326,8 @@ namespace Dorravel.Pellelix.DBusWrapper
 
             byte[] data = getFrameData(info);
 
-            // On this path ackCommPartner is shifted left by four bits, so 3 becomes 0x30. Both
-            // times stay at default DateTime because no timestamps are read here.
-            frame = new DBusFrame((uint)info.flags, info.targetAddress, (byte)(info.ackCommPartner << 4), info.checksum, info.ackType, new DateTime(), new DateTime(), data);
+            // Both times stay at default DateTime because no timestamps are read here.
+            frame = new DBusFrame((uint)info.flags, info.targetAddress, info.ackCommPartner, info.checksum, info.ackType, new DateTime(), new DateTime(), data);
 
             return true;
         }
