@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Gallanix.Framework.Xcp.Transport;
 using Xunit;
 
@@ -45,6 +48,44 @@ namespace Tests.Xcp
                 Assert.False(rig.Xcp.DaqSupported);
                 rig.Xcp.IsDaqSupported = true;
                 Assert.True(rig.Xcp.DaqSupported);
+            }
+        }
+
+        [Fact]
+        public void OneWireTransportLogsAPortItCannotReopen_TenMillisecondsApart()
+        {
+            var errors = new TransportErrors();
+            Trace.Listeners.Add(errors);
+            try
+            {
+                using (var rig = new XcpRig(XcpFraming.OneWire))
+                {
+                    // The device is unplugged: its port is gone and cannot be opened again.
+                    rig.Pty.Dispose();
+                    Assert.ThrowsAny<Exception>(() => rig.Transport.Reset());
+                    Thread.Sleep(500);
+                }
+            }
+            finally
+            {
+                Trace.Listeners.Remove(errors);
+            }
+
+            Assert.InRange(errors.Count, 1, 100);
+        }
+
+        private sealed class TransportErrors : TraceListener
+        {
+            public int Count;
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+                if (message.Contains("ERROR Rs232OneWireTransport"))
+                    Interlocked.Increment(ref Count);
             }
         }
     }

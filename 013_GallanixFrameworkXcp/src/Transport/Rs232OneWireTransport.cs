@@ -123,8 +123,8 @@ namespace Gallanix.Framework.Xcp.Transport
         }
 
         /// <summary>
-        /// Exceptions are swallowed so the loop survives the port being closed by Reset, and
-        /// reopens it on the next pass.
+        /// Exceptions are logged and the loop goes on, so it survives the port being closed by
+        /// Reset and reopens it on the next pass, 10 ms later.
         /// </summary>
         private void CommunicationTask()
         {
@@ -146,8 +146,10 @@ namespace Gallanix.Framework.Xcp.Transport
                         ProcessReceive();
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Logger.Error(e.Message);
+                    Thread.Sleep(10);
                 }
             }
         }
